@@ -1,0 +1,9 @@
+namespace SELVIMEX.App.Views;
+public partial class TracceView : global::Avalonia.Controls.UserControl
+{
+    public TracceView()
+    {
+        // Loads TracceView.axaml; its compiled bindings expect a MainWindowViewModel DataContext.
+        this.InitializeComponent();
+    }
+}
