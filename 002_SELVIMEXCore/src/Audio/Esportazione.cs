@@ -137,7 +137,7 @@ public static class Esportazione{
         // Il percorso reale di ogni traccia lo dà il chiamante; senza risolutore
         // vale quello del progetto.
         var tracce=progetto.Tracce.Where(t=>t.Tipo!="completo").Select(t=>(Traccia:t,Percorso:leggibile!=null?leggibile(t):progetto.PercorsoTraccia(t)))
-            .Where(x=>x.Percorso!=null&&File.Exists(x.Percorso)).Select(x=>(x.Traccia,x.Percorso!)).ToList();
+            .Where(x=>x.Percorso!=null&&File.Exists(x.Percorso)).Select(x=>(x.Traccia,Percorso:x.Percorso!)).ToList();
         // Tracks of type "completo" and files missing on disk are skipped; if none remain, nothing
         // can be exported.
         if(tracce.Count==0)throw new InvalidOperationException("Nessuna traccia da esportare.");

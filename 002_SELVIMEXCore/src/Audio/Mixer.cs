@@ -84,7 +84,7 @@ public sealed class Mixer
 
     /// <summary>Imposta la catena di una traccia. Effetti null o neutri tolgono
     /// la catena, così la traccia resta neutra fino al bit.</summary>
-    public void ImpostaEffetti(int canale, EffettiTraccia effetti)
+    public void ImpostaEffetti(int canale, EffettiTraccia? effetti)
     {
         var c = Canali[canale];
         if (effetti is null || effetti.Neutri) { c.Catena = null; return; }
@@ -109,7 +109,7 @@ public sealed class Mixer
     }
 
     /// <summary>Imposta il profilo di rumore della traccia e della sua catena.</summary>
-    public void ImpostaProfilo(int canale, ProfiloRumore profilo)
+    public void ImpostaProfilo(int canale, ProfiloRumore? profilo)
     {
         var c = Canali[canale];
         c.Profilo = profilo;

@@ -18,7 +18,7 @@ public sealed class TracciaMontata : IDisposable
     Pezzo[] _pezzi = Array.Empty<Pezzo>();
     float[] _scratch = Array.Empty<float>();
 
-    public TracciaMontata(SorgenteTraccia sorgente, IReadOnlyList<Progetti.Clip> clip)
+    public TracciaMontata(SorgenteTraccia sorgente, IReadOnlyList<Progetti.Clip>? clip)
     {
         _sorgente = sorgente;
         Imposta(clip);

@@ -35,7 +35,7 @@ public sealed class CatenaVoce
 
     /// <summary>L'ultima configurazione richiesta, ancora da attivare: la catena la legge all'inizio di ciascun blocco.</summary>
     private EffettiTraccia _attesa;
-    private ProfiloRumore _profilo;
+    private ProfiloRumore? _profilo;
     /// <summary>
     /// Set by the control thread and cleared by the audio thread at the start of the next block.
     /// </summary>
@@ -129,7 +129,7 @@ public sealed class CatenaVoce
         Volatile.Write(ref _attesa, e);
     }
 
-    public void ImpostaProfilo(ProfiloRumore profilo)
+    public void ImpostaProfilo(ProfiloRumore? profilo)
     {
         Volatile.Write(ref _profilo, profilo);
         _profiloCambiato = true;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using SELVIMEX.Core.Sb;
 
 namespace SELVIMEX.Core.Effetti;
 

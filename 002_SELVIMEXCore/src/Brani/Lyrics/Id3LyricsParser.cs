@@ -286,10 +286,10 @@ namespace SELVIMEX.Core.Brani.Lyrics
 
             // Synchronised lyrics take precedence over USLT whenever both are present.
             var items = sylt.Count > 0 ? sylt : uslt;
-            var source = sylt.Count > 0 ? LyricsSource.Id3Sylt
+            var source = sylt.Count > 0 ? LyricsSource.Sylt
                 : (uslt.Count == 0 ? LyricsSource.None
-                : (uslt[0].Id.StartsWith("lrc-", StringComparison.Ordinal) ? LyricsSource.Id3Lrc
-                   : LyricsSource.Id3Uslt));
+                : (uslt[0].Id.StartsWith("lrc-", StringComparison.Ordinal) ? LyricsSource.UsltLrc
+                   : LyricsSource.UsltPlain));
 
             items = SegmentIntoLines(NormalizeTimestamps(items, durationMs));
             return new ParsedLyricsResult(title, artist, items, source, chordLine, voiceNames);
