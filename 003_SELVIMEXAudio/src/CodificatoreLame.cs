@@ -67,6 +67,66 @@ public static partial class CodificatoreLame
         }
     }
 
+    // Codifica i campioni del WAV in tmp, un blocco alla volta. LAME si
+    // chiude in ogni caso, anche se la codifica si annulla o fallisce.
+    private static unsafe void Codifica(Funzioni lame, LettoreWav r, string tmp, CancellationToken annulla)
+    {
+        const int Blocco = 8192;
+
+        nint gf = lame.Init();
+        if (gf == 0) throw new NotSupportedException("LAME, avvio: memoria insufficiente.");
+        try
+        {
+            Controlla(lame.SetInSamplerate(gf, r.Frequenza), "frequenza");
+            Controlla(lame.SetOutSamplerate(gf, r.Frequenza), "frequenza");
+            Controlla(lame.SetNumChannels(gf, r.Canali), "canali");
+            Controlla(lame.SetMode(gf, JointStereo), "modo");
+            Controlla(lame.SetBrate(gf, Kbps), "bitrate");
+            // 2 is LAME's high-quality setting (-h); 0 is far slower for little gain.
+            Controlla(lame.SetQuality(gf, 2), "qualità");
+            Controlla(lame.InitParams(gf), "impostazione");
+
+            var pcm = new float[Blocco * 2];
+            // The worst case LAME documents for a buffer of n samples is 1.25·n + 7200 bytes;
+            // the flush and the tag frame fit in it too.
+            var mp3 = new byte[Blocco * 5 / 4 + 7200];
+            using var f = new FileStream(tmp, FileMode.Create, FileAccess.Write);
+            fixed (float* p = pcm)
+            fixed (byte* m = mp3)
+            {
+                int n;
+                while ((n = r.Leggi(pcm.AsSpan(0, Blocco * r.Canali))) > 0)
+                {
+                    annulla.ThrowIfCancellationRequested();
+                    // The interleaved call always reads pairs, and takes the left one of each for
+                    // mono, so a mono block is spread to pairs.
+                    if (r.Canali == 1)
+                        for (int i = n - 1; i >= 0; i--) pcm[2 * i] = pcm[2 * i + 1] = pcm[i];
+                    int b = lame.EncodeInterleavedFloat(gf, p, n, m, mp3.Length);
+                    Controlla(b, "codifica");
+                    f.Write(mp3, 0, b);
+                }
+
+                int c = lame.Flush(gf, m, mp3.Length);
+                Controlla(c, "chiusura del flusso");
+                f.Write(mp3, 0, c);
+
+                // The tag frame (length, encoder delay, padding) goes over the first frame,
+                // which LAME left empty for it.
+                int t = (int)lame.LametagFrame(gf, m, (nuint)mp3.Length);
+                if (t > 0 && t <= mp3.Length)
+                {
+                    f.Seek(0, SeekOrigin.Begin);
+                    f.Write(mp3, 0, t);
+                }
+            }
+        }
+        finally
+        {
+            lame.Close(gf);
+        }
+    }
+
     // LAME ritorna negativo in caso di errore e positivo per il numero di
     // byte prodotti.
     private static void Controlla(int esito, string cosa)

@@ -120,6 +120,31 @@ public sealed class Riproduttore : IDisposable
         _sveglia.Set();
     }
 
+    /// <summary>
+    /// Fa suonare a una traccia del brano caricato un altro file, dalla stessa posizione e
+    /// senza fermarlo né riaprire le altre tracce.
+    /// </summary>
+    public void Sostituisci(int traccia, string wav, IReadOnlyList<SELVIMEX.Core.Progetti.Clip>? clip)
+    {   Brano? b;
+        lock (_lock) b = _brano;
+        if (b is null || traccia < 0 || traccia >= b.Sorgenti.Length) return;
+        var nuova = new TracciaMontata(new SorgenteTraccia(wav, Frequenza), clip!);
+        TracciaMontata? vecchia;
+        lock (b)
+        {   vecchia = b.Sorgenti[traccia];
+            nuova.Inviluppo = vecchia?.Inviluppo;
+            b.Sorgenti[traccia] = nuova;
+            vecchia?.Dispose();
+        }
+        lock (_lock)
+        {   if (!ReferenceEquals(_brano, b)) return;
+            // The rings still hold the old file: they are emptied and refilled from the same
+            // position.
+            VaiSottoLock(b, b.Posizione);
+        }
+        _sveglia.Set();
+    }
+
     public void ImpostaEffetti(int traccia, SELVIMEX.Core.Effetti.EffettiTraccia? effetti)
     {   Brano? b;
         lock (_lock) b = _brano;

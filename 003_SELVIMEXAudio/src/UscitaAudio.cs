@@ -169,6 +169,41 @@ public sealed unsafe partial class UscitaAudio : IUscitaAudio
         }
     }
 
+    /// <inheritdoc />
+    public void Avvia(RiempiAudio riempi)
+    {
+        if (_stream != IntPtr.Zero) throw new InvalidOperationException("Uscita già avviata.");
+
+        // La callback ritrova l'istanza per mezzo del GCHandle passato come dato utente.
+        _riempi = riempi;
+        _self = GCHandle.Alloc(this);
+        var uscita = new PortAudio.StreamParameters
+        {
+            Device = Dispositivo,
+            ChannelCount = 2,
+            SampleFormat = new CULong((nuint)PortAudio.Float32),
+            SuggestedLatency = _latenzaChiesta,
+        };
+        // Zero frames per buffer lets PortAudio choose the packet size.
+        var esito = PortAudio.Pa_OpenStream(out _stream, null, &uscita, SampleRate, default,
+            new CULong((nuint)PortAudio.ClipOff), &Richiamata, GCHandle.ToIntPtr(_self));
+        if (esito == PortAudio.NoError)
+        {
+            esito = PortAudio.Pa_StartStream(_stream);
+            if (esito != PortAudio.NoError) PortAudio.Pa_CloseStream(_stream);
+        }
+        if (esito != PortAudio.NoError)
+        {
+            // Dispose frees the handle only with an open stream, so on failure it is freed here.
+            _stream = IntPtr.Zero;
+            _self.Free();
+            _riempi = null;
+            PortAudio.Check(esito, "apertura dell'uscita");
+        }
+
+        Latenza = PortAudio.Pa_GetStreamInfo(_stream)->OutputLatency;
+    }
+
     /// <summary>
     /// Cdecl and UnmanagedCallersOnly let native code call this function directly through its
     /// address.

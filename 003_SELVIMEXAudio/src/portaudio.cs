@@ -26,6 +26,15 @@ internal static unsafe partial class PortAudio
     /// </summary>
     public const int TypeWasapi = 13;
 
+    /// <summary>
+    /// Sentinel for no device; ScegliDispositivo can return it and the constructor rejects any
+    /// negative index.
+    /// </summary>
+    public const int NessunaUscita = -1;
+
+    /// <summary>La firma della callback invocata dal motore per ogni pacchetto.</summary>
+    public delegate int Richiamata(IntPtr input, IntPtr output, CULong frames, IntPtr timeInfo, CULong flags, IntPtr user);
+
     [LibraryImport(Lib)]
     public static partial int Pa_Initialize();
 
