@@ -23,7 +23,7 @@ public class App : Application
         var store = new SettingsStore(AppPaths.SettingsPath);
         var settings = store.Load();
         SELVIMEX.Core.I18n.L.Init(settings.Language);
-        SELVIMEX.App.Services.TestiLibrerie.Usa(this);
+        SELVIMEX.App.TestiLibrerie.Usa(this);
         SELVIMEX.App.Views.Cursori.Registra();
         ApplicaTema(settings.Theme);
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
@@ -39,10 +39,7 @@ public class App : Application
             var vm = new MainWindowViewModel(store, settings, new Dialoghi(window), motore, esitoAudio, null);
             window.DataContext = vm;
             desktop.MainWindow = window;
-            // avviato via file: apre subito quel progetto nella finestra appena creata
-            var path = desktop.Args?.FirstOrDefault(a => System.IO.Directory.Exists(a) || System.IO.File.Exists(a));
-            if (path != null)
-                window.Opened += async (_, _) => await vm.ApriPercorso(path);
+            // avviato via file: quel progetto lo apre la finestra stessa (MainWindow.OnOpened)
         }
         base.OnFrameworkInitializationCompleted();
     }

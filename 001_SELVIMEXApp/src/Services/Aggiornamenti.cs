@@ -66,7 +66,7 @@ public sealed class Aggiornamenti
                 // A timeout after 15 s shows up as TaskCanceledException, which is caught below
                 // along with network errors.
                 using var http = Client(TimeSpan.FromSeconds(15));
-                a = Annuncio.Leggi(await http.GetStringAsync("https://eliokaraokestudio.com/downloads/mixer-version.txt"));
+                a = Annuncio.Leggi(await http.GetStringAsync(Annuncio.IndirizzoAnnuncio));
             }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
             {

@@ -53,6 +53,8 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     private readonly Aggiornamenti _aggiornamenti;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(AllineaVociCommand))] private bool _inAllineamento;
     private bool _inApertura;
+    /// <summary>Annulla l'apertura in corso (la lettura delle tracce).</summary>
+    private CancellationTokenSource? _annullaApertura;
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(EsportaCommand), nameof(ChiudiCommand), nameof(AggiungiAudioCommand))] private bool _inEsportazione;
     [ObservableProperty] private double _avanzamentoEsportazione;
     /// <summary>La scheda scelta tra quelle sotto le tracce.</summary>
@@ -218,13 +220,30 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>Il resoconto dell'ultima misurazione, per la vista.</summary>
-    public IReadOnlyList<EsitoAllineamento> UltimoAllineamento { get; private set; } = [];
+    public IReadOnlyList<EsitoAllineamento> UltimoAllineamento
+    {
+        get => _ultimoAllineamento;
+        private set
+        {
+            _ultimoAllineamento = value;
+            OnPropertyChanged();
+            OnPropertyChanged(nameof(HaEsitoAllineamento));
+            OnPropertyChanged(nameof(TestoAllineamento));
+        }
+    }
+    private IReadOnlyList<EsitoAllineamento> _ultimoAllineamento = [];
+
+    /// <summary>C'è un resoconto da mostrare.</summary>
+    public bool HaEsitoAllineamento => UltimoAllineamento.Count > 0;
+
+    /// <summary>Il resoconto, una riga per traccia.</summary>
+    public string TestoAllineamento => string.Join("\n", UltimoAllineamento.Select(e => e.Testo));
 
     [RelayCommand(CanExecute = nameof(HaRegistrazione))]
     private async Task AutoMix(string? stile)
     {
         // Any other value, null included, picks the balanced style.
-        var s = stile switch { "voce" => StileMix.Voce, "base" => StileMix.Base, _ => StileMix.Equilibrato };
+        var s = stile switch { "voce" => StileMix.VoceAvanti, "base" => StileMix.BaseAvanti, _ => StileMix.Equilibrato };
         Messaggio(L.T("AutoMix in corso…"));
         if (await Karaoke.AutoMix(s))
         { Mixer.Rileggi(); Semplice.Rileggi(); Messaggio(L.T("AutoMix fatto: volumi e pan delle voci cambiati (Ctrl+Z per tornare indietro).")); }
@@ -289,6 +308,96 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
 
     /// <summary>I secondi del file, per dare alla vista la riga dell'onda.</summary>
     private double DurataFile(TracciaProgetto t) => _durate.GetValueOrDefault(t, 0);
+
+    /// <summary>Un progetto si sta aprendo.</summary>
+    public bool StoCaricando => _inApertura;
+
+    /// <summary>
+    /// Apre una registrazione (la cartella, un file che le appartiene o il mix che le sta
+    /// accanto) con il suo progetto, al posto di quella aperta. Falso se non si apre: lo si
+    /// dice con un messaggio.
+    /// </summary>
+    public async Task<bool> ApriPercorso(string percorso)
+    {
+        // A newer opening replaces one still reading its tracks.
+        _annullaApertura?.Cancel();
+        using var annulla = _annullaApertura = new CancellationTokenSource();
+        var token = annulla.Token;
+        _inApertura = true; OnPropertyChanged(nameof(StoCaricando));
+        try
+        {
+            CartellaRegistrazione? r;
+            // Una cartella senza audio si apre solo se ha già un progetto salvato (il progetto vuoto).
+            try { r = CartellaRegistrazione.Leggi(percorso, File.Exists(_progetti.PercorsoPer(percorso))); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            { await _dialoghi.Avvisa(L.T("Impossibile aprire {0}: {1}", percorso, ex.Message)); return false; }
+            if (r is null) { await _dialoghi.Avvisa(L.T("In {0} non ci sono file audio da lavorare.", percorso)); return false; }
+
+            ChiudiRegistrazione();
+            var p = _progetti.Apri(r);
+            // I file si leggono fuori dal thread della finestra: un MP3 va decodificato.
+            Messaggio(L.T("Preparazione delle tracce…"));
+            var letti = new List<(string Wav, double Durata)>();
+            foreach (var t in p.Tracce)
+            {
+                var file = p.PercorsoTraccia(t);
+                letti.Add(await Task.Run(() => FileLeggibile(file, token), token));
+            }
+            // From here on nothing awaits, so a newer opening can't interleave.
+            token.ThrowIfCancellationRequested();
+            for (var i = 0; i < p.Tracce.Count; i++) (_leggibili[p.Tracce[i]], _durate[p.Tracce[i]]) = letti[i];
+            Montaggio.Prepara(p, t => DurataFile(t));
+            _cronologia.Inizia(p);
+            Registrazione = r; Progetto = p;
+
+            Mixer? mixer = null;
+            IReadOnlyList<string> errori = [];
+            // Un progetto vuoto non ha nulla da suonare.
+            if (_motore is not null && p.Tracce.Count > 0)
+            {
+                mixer = _motore.Carica([.. p.Tracce.Select(Leggibile)], out errori, Montaggio.Fine(p), [.. p.Tracce.Select(t => t.Clip)]);
+                p.ApplicaA(mixer);   // volumi, pan e master salvati
+            }
+            // Semplice legge i canali del mixer: viene dopo.
+            TracceVista.Carica(p, _picchi, Leggibile, DurataFile);
+            Mixer.Carica(p, mixer);
+            Effetti.Carica(p, r, _motore, mixer, Leggibile);
+            Karaoke.Carica(p, r, Leggibile);
+            Elaborati.Carica(p, r, Leggibile, _cartellaPlayer);
+            EffettiVista.Carica();
+            Semplice.Carica();
+            ProveVista.Carica();
+            Master.Carica(p, mixer);
+            Trasporto.Brano(true, _motore?.DurataSecondi ?? Montaggio.Fine(p));
+
+            AppSettings.AggiungiRecente(_settings.Recenti, r.Percorso);
+            SalvaImpostazioni();
+            Messaggio("");
+            Aggiorna();
+            if (errori.Count > 0) await _dialoghi.Avvisa(L.T("Alcune tracce non si possono ascoltare:") + "\n" + string.Join("\n", errori));
+            return true;
+        }
+        catch (OperationCanceledException) { return false; }
+        finally
+        {
+            // Only the latest opening clears the state.
+            if (_annullaApertura == annulla) { _annullaApertura = null; _inApertura = false; OnPropertyChanged(nameof(StoCaricando)); }
+        }
+    }
+
+    /// <summary>Il WAV da leggere per un file e la sua durata in secondi. Un file che non si
+    /// legge resta quello che è: motore e viste lo segnalano come illeggibile.</summary>
+    private (string Wav, double Durata) FileLeggibile(string file, CancellationToken token)
+    {
+        try
+        {
+            var wav = _audio.Leggibile(file, token);
+            using var lettore = new LettoreWav(wav);
+            return (wav, lettore.Durata.TotalSeconds);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException)
+        { return (file, 0); }
+    }
 
     [RelayCommand]
     private async Task Apri()
@@ -471,10 +580,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
     /// <summary>Termina il programma (dal controllo di aggiornamenti, dopo aver salvato).</summary>
     public event Action? ChiusuraRichiesta;
 
-    [RelayCommand] private Task ControllaAggiornamenti() => _aggiornamenti.Controlla(manuale: true);
+    [RelayCommand] private Task ControllaAggiornamenti() => _aggiornamenti.Controlla(aMano: true);
 
     /// <summary>L'avvio interroga il sito una volta, sottovoce.</summary>
-    public Task ControllaAggiornamentiAllAvvio() => _aggiornamenti.Controlla(manuale: false);
+    public Task ControllaAggiornamentiAllAvvio() => _aggiornamenti.Controlla(aMano: false);
     [RelayCommand] private Task ApriSito() => _dialoghi.ApriIndirizzo(new Uri("https://mixer-sito.example/mixer.html"));
 
     private void Modificato(string? unione = null, bool montaggio = false)
@@ -866,6 +975,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         L.Changed -= LinguaCambiata;
         // Cancelling only signals the export; the save below does not wait for it to stop.
         _annullaEsportazione?.Cancel();   // l'esportazione in corso si ferma
+        _annullaApertura?.Cancel();
         Effetti.Scarica();
         Karaoke.Scarica();
         Elaborati.Scarica();

@@ -153,7 +153,7 @@ public sealed partial class MasterViewModel : ObservableObject
         }
     }
 
-    public void Carica(Progetto progetto, Mixer mixer)
+    public void Carica(Progetto? progetto, Mixer? mixer)
     {
         // A running analysis belongs to the old project, so it is cancelled before the new one is
         // loaded.
@@ -204,9 +204,9 @@ public sealed partial class MasterViewModel : ObservableObject
 
     private void Cambiato(string? unione = null)
     {
-        // Both fields are dereferenced without checks, so this is only reached after Carica has
-        // set them; every caller checks the project first.
-        _mixer!.ImpostaMastering(_progetto!.Mastering); // l'anteprima segue subito le scelte
+        // Every caller checks the project first; without a sound engine there is no mixer to
+        // preview on.
+        _mixer?.ImpostaMastering(_progetto!.Mastering); // l'anteprima segue subito le scelte
         _modificato(unione);
         Rileggi();
     }

@@ -203,8 +203,9 @@ public sealed partial class ModuloViewModel : ObservableObject
     public List<InterruttoreViewModel> Interruttori { get; }
 
     /// <summary>
-    /// Used to hide the section when it is empty; Parametri has no matching flag.
+    /// Used to hide the section when it is empty.
     /// </summary>
+    public bool HaParametri => Parametri.Count > 0;
     public bool HaScelte => Scelte.Count > 0;
     public bool HaInterruttori => Interruttori.Count > 0;
 

@@ -152,7 +152,7 @@ public sealed partial class ProveViewModel : ObservableObject
             var m = _g.Voto(t, r, k);
             return new CellaProva(c, new VotoViewModel(c, Brushes.Transparent,
                     m is { CantataAbbastanza: true } ? m.Voto : null, VotoViewModel.Spiega(m)),
-                scelta: _g.Scelta(t, r) == k, new RelayCommand(() => _g.Scegli(t, r, k)));
+                Scelta: _g.Scelta(t, r) == k, new RelayCommand(() => _g.Scegli(t, r, k)));
         }).ToList()))];
 
         // Il motivo per cui il foglio è vuoto, quando lo è.
@@ -194,7 +194,7 @@ public sealed partial class ProveViewModel : ObservableObject
     /// Needs at least one take and the lyrics, because takes are compared line by line on the
     /// lyrics.
     /// </summary>
-    private bool HaProve => Voce?.Traccia.Prove.Count > 0 && _k.HaTesto;
+    private bool HaProve => Voce?.Traccia.Prove?.Count > 0 && _k.HaTesto;
 
     /// <summary>La prova che su ciascuna riga supera l'originale, e in quante ha cambiato qualcosa — sulla voce del foglio.</summary>
     [RelayCommand(CanExecute = nameof(HaProve))]

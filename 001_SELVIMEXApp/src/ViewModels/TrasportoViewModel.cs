@@ -11,13 +11,13 @@ namespace SELVIMEX.App.ViewModels;
 /// </summary>
 public sealed partial class TrasportoViewModel : ObservableObject
 {
-    private readonly SELVIMEX.Audio.Riproduttore auz;
+    private readonly SELVIMEX.Audio.Riproduttore? auz;
 
     // Quando è il timer a muovere la maniglia non si rimanda il salto al riproduttore.
     private bool _dalTimer;
     private bool _haBrano;
 
-    public TrasportoViewModel(SELVIMEX.Audio.Riproduttore motore)
+    public TrasportoViewModel(SELVIMEX.Audio.Riproduttore? motore)
     {
         auz = motore;
         // Durata starts at 1 so the slider's maximum is above zero even with no song loaded. Brano

@@ -69,10 +69,10 @@ public partial class MainWindow : Window
         this.BarraAlta = Nomina(nomi, new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto") }, "BarraAlta");
 
         StackPanel logo = new() { Orientation = Orientation.Horizontal, Spacing = 10, VerticalAlignment = VerticalAlignment.Center };
-        // The logo and the open project share column 0; their visibility bindings, SuBenvenuto and
-        // ProgettoAperto, are expected to keep only one of them shown at a time.
+        // The logo and the open project share column 0; their visibility bindings, InBenvenuto and
+        // HaRegistrazione, are expected to keep only one of them shown at a time.
         Grid.SetColumn(logo, 0);
-        Lega(logo, Visual.IsVisibleProperty, "SuBenvenuto");
+        Lega(logo, Visual.IsVisibleProperty, "InBenvenuto");
         logo.Children.Add(Forma("M3,9 V13 M7,5 V17 M11,2 V20 M15,6 V16 M19,9 V13", "Logo"));
         TextBlock titolo = new() { Text = "LanviLix", VerticalAlignment = VerticalAlignment.Center };
         titolo.Classes.Add("Titolo");
@@ -81,10 +81,10 @@ public partial class MainWindow : Window
 
         DockPanel progetto = new() { Margin = new Thickness(0, 0, 16, 0) };
         Grid.SetColumn(progetto, 0);
-        Lega(progetto, Visual.IsVisibleProperty, "ProgettoAperto");
+        Lega(progetto, Visual.IsVisibleProperty, "HaRegistrazione");
         this.PulsanteProgetti = Nomina(
             nomi,
-            PulsanteIcona("TornaAiProgettiCommand", "Torna ai progetti", Forma("M9,2 L4,7 L9,12", "Linea")),
+            PulsanteIcona("ChiudiCommand", "Torna ai progetti", Forma("M9,2 L4,7 L9,12", "Linea")),
             "PulsanteProgetti");
         this.PulsanteProgetti.VerticalAlignment = VerticalAlignment.Center;
         DockPanel.SetDock(this.PulsanteProgetti, Dock.Left);
@@ -93,8 +93,8 @@ public partial class MainWindow : Window
             nomi,
             new StackPanel { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center },
             "TestoBrano");
-        this.TestoBrano.Children.Add(Testo("Titolo", "NomeBrano"));
-        TextBlock dettaglio = Testo("Dim", "DettaglioBrano");
+        this.TestoBrano.Children.Add(Testo("Titolo", "NomeRegistrazione"));
+        TextBlock dettaglio = Testo("Dim", "InfoRegistrazione");
         dettaglio.FontSize = 12;
         this.TestoBrano.Children.Add(dettaglio);
         progetto.Children.Add(this.TestoBrano);
@@ -102,18 +102,18 @@ public partial class MainWindow : Window
 
         DockPanel centro = new() { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(centro, 1);
-        Lega(centro, Visual.IsVisibleProperty, "ProgettoAperto");
+        Lega(centro, Visual.IsVisibleProperty, "HaRegistrazione");
         this.PulsantiModifica = Nomina(
             nomi,
             new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, VerticalAlignment = VerticalAlignment.Center },
             "PulsantiModifica");
         DockPanel.SetDock(this.PulsantiModifica, Dock.Left);
         this.PulsantiModifica.Children.Add(
-            PulsanteIcona("AggiungiFileCommand", "Aggiungi file audio…", Forma("M7,2 V12 M2,7 H12", "Linea")));
+            PulsanteIcona("AggiungiAudioCommand", "Aggiungi file audio…", Forma("M7,2 V12 M2,7 H12", "Linea")));
         this.PulsantiModifica.Children.Add(
-            PulsanteIcona("PassoIndietroCommand", "Passo indietro", Forma("M5,2 L2,5 L5,8 M2,5 H9 A3,3 0 0 1 9,11 H6", "Linea")));
+            PulsanteIcona("AnnullaCommand", "Passo indietro", Forma("M5,2 L2,5 L5,8 M2,5 H9 A3,3 0 0 1 9,11 H6", "Linea")));
         this.PulsantiModifica.Children.Add(
-            PulsanteIcona("PassoAvantiCommand", "Passo avanti", Forma("M9,2 L12,5 L9,8 M12,5 H5 A3,3 0 0 0 5,11 H8", "Linea")));
+            PulsanteIcona("RipetiCommand", "Passo avanti", Forma("M9,2 L12,5 L9,8 M12,5 H5 A3,3 0 0 0 5,11 H8", "Linea")));
         centro.Children.Add(this.PulsantiModifica);
 
         DockPanel trasporto = new() { Margin = new Thickness(8, 0, 0, 0) };
@@ -131,8 +131,8 @@ public partial class MainWindow : Window
         Panel simboliPlay = new();
         // The two symbols are mutually exclusive: the triangle shows while not playing and the
         // pause bars while playing, so the button always shows the action a click will take.
-        simboliPlay.Children.Add(Lega(Forma("M1,0 L11,6 L1,12 Z"), Visual.IsVisibleProperty, "!InRiproduzione"));
-        simboliPlay.Children.Add(Lega(Forma("M0,0 H3.5 V12 H0 Z M6.5,0 H10 V12 H6.5 Z"), Visual.IsVisibleProperty, "InRiproduzione"));
+        simboliPlay.Children.Add(Lega(Forma("M1,0 L11,6 L1,12 Z"), Visual.IsVisibleProperty, "!Suona"));
+        simboliPlay.Children.Add(Lega(Forma("M0,0 H3.5 V12 H0 Z M6.5,0 H10 V12 H6.5 Z"), Visual.IsVisibleProperty, "Suona"));
         this.PulsantePlay = Nomina(nomi, new Button { Content = simboliPlay }, "PulsantePlay");
         this.PulsantePlay.Classes.AddRange(["Icona", "Play", "Tondo", "Grosso"]);
         Lega(this.PulsantePlay, Button.CommandProperty, "PlayPausaCommand");
@@ -142,7 +142,7 @@ public partial class MainWindow : Window
 
         this.TempoBrano = Nomina(nomi, new TextBlock { Margin = new Thickness(6, 0, 0, 0), MinWidth = 110 }, "TempoBrano");
         this.TempoBrano.Classes.AddRange(["Tempo", "Grande"]);
-        Lega(this.TempoBrano, TextBlock.TextProperty, "TempoTesto");
+        Lega(this.TempoBrano, TextBlock.TextProperty, "TestoTempo");
         this.PulsantiTrasporto.Children.Add(this.TempoBrano);
         trasporto.Children.Add(this.PulsantiTrasporto);
 
@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         // before the duration arrives.
         Lega(this.Avanzamento, Slider.MaximumProperty, "Durata");
         Lega(this.Avanzamento, Slider.ValueProperty, "Posizione");
-        Lega(this.Avanzamento, InputElement.IsEnabledProperty, "PuoSpostare");
+        Lega(this.Avanzamento, InputElement.IsEnabledProperty, "Disponibile");
         Traduci(this.Avanzamento, AutomationProperties.NameProperty, "Posizione");
         trasporto.Children.Add(this.Avanzamento);
         centro.Children.Add(trasporto);
@@ -183,7 +183,7 @@ public partial class MainWindow : Window
         this.PulsanteEsporta.Classes.Add("Azione");
         Traduci(this.PulsanteEsporta, ContentControl.ContentProperty, "Esporta");
         Lega(this.PulsanteEsporta, Button.CommandProperty, "EsportaCommand");
-        Lega(this.PulsanteEsporta, Visual.IsVisibleProperty, "ProgettoAperto");
+        Lega(this.PulsanteEsporta, Visual.IsVisibleProperty, "HaRegistrazione");
         Traduci(this.PulsanteEsporta, ToolTip.TipProperty, "Nella cartella OutputEKM della registrazione");
         this.ComandiDestra.Children.Add(this.PulsanteEsporta);
         this.ComandiDestra.Children.Add(this.CreaMenuPrincipale(nomi));
@@ -204,14 +204,14 @@ public partial class MainWindow : Window
         file.Items.Add(this.VoceApri);
         this.VoceSalva = Nomina(nomi, Voce("Salva", "SalvaCommand"), "VoceSalva");
         file.Items.Add(this.VoceSalva);
-        file.Items.Add(Lega(Voce("Archivia il progetto", "ArchiviaCommand"), InputElement.IsEnabledProperty, "ProgettoAperto"));
+        file.Items.Add(Lega(Voce("Archivia il progetto", "ArchiviaCommand"), InputElement.IsEnabledProperty, "HaRegistrazione"));
         file.Items.Add(new Separator());
         MenuItem normalizza = Voce("Porta il mix esportato a −14 LUFS (come YouTube e Spotify)");
         normalizza.ToggleType = MenuItemToggleType.CheckBox;
-        // Two-way, so ticking the item writes NormalizzaLufs back and a change in the view model
+        // Two-way, so ticking the item writes NormalizzaEsportazione back and a change in the view model
         // updates the tick.
-        Lega(normalizza, MenuItem.IsCheckedProperty, "NormalizzaLufs", BindingMode.TwoWay);
-        Lega(normalizza, InputElement.IsEnabledProperty, "ProgettoAperto");
+        Lega(normalizza, MenuItem.IsCheckedProperty, "NormalizzaEsportazione", BindingMode.TwoWay);
+        Lega(normalizza, InputElement.IsEnabledProperty, "HaRegistrazione");
         file.Items.Add(normalizza);
         file.Items.Add(Voce("Apri la cartella dei mix (OutputEKM)", "ApriCartellaMixCommand"));
         file.Items.Add(new Separator());
@@ -223,23 +223,23 @@ public partial class MainWindow : Window
         // The header is bound rather than translated so the undo item can show text that changes
         // with what would be undone.
         this.VoceAnnulla = Nomina(nomi, Lega(new MenuItem(), MenuItem.HeaderProperty, "TestoAnnulla"), "VoceAnnulla");
-        Lega(this.VoceAnnulla, MenuItem.CommandProperty, "AnnullaCommand");
+        Lega(this.VoceAnnulla, MenuItem.CommandProperty, "AnnullaORipristinaCommand");
         modifica.Items.Add(this.VoceAnnulla);
-        this.VocePassoIndietro = Nomina(nomi, Voce("Passo indietro", "PassoIndietroCommand"), "VocePassoIndietro");
+        this.VocePassoIndietro = Nomina(nomi, Voce("Passo indietro", "AnnullaCommand"), "VocePassoIndietro");
         modifica.Items.Add(this.VocePassoIndietro);
-        this.VoceRipeti = Nomina(nomi, Voce("Passo avanti", "PassoAvantiCommand"), "VoceRipeti");
+        this.VoceRipeti = Nomina(nomi, Voce("Passo avanti", "RipetiCommand"), "VoceRipeti");
         modifica.Items.Add(this.VoceRipeti);
         modifica.Items.Add(new Separator());
-        // The Editor-prefixed paths resolve through the Editor property of the data context, so
-        // these items act on the editor of the open project.
-        this.VoceElimina = Nomina(nomi, Voce("Elimina le clip scelte", "Editor.EliminaSceltiCommand"), "VoceElimina");
+        // The TracceVista-prefixed paths resolve through the TracceVista property of the data context, so
+        // these items act on the tracks of the open project.
+        this.VoceElimina = Nomina(nomi, Voce("Elimina le clip scelte", "TracceVista.EliminaCommand"), "VoceElimina");
         modifica.Items.Add(this.VoceElimina);
         modifica.Items.Add(Traduci(
-            Voce("Togli l’audio nell’intervallo", "Editor.SilenziaIntervalloCommand"),
+            Voce("Togli l’audio nell’intervallo", "TracceVista.TogliIntervalloCommand"),
             ToolTip.TipProperty,
             "Dalle tracce delle clip scelte, o da tutte se non ne è scelta nessuna"));
         modifica.Items.Add(Traduci(
-            Voce("Rimetti intera la traccia", "Editor.RipristinaTracciaCommand"),
+            Voce("Rimetti intera la traccia", "TracceVista.RimettiInteraCommand"),
             ToolTip.TipProperty,
             "Le tracce delle clip scelte tornano il file intero, senza tagli"));
 
@@ -253,7 +253,7 @@ public partial class MainWindow : Window
         menu.Classes.Add("Principale");
         // The main menu is hidden on the welcome screen; the settings menu below stays visible
         // everywhere.
-        Lega(menu, Visual.IsVisibleProperty, "!SuBenvenuto");
+        Lega(menu, Visual.IsVisibleProperty, "!InBenvenuto");
         menu.Items.Add(apertura);
         return menu;
     }
@@ -263,20 +263,20 @@ public partial class MainWindow : Window
     {
         MenuItem modalita = Voce("Modalità");
         modalita.Items.Add(Traduci(
-            VoceScelta(Voce("Semplice"), "modalita", "ImpostaModalitaCommand", "Modalita", "semplice"),
+            VoceScelta(Voce("Semplice"), "modalita", "ScegliModalitaCommand", "Modalita", "semplice"),
             ToolTip.TipProperty,
             "Pochi passi per avere il brano finito"));
         modalita.Items.Add(Traduci(
-            VoceScelta(Voce("Avanzata"), "modalita", "ImpostaModalitaCommand", "Modalita", "avanzata"),
+            VoceScelta(Voce("Avanzata"), "modalita", "ScegliModalitaCommand", "Modalita", "avanzata"),
             ToolTip.TipProperty,
             "Tracce, mixer ed effetti, per lavorare a fondo"));
 
         MenuItem tema = Voce("Tema");
         // Theme values are passed as the fixed strings dark, light and system, matched against
         // Tema by UgualeConverter to tick the current one.
-        tema.Items.Add(VoceScelta(Voce("Scuro"), "tema", "ImpostaTemaCommand", "Tema", "dark"));
-        tema.Items.Add(VoceScelta(Voce("Chiaro"), "tema", "ImpostaTemaCommand", "Tema", "light"));
-        tema.Items.Add(VoceScelta(Voce("Come il sistema"), "tema", "ImpostaTemaCommand", "Tema", "system"));
+        tema.Items.Add(VoceScelta(Voce("Scuro"), "tema", "ScegliTemaCommand", "Tema", "dark"));
+        tema.Items.Add(VoceScelta(Voce("Chiaro"), "tema", "ScegliTemaCommand", "Tema", "light"));
+        tema.Items.Add(VoceScelta(Voce("Come il sistema"), "tema", "ScegliTemaCommand", "Tema", "system"));
 
         MenuItem lingua = Voce("Lingua");
         // The code sent as the command parameter is a two-letter language code; the visible name
@@ -295,7 +295,7 @@ public partial class MainWindow : Window
         {
             // Names are set as a plain Header, not through Traduci, so each language keeps its own
             // name whichever language is active.
-            lingua.Items.Add(VoceScelta(new MenuItem { Header = nome }, "lingua", "ImpostaLinguaCommand", "Lingua", codice));
+            lingua.Items.Add(VoceScelta(new MenuItem { Header = nome }, "lingua", "ScegliLinguaCommand", "Lingua", codice));
         }
 
         MenuItem uscita = Voce("Uscita audio");
@@ -307,13 +307,13 @@ public partial class MainWindow : Window
         {
             BasedOn = Application.Current?.FindResource(typeof(MenuItem)) as ControlTheme,
         };
-        temaUscita.Setters.Add(new Setter(MenuItem.HeaderProperty, new Binding("Nome")));
+        temaUscita.Setters.Add(new Setter(MenuItem.HeaderProperty, new Binding("Etichetta")));
         temaUscita.Setters.Add(new Setter(MenuItem.ToggleTypeProperty, MenuItemToggleType.Radio));
-        // One-way, so clicking an item runs ScegliCommand with the device Id instead of writing
+        // One-way, so clicking an item runs Scegli with the device Nome instead of writing
         // Scelta directly; the tick follows the view model.
         temaUscita.Setters.Add(new Setter(MenuItem.IsCheckedProperty, new Binding("Scelta") { Mode = BindingMode.OneWay }));
-        temaUscita.Setters.Add(new Setter(MenuItem.CommandProperty, new Binding("ScegliCommand")));
-        temaUscita.Setters.Add(new Setter(MenuItem.CommandParameterProperty, new Binding("Id")));
+        temaUscita.Setters.Add(new Setter(MenuItem.CommandProperty, new Binding("Scegli")));
+        temaUscita.Setters.Add(new Setter(MenuItem.CommandParameterProperty, new Binding("Nome")));
         uscita.ItemContainerTheme = temaUscita;
 
         MenuItem informazioni = Voce("Informazioni su LanviLix");
@@ -346,14 +346,14 @@ public partial class MainWindow : Window
     private static Border CreaBarraStato()
     {
         ProgressBar percentuale = new() { Width = 160, Minimum = 0, Maximum = 100, VerticalAlignment = VerticalAlignment.Center };
-        Lega(percentuale, ProgressBar.ValueProperty, "Percentuale");
+        Lega(percentuale, ProgressBar.ValueProperty, "AvanzamentoEsportazione");
         Button annulla = new() { Padding = new Thickness(10, 2, 10, 2) };
         Traduci(annulla, ContentControl.ContentProperty, "Annulla");
-        Lega(annulla, Button.CommandProperty, "AnnullaLavoroCommand");
+        Lega(annulla, Button.CommandProperty, "AnnullaEsportazioneCommand");
 
         StackPanel lavoro = new() { Orientation = Orientation.Horizontal, Spacing = 8, Margin = new Thickness(16, 0, 0, 0) };
         DockPanel.SetDock(lavoro, Dock.Right);
-        Lega(lavoro, Visual.IsVisibleProperty, "InLavorazione");
+        Lega(lavoro, Visual.IsVisibleProperty, "InEsportazione");
         lavoro.Children.Add(percentuale);
         lavoro.Children.Add(annulla);
 
@@ -381,8 +381,8 @@ public partial class MainWindow : Window
             RowDefinitions = new RowDefinitions("*,8,300"),
             Margin = new Thickness(8),
         };
-        Lega(avanzata, Visual.IsVisibleProperty, "ModalitaAvanzata");
-        avanzata.Children.Add(Riquadro(Lega(new ContentControl(), ContentControl.ContentProperty, "Editor"), 0, 1, 0));
+        Lega(avanzata, Visual.IsVisibleProperty, "InAvanzata");
+        avanzata.Children.Add(Riquadro(Lega(new ContentControl(), ContentControl.ContentProperty, "TracceVista"), 0, 1, 0));
         avanzata.Children.Add(Divisore(GridResizeDirection.Rows, 1, 1, 0));
 
         TabControl sotto = new()
@@ -392,28 +392,37 @@ public partial class MainWindow : Window
         };
         sotto.Classes.Add("Sotto");
         Lega(sotto, ItemsControl.ItemsSourceProperty, "PannelliSotto");
-        Lega(sotto, TabControl.SelectedIndexProperty, "IndicePannelloSotto");
+        Lega(sotto, TabControl.SelectedIndexProperty, "SchedaSotto");
         avanzata.Children.Add(Riquadro(sotto, 2, 1, 0));
 
-        // The column splitter spans all three rows, so the mixer beside it runs the full height of
-        // the grid.
+        // The column splitter spans all three rows, so the effects panel beside it runs the full height
+        // of the grid.
         avanzata.Children.Add(Divisore(GridResizeDirection.Columns, 0, 3, 1));
-        avanzata.Children.Add(Riquadro(Lega(new ContentControl(), ContentControl.ContentProperty, "Mixer"), 0, 3, 2));
+        avanzata.Children.Add(Riquadro(Lega(new ContentControl(), ContentControl.ContentProperty, "EffettiVista"), 0, 3, 2));
 
         Panel progetto = new();
-        Lega(progetto, Visual.IsVisibleProperty, "ProgettoAperto");
-        // The simple view and the advanced grid share one panel; ModalitaSemplice and
-        // ModalitaAvanzata decide which is shown, and both sit under ProgettoAperto.
-        progetto.Children.Add(Lega(new SempliceView(), Visual.IsVisibleProperty, "ModalitaSemplice"));
+        Lega(progetto, Visual.IsVisibleProperty, "HaRegistrazione");
+        // The simple view and the advanced grid share one panel; InSemplice and
+        // InAvanzata decide which is shown, and both sit under HaRegistrazione.
+        progetto.Children.Add(Lega(new SempliceView(), Visual.IsVisibleProperty, "InSemplice"));
         progetto.Children.Add(avanzata);
 
         Panel contenuto = new();
         // The welcome view and the project area are stacked in one panel, so their visibility
         // bindings choose which one is seen.
-        contenuto.Children.Add(Lega(new BenvenutoView(), Visual.IsVisibleProperty, "SuBenvenuto"));
+        contenuto.Children.Add(Lega(new BenvenutoView(), Visual.IsVisibleProperty, "InBenvenuto"));
         contenuto.Children.Add(progetto);
         return contenuto;
     }
+
+    /// <summary>Il titolo della scheda di un pannello.</summary>
+    private static TextBlock CreaTitoloPannello() => Lega(new TextBlock(), TextBlock.TextProperty, "Title");
+
+    /// <summary>
+    /// Il pannello stesso: il modello di PannelloVista in App.axaml mostra il contenuto, o la
+    /// descrizione e la fase per un pannello che non ne ha.
+    /// </summary>
+    private static ContentControl CreaContenutoPannello() => Lega(new ContentControl(), ContentControl.ContentProperty, "");
 
     private static Border Riquadro(Control contenuto, int riga, int righe, int colonna)
     {

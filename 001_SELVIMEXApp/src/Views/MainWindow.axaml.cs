@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using SELVIMEX.App.ViewModels;
 
@@ -210,9 +211,13 @@ public partial class MainWindow : Window
 	protected override async void OnOpened(EventArgs e)
 	{
 		base.OnOpened(e);
+		// Un aggiornamento che sta per installarsi (il lavoro è già salvato) chiude la finestra.
+		if (Vm is { } modello) modello.ChiusuraRichiesta += Close;
 		// Only exactly one argument after the program path is taken as a file. This is skipped if
 		// a load is already in progress.
 		if (Vm is { StoCaricando: false } vm && Environment.GetCommandLineArgs() is [_, { } percorso]) await vm.ApriPercorso(percorso);
+		// Poi, a finestra aperta, si chiede al sito una volta, sottovoce.
+		if (Vm is { } avvio) await avvio.ControllaAggiornamentiAllAvvio();
 	}
 
 	protected override void OnClosed(EventArgs e)

@@ -3,7 +3,7 @@ public partial class TracceView : global::Avalonia.Controls.UserControl
 {
     public TracceView()
     {
-        // Loads TracceView.axaml; its compiled bindings expect a MainWindowViewModel DataContext.
+        // Loads TracceView.axaml; its compiled bindings expect a TracceViewModel DataContext.
         this.InitializeComponent();
     }
 }

@@ -43,7 +43,7 @@ public static class TagKaraoke
                 Format = TimestampFormat.AbsoluteMilliseconds,
                 Text = [.. sillabe]
             });
-            tag.Lyrics = string.Join("\n", righe.Select(r => r.Testo));
+            UnsynchronisedLyricsFrame.Get(tag, "", "XXX", true).Text = string.Join("\n", righe.Select(r => r.Testo));
             if (nomiVoci is { Count: > 1 })
                 UserTextInformationFrame.Get(tag, Id3LyricsParser.VoicesDescription, true).Text =
                     [JsonSerializer.Serialize(new { segments = segmenti, names = nomiVoci })];
