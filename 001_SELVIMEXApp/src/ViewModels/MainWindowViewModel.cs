@@ -361,9 +361,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             // Semplice legge i canali del mixer: viene dopo.
             TracceVista.Carica(p, _picchi, Leggibile, DurataFile);
             Mixer.Carica(p, mixer);
-            Effetti.Carica(p, r, _motore, mixer, Leggibile);
-            Karaoke.Carica(p, r, Leggibile);
+            // Analisi e intonazione leggono la voce composta dalle prove, quando c'è.
             Elaborati.Carica(p, r, Leggibile, _cartellaPlayer);
+            Effetti.Carica(p, r, _motore, mixer, Elaborati.Analizzabile);
+            Karaoke.Carica(p, r, Elaborati.Analizzabile);
             EffettiVista.Carica();
             Semplice.Carica();
             ProveVista.Carica();
