@@ -50,7 +50,9 @@ public sealed class Echo
     public void Process(ReadOnlySpan<float> mono, Span<float> stereo, bool on)
     {
         if (!on) { _wasOn = false; return; }
-        if (!_wasOn) Clear(); // alla riaccensione si riparte da linee vuote
+        // Alla riaccensione si riparte da linee vuote, e con il tempo già al suo valore: non c'è
+        // niente che possa schioccare, e la catena nuova non fa scivolare l'eco dal tempo di serie.
+        if (!_wasOn) { Clear(); _delay = _target; }
         _wasOn = true;
         int cap = _left.Length;
         for (int i = 0; i < mono.Length; i++)
