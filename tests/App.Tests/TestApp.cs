@@ -2,6 +2,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(SELVIMEX.Tests.TestApp))]
+// The language and the theme are global: tests that read texts must not run beside one that changes them.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SELVIMEX.Tests;
 
