@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using System;
-using System.Linq;
 using SELVIMEX.App.Services;
 using SELVIMEX.App.ViewModels;
 using SELVIMEX.App.Views;
