@@ -17,8 +17,7 @@ public class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        // dati vecchi spostati, testi e cursori registrati prima di creare la finestra
-        AppPaths.SpostaDatiVecchi();
+        // testi e cursori registrati prima di creare la finestra (i dati vecchi li sposta Program.Main)
         var store = new SettingsStore(AppPaths.SettingsPath);
         var settings = store.Load();
         SELVIMEX.Core.I18n.L.Init(settings.Language);

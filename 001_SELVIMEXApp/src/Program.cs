@@ -13,6 +13,8 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        // Dati vecchi spostati prima che qualcosa legga (e così crei) la cartella nuova.
+        AppPaths.SpostaDatiVecchi();
         // Registro attività: tiene traccia di avvio/chiusura ed errori.
         Registro.Avvia(AppPaths.LogDir);
         Registro.Scrivi($"LanviLix {Aggiornamenti.TestoAttuale}, {Environment.OSVersion}, .NET {Environment.Version}");

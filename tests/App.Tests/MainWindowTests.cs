@@ -1,7 +1,9 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
@@ -71,6 +73,19 @@ public class MainWindowTests
         Assert.Equal(L.T("Ripristina la modifica"), annulla.Header);
         annulla.Command!.Execute(null);
         Assert.False(prova.Vm.NormalizzaEsportazione);
+        finestra.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task CtrlSSalvaIlProgettoSenzaAprireIlMenu()
+    {
+        using var prova = new ProgettoDiProva(conMotore: false);
+        var finestra = Mostra(prova);
+        await prova.Apri();
+        Dispatcher.UIThread.RunJobs();
+        finestra.KeyPress(Key.S, RawInputModifiers.Control, PhysicalKey.S, "s");
+        Assert.Equal(L.T("Progetto salvato."), prova.Vm.Stato);
+        Assert.False(prova.Vm.DaSalvare);
         finestra.Close();
     }
 

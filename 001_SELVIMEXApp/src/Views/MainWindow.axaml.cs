@@ -113,7 +113,7 @@ public partial class MainWindow : Window
 	{
 		// Keys typed into a text box are left to it, so Space, Delete and letters still edit text.
 		if (e.Handled || Vm is not { } vm || e.Source is TextBox) return;
-		// Annulla e Ripeti valgono ovunque; Apri da qui solo nella schermata iniziale.
+		// Annulla, Ripeti, Apri e Salva valgono ovunque: il menu registra le sue scorciatoie solo dopo averle mostrate.
 		var comando = Application.Current?.PlatformSettings?.HotkeyConfiguration.CommandModifiers ?? KeyModifiers.Control;
 		// Shift and Alt are masked out for Z, so Cmd/Ctrl with Shift and/or Alt still reaches this
 		// branch. Y must match the command modifier exactly.
@@ -129,9 +129,10 @@ public partial class MainWindow : Window
 			if (c.CanExecute(null)) c.Execute(null);
 			e.Handled = true;
 		}
-		else if (vm.InBenvenuto && e.Key == Key.O && e.KeyModifiers == comando)
+		else if (e.Key is Key.O or Key.S && e.KeyModifiers == comando)
 		{
-			((ICommand)vm.ApriCommand).Execute(null);
+			ICommand c = e.Key == Key.O ? vm.ApriCommand : vm.SalvaCommand;
+			if (c.CanExecute(null)) c.Execute(null);
 			e.Handled = true;
 		}
 		else if (e.KeyModifiers != KeyModifiers.None)
