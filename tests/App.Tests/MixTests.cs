@@ -123,6 +123,9 @@ public class MixTests
         f.Vm.Dispose();                        // la finestra si chiude prima del salvataggio da sé
 
         using var vm = Vm(f);
+        // Un mix salvato che ora non si legge non si rimpiazza con uno nuovo: lo si dice.
+        using (new FileStream(new ArchivioProgetti(Path.Combine(f.Radice, "progetti")).PercorsoPer(f.Cartella), FileMode.Open, FileAccess.Read, FileShare.None))
+            Assert.False(await vm.ApriPercorso(f.Cartella));
         Assert.True(await vm.ApriPercorso(f.Cartella));
         Assert.Equal([true, false, false], vm.Progetto!.Tracce.Select(t => t.Muto));
         Assert.Equal([false, false, true], vm.Progetto.Tracce.Select(t => t.Solo));

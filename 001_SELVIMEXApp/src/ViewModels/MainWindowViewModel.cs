@@ -334,7 +334,10 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             if (r is null) { await _dialoghi.Avvisa(L.T("In {0} non ci sono file audio da lavorare.", percorso)); return false; }
 
             ChiudiRegistrazione();
-            var p = _progetti.Apri(r);
+            Progetto p;
+            try { p = _progetti.Apri(r); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            { await _dialoghi.Avvisa(L.T("Impossibile aprire {0}: {1}", percorso, ex.Message)); return false; }
             // I file si leggono fuori dal thread della finestra: un MP3 va decodificato.
             Messaggio(L.T("Preparazione delle tracce…"));
             var letti = new List<(string Wav, double Durata)>();

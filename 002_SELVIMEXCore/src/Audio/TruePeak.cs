@@ -43,9 +43,9 @@ public sealed class TruePeak
             for (int c = 0; c < _canali; c++)
             {
                 float x = campioni[f + c];
-                // NaN and infinity are skipped so they cannot poison the maximum or the filter
-                // history.
-                if (!float.IsFinite(x)) continue;
+                // NaN and infinity count as silence so they cannot poison the maximum or the filter
+                // history, and the ring still moves on with the other channels.
+                if (!float.IsFinite(x)) x = 0;
                 var ring = _storia[c];
                 // Written at both copies so the span starting at _pos+1 always holds the last
                 // Prese samples, oldest first.

@@ -135,7 +135,6 @@ internal static class LinguaTesti
         ["Lettura della forma d'onda…"] = ["Reading the waveform…", "Wellenform wird gelesen…", "Leyendo la forma de onda…", "正在读取波形…", "Čitanje valnog oblika…", "Branje valovne oblike…", "Lecture de la forme d'onde…"],
         ["Apri una registrazione per vedere i suoi canali."] = ["Open a recording to see its channels.", "Öffnen Sie eine Aufnahme, um ihre Kanäle zu sehen.", "Abre una grabación para ver sus canales.", "打开录音以查看其通道。", "Otvori snimku da vidiš njezine kanale.", "Odpri posnetek, da vidiš njegove kanale.", "Ouvrez un enregistrement pour voir ses canaux."],
         // Il mixer
-        ["Master"] = ["Master", "Master", "Máster", "主控", "Master", "Master", "Master"],
         ["Volume master"] = ["Master volume", "Master-Lautstärke", "Volumen máster", "主音量", "Glavna glasnoća", "Glavna glasnost", "Volume master"],
         ["Volume del brano finito. Doppio clic: 0 dB"] = ["Volume of the finished song. Double-click: 0 dB", "Lautstärke des fertigen Songs. Doppelklick: 0 dB", "Volumen de la canción terminada. Doble clic: 0 dB", "完成歌曲的音量。双击：0 dB", "Glasnoća gotove pjesme. Dvostruki klik: 0 dB", "Glasnost končane pesmi. Dvoklik: 0 dB", "Volume de la chanson terminée. Double-clic : 0 dB"],
         ["Volume. Doppio clic: 0 dB"] = ["Volume. Double-click: 0 dB", "Lautstärke. Doppelklick: 0 dB", "Volumen. Doble clic: 0 dB", "音量。双击：0 dB", "Glasnoća. Dvostruki klik: 0 dB", "Glasnost. Dvoklik: 0 dB", "Volume. Double-clic : 0 dB"],

@@ -129,7 +129,7 @@ public sealed class Progetto
             t.Pan = Limita(t.Pan, -1, +1, 0);
             // Anything other than "#" plus six hex digits falls back to a default colour by type.
             if (t.Colore is not { Length: 7 } || t.Colore[0] != '#' || !t.Colore.Skip(1).All(char.IsAsciiHexDigit))
-                t.Colore = t.Tipo == TracciaProgetto.TipoBase ? ColoreBase : ColoriVoci[0];
+                t.Colore = t.Tipo == TracciaProgetto.TipoBase ? ColoreBase : t.Tipo == TracciaProgetto.TipoCompleto ? ColoreCompleto : ColoriVoci[0];
             // Colori dello schema precedente: si portano a quelli attuali.
             t.Colore = t.Colore.ToUpperInvariant() switch
             {
@@ -417,11 +417,14 @@ public sealed class ArchivioProgetti(string cartella)
     public Progetto Apri(CartellaRegistrazione r)
     {
         var percorso = PercorsoPer(r.Percorso);
+        // A saved project that can't be read now (locked, no access) is not replaced by a new one:
+        // the error goes to the caller, so no later save overwrites the mix.
+        var testo = File.Exists(percorso) ? File.ReadAllText(percorso) : null;
         try
         {
-            if (File.Exists(percorso))
+            if (testo is not null)
             {
-                var p = Progetto.Da(File.ReadAllText(percorso));
+                var p = Progetto.Da(testo);
                 if (p is not null)
                 {
                     // A loaded project is always realigned, since files in the folder may have
