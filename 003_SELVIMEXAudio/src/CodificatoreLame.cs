@@ -155,10 +155,10 @@ public static partial class CodificatoreLame
         foreach (var nome in Nomi)
         {
             if (!NativeLibrary.TryLoad(nome, out var lib)) continue;
-            // GetExport throws if any export is missing, so a library without one is passed over
-            // and the next name is tried.
+            // GetExport throws if any export is missing, so a library without one is freed and
+            // passed over, and the next name is tried.
             try { return new Funzioni(lib); }
-            catch (EntryPointNotFoundException) { continue; }
+            catch (EntryPointNotFoundException) { NativeLibrary.Free(lib); continue; }
         }
         return null;
     }

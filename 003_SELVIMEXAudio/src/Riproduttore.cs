@@ -83,7 +83,7 @@ public sealed class Riproduttore : IDisposable
 
         var mixer = new Mixer(Frequenza, sorgenti.Select(s => s?.Canali ?? 1), Blocco);
         long durata = durataSecondi is > 0 ? (long)Math.Round(durataSecondi.Value * Frequenza)
-                                           : sorgenti.Max(s => s?.Frame ?? 0L);
+                                           : sorgenti.Select(s => s?.Frame ?? 0L).DefaultIfEmpty().Max();
         var nuovo = new Brano(sorgenti, mixer, durata, Frequenza);
 
         Brano? vecchio;
@@ -113,7 +113,7 @@ public sealed class Riproduttore : IDisposable
         lock (_lock)
         {   if (!ReferenceEquals(_brano, b)) return;
             b.Durata = durataSecondi is > 0 ? (long)Math.Round(durataSecondi.Value * Frequenza)
-                                            : b.Sorgenti.Max(x => x?.Frame ?? 0L);
+                                            : b.Sorgenti.Select(x => x?.Frame ?? 0L).DefaultIfEmpty().Max();
             LimitaRipetizione(b);
             VaiSottoLock(b, b.Posizione);
         }

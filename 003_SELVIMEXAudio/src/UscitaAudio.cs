@@ -266,7 +266,10 @@ public sealed unsafe partial class UscitaAudio : IUscitaAudio
             return;
         }
 
-        var esito = PortAudio.Pa_Initialize();
+        int esito;
+        // A library that can't be loaded undoes the count as well.
+        try { esito = PortAudio.Pa_Initialize(); }
+        catch { Interlocked.Decrement(ref _inizializzazioni); throw; }
         if (esito != 0)
         {
             // The count is undone on failure so a later call tries Pa_Initialize again.

@@ -70,6 +70,9 @@ public sealed class RiproduttoreTests : IDisposable
     [Fact]
     public void DueTracceSuonanoLaLoroSomma()
     {
+        // Un progetto vuoto si carica: nessuna traccia, nessuna durata.
+        _r.Carica([], out _);
+        Assert.Equal(0, _r.DurataSecondi);
         Suona(Wav("voce.wav", 1, (i, _) => Rampa(i)),
               Wav("base.wav", 2, (i, c) => c == 0 ? 0.25f : -0.1f * MathF.Sin(i * 0.01f)));
 
