@@ -135,6 +135,17 @@ public class ElaboratiTests
         vm.Tick();
         Assert.True(Rms(Ascolta(f, 0.2)) < fruscio / 10);
         Assert.True(Rms(Ascolta(f, 1.2)) > canto * 0.7);
+
+        // Livellata sulla base: una nuova analisi della base rifà la curva della voce.
+        var (b, voce) = (vm.Progetto!.Tracce[0], vm.Progetto.Tracce[1]);
+        Aspetta(vm, () => vm.Effetti.Analisi(b) != null);
+        vm.Semplice.Voci[0].Livella = true;
+        Thread.Sleep(GestoreEffetti.RitardoInviluppo * 2);
+        vm.Tick();
+        var curva = vm.Effetti.InviluppoDi(voce);
+        Assert.NotNull(curva);
+        vm.Effetti.Rianalizza(b);
+        Aspetta(vm, () => vm.Effetti.InviluppoDi(voce) != curva);
     }
 
     [AvaloniaFact]

@@ -231,11 +231,11 @@ public sealed class GestoreEffetti
                 var canto = effetti.Pulizia.LivellamentoDb > 0 ? Base is { } b ? Analisi(b) : null : null;
                 var testo = effetti.Pulizia.FuoriDalTestoDb > 0 ? Testo?.Invoke(t) : null;
                 inviluppo = Inviluppo.Calcola(analisi, effetti.Pulizia, canto, testo);
-                // The key holds every input of the curve: the four thresholds, whether the backing
-                // analysis was there, and the lyrics version, or -1 when lyrics are not used.
-                // Example: "6|0|3|True|0|-1" for a track levelled against the backing without
-                // lyrics.
-                chiave = $"{effetti.Pulizia.FuoriDalCantoDb}|{effetti.Pulizia.RespiriDb}|{effetti.Pulizia.LivellamentoDb}|{canto is not null}|{effetti.Pulizia.FuoriDalTestoDb}|{(testo is not null ? VersioneTesto?.Invoke() ?? 0 : -1)}";
+                // The key holds every input of the curve: the four thresholds, which backing
+                // analysis was used (0 when none), and the lyrics version, or -1 when lyrics are
+                // not used. Example: "6|0|3|0|0|-1" for a track with no backing to level against
+                // and no lyrics.
+                chiave = $"{effetti.Pulizia.FuoriDalCantoDb}|{effetti.Pulizia.RespiriDb}|{effetti.Pulizia.LivellamentoDb}|{(canto is not null ? RuntimeHelpers.GetHashCode(canto) : 0)}|{effetti.Pulizia.FuoriDalTestoDb}|{(testo is not null ? VersioneTesto?.Invoke() ?? 0 : -1)}";
             }
 
         // Chi regola dalla finestra ridisegna l'automazione a ogni ritocco: il

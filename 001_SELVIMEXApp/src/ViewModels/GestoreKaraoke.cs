@@ -455,6 +455,9 @@ public sealed class GestoreKaraoke
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException)
             { return null; }
         }).ToList(), annulla);
+        // The project may have been closed or swapped during the measure; in that case the offsets
+        // are not applied.
+        if (_progetto != base_) return [];
 
         var esiti = new List<EsitoAllineamento>();
         for (var i = 0; i < voci.Count; i++)

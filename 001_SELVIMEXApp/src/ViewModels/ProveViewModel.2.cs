@@ -116,6 +116,7 @@ public sealed partial class ProveViewModel : ObservableObject
         // Ricarica below also covers the case where Voce was already null.
         Voce = null;
         Esito = "";
+        OnPropertyChanged(nameof(PiuVoci));
         Ricarica();
     }
 
