@@ -9,7 +9,7 @@ public sealed unsafe partial class UscitaAudio : IUscitaAudio
     /// <summary>
     /// PortAudio host API type id for WASAPI, passed to Pa_HostApiTypeIdToHostApiIndex.
     /// </summary>
-    private const int SupportoWindows = 13;   // WASAPI
+    private const int SupportoWindows = PortAudio.TypeWasapi;   // WASAPI
 
     /// <summary>
     /// Shared by all instances and the static members: only the first Inizia calls Pa_Initialize
@@ -232,7 +232,7 @@ public sealed unsafe partial class UscitaAudio : IUscitaAudio
             stereo.Clear();
         }
         // Zero asks PortAudio to keep the stream running.
-        return 0;   // paContinue
+        return PortAudio.Continue;   // paContinue
     }
 
     /// <inheritdoc />
@@ -270,7 +270,7 @@ public sealed unsafe partial class UscitaAudio : IUscitaAudio
         // A library that can't be loaded undoes the count as well.
         try { esito = PortAudio.Pa_Initialize(); }
         catch { Interlocked.Decrement(ref _inizializzazioni); throw; }
-        if (esito != 0)
+        if (esito != PortAudio.NoError)
         {
             // The count is undone on failure so a later call tries Pa_Initialize again.
             Interlocked.Decrement(ref _inizializzazioni);
