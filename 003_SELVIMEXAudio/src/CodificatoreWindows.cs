@@ -39,10 +39,9 @@ public static class CodificatoreWindows
     private static ISampleProvider Sorgente(WaveFileReader r)
     {
         var s = r.ToSampleProvider();
-        int q = s.WaveFormat.SampleRate;
         // Only 44,100 and 48,000 Hz pass through unchanged; e.g. 96 kHz or 22,050 Hz become 48
         // kHz.
-        return q is 44_100 or 48_000 ? s : new WdlResamplingSampleProvider(s, 48_000);
+        return s.WaveFormat.SampleRate is 44_100 or 48_000 ? s : new WdlResamplingSampleProvider(s, 48_000);
     }
 
     private static void Elimina(string f)
