@@ -36,7 +36,7 @@ public sealed class DecodificatoreWindows : IDecodificatore
         string est = Path.GetExtension(sorgente).ToLowerInvariant();
         // Only AIFF goes to NAudio, chosen by lowercased extension; every other extension, WAV
         // included, goes to Media Foundation.
-        WaveStream aprire = est is ".aif" or ".aiff" or ".aifc"
+        using WaveStream reader = est is ".aif" or ".aiff" or ".aifc"
             ? new AiffFileReader(sorgente)
             : new MediaFoundationReader(sorgente,
                 new MediaFoundationReader.MediaFoundationReaderSettings
@@ -46,7 +46,6 @@ public sealed class DecodificatoreWindows : IDecodificatore
                 });
         // If a constructor above throws, there is nothing to dispose and the exception goes to the
         // filter in Decodifica.
-        using var reader = aprire;
         var provider = reader.ToSampleProvider();
         var f        = provider.WaveFormat;
         int ch       = f.Channels;
