@@ -316,7 +316,7 @@ public sealed class Riproduttore : IDisposable
     private void Leggi()
     {
         float[][] scratch = [];
-        int[] debito = [], ritardo = [];
+        int[] debito = [];
         bool[] innescare = [];
         while (!_chiuso)
         {   Brano? b;
