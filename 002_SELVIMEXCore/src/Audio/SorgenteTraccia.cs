@@ -19,7 +19,7 @@ public sealed class SorgenteTraccia : IDisposable
     float[] _in;
     long _inizio;          // primo frame alla frequenza d'origine in _in
     int _validi;           // frame validi in _in a partire da _inizio
-    long _k;               // prossimo frame da restituire
+    long _posizione;       // prossimo frame da restituire
 
     public SorgenteTraccia(LettoreWav wav, int frequenza)
     {
@@ -41,14 +41,14 @@ public sealed class SorgenteTraccia : IDisposable
     public int Canali { get; }
     public int Frequenza => _a;
     public long Frame { get; }
-    public long Posizione => _k;
+    public long Posizione => _posizione;
 
     public void Vai(long frame)
     {
-        _k = Math.Clamp(frame, 0, Frame);
+        _posizione = Math.Clamp(frame, 0, Frame);
         // Maps the engine frame back to the source frame at or before it, e.g. frame 48000 at
         // 48000 from 44100 gives 44100.
-        _inizio = _k * _da / _a;
+        _inizio = _posizione * _da / _a;
         // Empties the buffer so the next read refills it from the new position.
         _validi = 0;
         _wav.Vai(_inizio);
@@ -62,18 +62,18 @@ public sealed class SorgenteTraccia : IDisposable
         {
             // Same rate: frames pass through, with the destination trimmed to whole frames.
             int l = LeggiDiretto(destinazione[..(n * Canali)]);
-            _k += l;
+            _posizione += l;
             return l;
         }
 
         int C = Canali;
         for (int j = 0; j < n; j++)
         {
-            if (_k >= Frame) return j;
-            // Source position i plus fraction f, e.g. _k = 1 at 44100→48000 gives i = 0, f =
+            if (_posizione >= Frame) return j;
+            // Source position i plus fraction f, e.g. _posizione = 1 at 44100→48000 gives i = 0, f =
             // 44100/48000.
-            long num = _k * _da, i = num / _a;
-            float f = (float)(num % _a) / _a;
+            long scalato = _posizione * _da, i = scalato / _a;
+            float f = (float)(scalato % _a) / _a;
             // Refills when frame i+1 is not buffered; if nothing at all can be read, the output
             // stops short at j frames.
             if (i + 1 >= _inizio + _validi && !Riempi(i)) return j;
@@ -85,7 +85,7 @@ public sealed class SorgenteTraccia : IDisposable
                 float a = _in[b + c], d = ultimo ? a : _in[b + C + c];
                 destinazione[j * C + c] = a + (d - a) * f;
             }
-            _k++;
+            _posizione++;
         }
         return n;
     }
@@ -95,13 +95,13 @@ public sealed class SorgenteTraccia : IDisposable
         int C = Canali;
         // Frames from idx onward that are still buffered are moved to the front rather than read
         // again.
-        int trien = (int)Math.Max(0, _inizio + _validi - idx);
-        if (trien > 0)
-            Array.Copy(_in, (int)(idx - _inizio) * C, _in, 0, trien * C);
+        int tenuti = (int)Math.Max(0, _inizio + _validi - idx);
+        if (tenuti > 0)
+            Array.Copy(_in, (int)(idx - _inizio) * C, _in, 0, tenuti * C);
         else if (_wav.Posizione != idx) _wav.Vai(idx);
 
         _inizio = idx;
-        _validi = trien;
+        _validi = tenuti;
         int g = LeggiDiretto(_in.AsSpan(_validi * C, Blocco * C));
         _validi += g;
         return _validi > 0;
