@@ -24,7 +24,7 @@ public sealed class LimitatorePiccoVero
     /// Twelve-tap history per channel; each channel array holds two copies so a contiguous
     /// 12-sample window can always be sliced without wrapping.
     /// </summary>
-    private const int Lunghezza = 12;
+    private const int Lunghezza = TruePeak.Prese;
     private const int RitardoPicco = 6;
 
     private readonly int _canali;
@@ -70,11 +70,10 @@ public sealed class LimitatorePiccoVero
     public void Process(Span<float> campioni)
     {
         int canali = _canali;
-        int lunghezza = Lunghezza;
         var filtri = TruePeak.Fasi;
         for (int i = 0; i + canali <= campioni.Length; i += canali)
         {
-            _pos = (_pos + 1) % lunghezza;
+            _pos = (_pos + 1) % Lunghezza;
 
             // Nelle quattro fasi di ciascun canale (già allineati al centro di _storia).
             float richiesto = 0;
@@ -87,22 +86,21 @@ public sealed class LimitatorePiccoVero
                     valore = 0;
                 float[] storia = _storia[ch];
                 // Writing both halves keeps the window at _pos+1 contiguous after the wrap.
-                storia[_pos] = storia[_pos + lunghezza] = valore;
-                ReadOnlySpan<float> storico = storia.AsSpan(_pos + 1, lunghezza);
+                storia[_pos] = storia[_pos + Lunghezza] = valore;
+                ReadOnlySpan<float> storico = storia.AsSpan(_pos + 1, Lunghezza);
                 // The delayed sample itself is phase 0; the loop below adds only phases 1 to 3.
-                float sonda = Math.Abs(storico[lunghezza / 2 - 1]);
+                float sonda = Math.Abs(storico[Lunghezza / 2 - 1]);
                 if (sonda > richiesto)
                     richiesto = sonda;
-                for (int f = 1; f < 4;)
+                for (int f = 1; f < TruePeak.Fattore; f++)
                 {
                     float sum = 0;
                     var fase = filtri[f];
-                    for (int k = 0; k < lunghezza; k++)
+                    for (int k = 0; k < Lunghezza; k++)
                         sum += storico[k] * fase[k];
                     sum = Math.Abs(sum);
                     if (sum > richiesto)
                         richiesto = sum;
-                    f++;
                 }
             }
             // Gain needed to bring this peak down to the threshold, e.g. a peak of 1.2 with

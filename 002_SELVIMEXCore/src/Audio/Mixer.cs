@@ -23,7 +23,7 @@ public sealed class Mixer
         // see mono or interleaved stereo.
         Canali = [.. canaliPerTraccia.Select(c => new CanaleMixer(Math.Clamp(c, 1, 2)))];
         // Attacco breve e identico sui due canali stereo -> immagine stabile.
-        _limitatore = new LimitatorePiccoVero(frequenza, 2, 0.9661f, 150.0);
+        _limitatore = new LimitatorePiccoVero(frequenza, 2, LimitatorePiccoVero.SogliaDiSerie, 150.0);
         _riverbero = new Reverb(frequenza);
         // At least 64 frames per round; the scratch buffers below and the master chain are sized
         // on this value, and longer calls to Mixa are split into pieces of it.
@@ -47,7 +47,7 @@ public sealed class Mixer
     public bool Limitatore { get; set; } = true;
 
     // Tetto predefinito del limitatore, in dB.
-    private double _tettoDb = InDb(0.9661f);
+    private double _tettoDb = InDb(LimitatorePiccoVero.SogliaDiSerie);
     // Ricostruito quando cambia TettoDb.
     private LimitatorePiccoVero _limitatore;
     private readonly Reverb _riverbero;
@@ -272,7 +272,7 @@ public sealed class Mixer
             bool riverbera = m1 > 0 || m0 > 0;
             // The track peak is measured before the fader ramp and scaled by the target gain, so
             // the meter shows the post-fader level.
-            float picco = 0, dB = DaDb(c.VolumeDb);
+            float picco = 0, volume = DaDb(c.VolumeDb);
 
             if (c.Catena is { } k)
             {
@@ -315,7 +315,7 @@ public sealed class Mixer
                 }
             }
             // Il meter si aggiorna solo se la traccia suona.
-            if (g1 != 0 || g2 != 0) c.Picco(picco * dB);
+            if (g1 != 0 || g2 != 0) c.Picco(picco * volume);
         }
 
         // The reverb return is added to the dry mix before the master chain, as the class summary
