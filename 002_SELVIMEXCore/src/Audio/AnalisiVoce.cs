@@ -30,8 +30,8 @@ public sealed class AnalisiVoce
     /// <summary>Numero di fotogrammi analizzati.</summary>
     public int Passi => Livello.Length;
 
-    /// <summary>Estremi della banda di normalizzazione: <c>piano</c> dal 10° percentile, <c>altoCostruito</c> dal 95°, <c>soglia</c> all'altezza di fonazione. Null se i fotogrammi sopra al silenzio sono meno di 10.</summary>
-    public (float Piano, float AltoCostruito, float Soglia)? Livelli()
+    /// <summary>Estremi della banda di normalizzazione: <c>piano</c> dal 10° percentile, <c>alto</c> dal 95°, <c>soglia</c> all'altezza di fonazione. Null se i fotogrammi sopra al silenzio sono meno di 10.</summary>
+    public (float Piano, float Alto, float Soglia)? Livelli()
     {
         var attivi = Livello.Where(v => v > SilenzioDb).Order().ToArray();
         if (attivi.Length < 10) return null;

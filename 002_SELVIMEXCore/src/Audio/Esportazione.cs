@@ -146,12 +146,12 @@ public static class Esportazione{
         using(var lettore=new LettoreWav(tracce[0].Percorso))frequenza=lettore.Frequenza;
         // Round-tripping through JSON gives a copy that Montaggio.Prepara can change without
         // touching the caller's project.
-        var riquadro=SELVIMEX.Core.Progetti.Progetto.Da(progetto.InJson());
+        var montato=Progetto.Da(progetto.InJson());
         // Le durate reali delle tracce servono al montaggio per stabilire l'estensione del lavoro.
         var durate=tracce.ToDictionary(t=>t.Traccia.File,t=>{using var l=new LettoreWav(t.Percorso);return l.Durata.TotalSeconds;},StringComparer.OrdinalIgnoreCase);
         // Tracks missing from the durations map get a zero duration.
-        Montaggio.Prepara(riquadro,t=>durate.GetValueOrDefault(t.File));
-        var (inizio,fine)=Montaggio.Estensione(riquadro);
+        Montaggio.Prepara(montato,t=>durate.GetValueOrDefault(t.File));
+        var (inizio,fine)=Montaggio.Estensione(montato);
         // Example: a start of 1.5 s at 48000 Hz gives sample 72000; end and start are rounded
         // separately so the length is their difference.
         var inizioCampione=(long)Math.Round(inizio*frequenza);
@@ -163,7 +163,7 @@ public static class Esportazione{
         // passa invariata.
         TracciaProgetto? baseDelProgetto=analisi==null?null:progetto.Tracce.FirstOrDefault(t=>t.Tipo=="base");
         AnalisiVoce? base_=null;var baseLetta=false;
-        var nominale=riquadro.Tracce.ToDictionary(t=>t.File,StringComparer.OrdinalIgnoreCase);
+        var nominale=montato.Tracce.ToDictionary(t=>t.File,StringComparer.OrdinalIgnoreCase);
         var completa=progetto.Tracce.ToDictionary(t=>t.File,StringComparer.OrdinalIgnoreCase);
         // Tracks are swapped for their copies from the prepared project so clips reflect the
         // assembly; analysis and lyrics callbacks still receive the caller's own track objects.
@@ -186,7 +186,7 @@ public static class Esportazione{
             }
             pulizia[i]=new Pulizia(a.Rumore,Inviluppo.Calcola(a,effetti.Pulizia,base_,testo?.Invoke(completa[t.File])));
         }
-        return (riquadro,tracce,pulizia,frequenza,inizioCampione,totale,inizio);
+        return (montato,tracce,pulizia,frequenza,inizioCampione,totale,inizio);
     }
 
     /// <summary>
@@ -228,13 +228,13 @@ public static class Esportazione{
                 if(latenza>0){
                     // Pre-reads latency frames into the channel so its delayed output lines up
                     // with the other tracks from the first block.
-                    var affiora=new float[latenza*montate[i].Canali];
-                    montate[i].Leggi(affiora);
-                    mixer.Innesca(i,affiora);
+                    var innesco=new float[latenza*montate[i].Canali];
+                    montate[i].Leggi(innesco);
+                    mixer.Innesca(i,innesco);
                 }
             }
             var buffer=montate.Select(s=>new float[Blocco*s.Canali]).ToArray();
-            var uscile=new float[Blocco*2];
+            var mixato=new float[Blocco*2];
             // I primi campioni in uscita dal master sono latenza: si scartano,
             // e i campioni emessi si contano dall'uscita del master.
             var latenzaUscita=mixer.LatenzaMaster;
@@ -246,13 +246,13 @@ public static class Esportazione{
                 // at the tail; the last block is shortened.
                 var n=(int)Math.Min(Blocco,totale+latenzaUscita-generati);
                 for(var i=0;i<montate.Count;i++)montate[i].Leggi(buffer[i].AsSpan(0,n*montate[i].Canali));
-                mixer.Mixa(buffer,n,uscile);
+                mixer.Mixa(buffer,n,mixato);
                 // The share of this block still inside the master latency; zero once that latency
                 // has been passed.
                 var fuori=(int)Math.Clamp(latenzaUscita-generati,0L,n);
                 generati+=n;
                 // Output is stereo interleaved, hence the doubled offsets.
-                if(n-fuori>0)uscita(uscile.AsSpan(fuori*2,(n-fuori)*2),n-fuori);
+                if(n-fuori>0)uscita(mixato.AsSpan(fuori*2,(n-fuori)*2),n-fuori);
                 riemessi+=n-fuori;
                 var p=(double)riemessi/totale;
                 // Progress is reported only on a gain of at least one percent.

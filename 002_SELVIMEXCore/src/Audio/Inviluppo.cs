@@ -81,11 +81,11 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
         if(p.FuoriDalTestoDb>0&&testo!=null)
         {
             var ritardo=(int)Math.Round(0.06/PassoAnalisi);
-            var prima=new bool[n];
+            var nelTesto=new bool[n];
             foreach(var f in testo)
                 for(var j=Math.Max(0,(int)Math.Floor((f.Inizio-AnticipoTesto)/PassoAnalisi)-ritardo);
-                    j<=Math.Min(n-1,(int)Math.Ceiling((f.Fine+TenutaTesto)/PassoAnalisi)+ritardo);j++)prima[j]=true;
-            for(var it=0;it<n;it++)if(!prima[it])db[it]-=p.FuoriDalTestoDb;
+                    j<=Math.Min(n-1,(int)Math.Ceiling((f.Fine+TenutaTesto)/PassoAnalisi)+ritardo);j++)nelTesto[j]=true;
+            for(var it=0;it<n;it++)if(!nelTesto[it])db[it]-=p.FuoriDalTestoDb;
         }
         // I respiri lunghi fra 0.1 e 1 s vengono attenuati per intero.
         if(p.RespiriDb>0)
@@ -126,8 +126,8 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
         var ordinati=Enumerable.Range(0,n).Where(i=>canta[i]&&!double.IsNaN(breve[i])).Select(i=>breve[i]).Order().ToArray();
         // Fewer than ten usable sung steps give no reliable median, so levelling is skipped.
         if(ordinati.Length<10)return;
-        var lato=ordinati[ordinati.Length/2];
-        double[]? coro=null;var corteVuota=0.0;
+        var mediana=ordinati[ordinati.Length/2];
+        double[]? mediaBase=null;var medianaBase=0.0;
         if(@base!=null&&@base.Passi>0)
         {
             var letto=new float[n];
@@ -138,24 +138,24 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
             var cp=d.Where(v=>!double.IsNaN(v)&&v>-90).Order().ToArray();
             // With ten or fewer usable base values the base is ignored and only the voice median
             // is the target.
-            if(cp.Length>10)corteVuota=cp[cp.Length/2];else d=null;
-            coro=d;
+            if(cp.Length>10)medianaBase=cp[cp.Length/2];else d=null;
+            mediaBase=d;
         }
         var fuori=0.0;
-        var riquadro=new double[n];
+        var correzione=new double[n];
         for(var i=0;i<n;i++){
             if(canta[i]&&!double.IsNaN(breve[i])){
-                var target=lato;
-                if(coro!=null&&!double.IsNaN(coro[i])&&coro[i]>-90)
-                    target+=0.5*(coro[i]-corteVuota);
+                var target=mediana;
+                if(mediaBase!=null&&!double.IsNaN(mediaBase[i])&&mediaBase[i]>-90)
+                    target+=0.5*(mediaBase[i]-medianaBase);
                 // The last correction is held across unsung gaps; there it may only cut, never
                 // boost, so breaths and noise are not raised.
                 fuori=Math.Clamp(target-breve[i],-range,range);
             }
-            riquadro[i]=canta[i]?fuori:Math.Min(fuori,0);
+            correzione[i]=canta[i]?fuori:Math.Min(fuori,0);
         }
-        Liscia(riquadro,0.15);
-        for(var i=0;i<n;i++)db[i]+=riquadro[i];
+        Liscia(correzione,0.15);
+        for(var i=0;i<n;i++)db[i]+=correzione[i];
     }
 
     /// <summary>
