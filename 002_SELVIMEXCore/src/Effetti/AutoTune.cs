@@ -26,7 +26,7 @@ public sealed class AutoTune
     /// Bit mask of the allowed pitch classes, as built by Scales.Mask and possibly rotated by the
     /// song's tonality; rebuilt whenever the settings or SongPitch change.
     /// </summary>
-    private int _mask = 4095;
+    private int _mask = Scales.AllNotes;
 
     /// <summary>La nota verso cui la voce viene corretta in questo momento, a seconda di tonica, scala e tolleranza.</summary>
     private int _note = -1;
@@ -75,7 +75,7 @@ public sealed class AutoTune
         _detector = new PitchDetector(sampleRate);
         // The shifter must exist before Set is ever called, so it starts with the window of the
         // "any" voice type.
-        _windowMs = VoiceTypes.Range("any").Item3;
+        _windowMs = VoiceTypes.Range(VoiceTypes.Any).WindowMs;
         _shifter = new PitchShifter(sampleRate, _windowMs);
     }
 
@@ -142,8 +142,7 @@ public sealed class AutoTune
             // exp(-1000/2400000), about 0.99958, so the shift covers about 63% of the gap in 50
             // ms.
             double alpha = speedMs <= 0.0 ? 0.0 : Math.Exp(-1000.0 / (speedMs * _rate));
-            var span = block;
-            for (int i = 0; i < span.Length; i++)
+            for (int i = 0; i < block.Length; i++)
             {
                 _shift = alpha * _shift + (1 - alpha) * _desired;
                 double semitones = _shift;
@@ -155,7 +154,7 @@ public sealed class AutoTune
                     semitones += vibratoDepth * Math.Sin(_vibratoPhase);
                 }
                 // Semitones become a frequency ratio: +12 gives 2.0 and -12 gives 0.5.
-                span[i] = _shifter.Process(span[i], Math.Pow(2.0, semitones / 12.0));
+                block[i] = _shifter.Process(block[i], Math.Pow(2.0, semitones / 12.0));
             }
         }
     }

@@ -106,7 +106,7 @@ public sealed class CatenaVoce
         if (e.Pulizia.RiparaSaturazioni) l += RiparaSaturazioni.LatenzaPer(frequenza);
         if (e.Pulizia.RiduzioneRumore > 0) l += RiduzioneRumore.LatenzaPer(frequenza);
         var v = e.Voce;
-        if (v.AutoTune.On) l += Spostatore(frequenza, VoiceTypes.Range(v.AutoTune.Voice).Item3);
+        if (v.AutoTune.On) l += Spostatore(frequenza, VoiceTypes.Range(v.AutoTune.Voice).WindowMs);
         if (v.Changer.On && (v.Changer.Semitones != 0 || v.Changer.Cents != 0))
             l += Spostatore(frequenza, 30);
         return l;

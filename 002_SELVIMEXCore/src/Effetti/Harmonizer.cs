@@ -21,7 +21,7 @@ public sealed class Harmonizer
     /// <summary>
     /// All twelve pitch classes allowed until Set supplies a scale mask.
     /// </summary>
-    private int _mask = 0b111111111111;
+    private int _mask = Scales.AllNotes;
     private double _reference = 440;
 
     public Harmonizer(int sampleRate)

@@ -38,7 +38,7 @@ public sealed class Mastering
         // Only a correction with exactly one value per band is kept; non-finite values become 0,
         // others are limited to ±6 dB.
         if (Correzione is { Length: MasterEqSettings.BandCount } c)
-            Correzione = c.Select(v => double.IsFinite(v) ? Math.Clamp(v, -6, 6) : 0).ToArray();
+            Correzione = c.Select(v => double.IsFinite(v) ? Math.Clamp(v, -SpettroOttave.MassimaCorrezione, SpettroOttave.MassimaCorrezione) : 0).ToArray();
         else
             Correzione = null;
         // A reference name without a correction is dropped.

@@ -54,7 +54,7 @@ public sealed class CorrezioneIntonazione
     public const double VelocitaDiSerie = 50;
 
     public double Forza { get; set; }
-    public double VelocitaMs { get; set; } = 50;
+    public double VelocitaMs { get; set; } = VelocitaDiSerie;
     public bool Formanti { get; set; } = true;
 
     /// <summary>Accesa quando la forza è sopra zero.</summary>
