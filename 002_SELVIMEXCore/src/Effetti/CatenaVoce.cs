@@ -12,7 +12,7 @@ public sealed class CatenaVoce
     /// </summary>
     public const double TagliaContinuaHz = 5;
 
-    private readonly int _f;
+    private readonly int _frequenza;
     /// <summary>Il polo del tagliabasso della componente continua, con il suo stato in scalari.</summary>
     private readonly double _continuaR;
     /// <summary>
@@ -68,7 +68,7 @@ public sealed class CatenaVoce
 
     public CatenaVoce(int frequenza, int bloccoMassimo = 8192)
     {
-        _f = frequenza;
+        _frequenza = frequenza;
         // Polo del tagliabasso a TagliaContinuaHz.
         _continuaR = Math.Exp(-2 * Math.PI * TagliaContinuaHz / frequenza);
         _satura = new RiparaSaturazioni(frequenza);
@@ -89,7 +89,7 @@ public sealed class CatenaVoce
         Configura(_attuale); // parametri neutri
     }
 
-    public int Frequenza => _f;
+    public int Frequenza => _frequenza;
 
     /// <summary>
     /// Latenza stimata del preset in campioni, calcolata con <see cref="LatenzaDi(EffettiTraccia, int)"/> all'ultima
@@ -123,7 +123,7 @@ public sealed class CatenaVoce
     /// <summary>La nuova configurazione entra all'inizio del prossimo blocco; non si resetta la traccia.</summary>
     public void Imposta(EffettiTraccia e)
     {
-        Latenza = LatenzaDi(e, _f);
+        Latenza = LatenzaDi(e, _frequenza);
         // Only the latest configuration is kept; if several arrive before a block, the earlier
         // ones are never applied.
         Volatile.Write(ref _attesa, e);
@@ -266,7 +266,7 @@ public sealed class CatenaVoce
 
     private void Configura(EffettiTraccia e)
     {
-        int f = _f;
+        int f = _frequenza;
         _attuale = e;
         var v = e.Voce;
         _gate.Set(v.Gate);

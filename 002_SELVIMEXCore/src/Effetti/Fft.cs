@@ -16,16 +16,16 @@ public sealed class Fft
             throw new ArgumentException("La dimensione deve essere una potenza di 2.", nameof(dimensione));
         Dimensione = dimensione;
         // Number of bits in an index, for example 10 for 1024.
-        int registri = 0;
-        while ((1 << registri) < dimensione) registri++;
+        int bit = 0;
+        while ((1 << bit) < dimensione) bit++;
 
         _riordino = new int[dimensione];
         for (int i = 0; i < dimensione; i++)
         {
             int inverso = 0;
             // Bit-reversed index, for example with 3 bits 1 (001) maps to 4 (100).
-            for (int b = 0; b < registri; b++)
-                inverso |= ((i >> b) & 1) << (registri - 1 - b);
+            for (int b = 0; b < bit; b++)
+                inverso |= ((i >> b) & 1) << (bit - 1 - b);
             _riordino[i] = inverso;
         }
 

@@ -26,7 +26,7 @@ public static class Formanti
         // Limit in natural log units: 20 dB gives ln 10 ≈ 2.30, so the gain lies between 0.1 and
         // 10.
         float limite = (float)Math.Log(Math.Pow(10.0, Formanti.MassimoDb / 20.0));
-        var nuovo = new float[dim]; var zero = new float[dim];
+        var origIm = new float[dim]; var zero = new float[dim];
         var orig = new float[dim]; var sposRe = new float[dim]; var sposIm = new float[dim];
         var envOrig = new float[dim]; var envSpos = new float[dim];
 
@@ -52,13 +52,13 @@ public static class Formanti
                     sposRe[i] = s * finestra[i];
                     // Both imaginary parts are cleared for every frame, since the transforms
                     // overwrite them.
-                    nuovo[i] = sposIm[i] = 0;
+                    origIm[i] = sposIm[i] = 0;
                 }
                 if (!neutro)
                 {
-                    fft.Trasforma(orig, nuovo);
+                    fft.Trasforma(orig, origIm);
                     fft.Trasforma(sposRe, sposIm);
-                    Inviluppo(fft, orig, nuovo, envOrig, zero, taglio);
+                    Inviluppo(fft, orig, origIm, envOrig, zero, taglio);
                     Inviluppo(fft, sposRe, sposIm, envSpos, zero, taglio);
                     for (int i = 0; i < dim; i++)
                     {

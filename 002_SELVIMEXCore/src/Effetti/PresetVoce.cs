@@ -185,14 +185,14 @@ public static class PresetVoce
 
         // DiSerie: «Senza effetti», poi gli Studio e i preset di sempre, rinominati; pop, ballata,
         // rock e stadio anche nelle varianti «leggero» e «forte».
-        var cinque = new List<PresetDiSerie>
+        var elenco = new List<PresetDiSerie>
         {
             new(Nessuno, "Senza effetti", SenzaEffetti)
         };
         // Studio entries keep their own ids, so they sit next to the built-in ids in the same list
         // that Trova searches.
-        cinque.AddRange(Studio);
-        cinque.AddRange(VoiceFxPresets.BuiltIn.SelectMany(p =>
+        elenco.AddRange(Studio);
+        elenco.AddRange(VoiceFxPresets.BuiltIn.SelectMany(p =>
         {
             // Keeps the built-in id and factory and only swaps in the player name.
             var naturale = new PresetDiSerie(p.Id, NomePlayer(p.Id), p.Create);
@@ -201,7 +201,7 @@ public static class PresetVoce
                 ? ConVarianti(naturale)
                 : [naturale];
         }));
-        DiSerie = [.. cinque];
+        DiSerie = [.. elenco];
     }
 
     /// <summary>

@@ -150,15 +150,15 @@ public sealed class RiduzioneRumore
                 var potencia = _re[k] * _re[k] + _im[k] * _im[k];
                 var rumore = _rumore[k];
                 // A-posteriori SNR of this frame.
-                var postoria = potencia / rumore;
+                var posteriori = potencia / rumore;
                 // Decision-directed a-priori SNR: 98% from the previous frame's cleaned power
                 // (gain² · power), 2% from this frame's excess over the noise.
-                var previs = Alfa * _guadagno[k] * _guadagno[k] * _potenzaPrima[k] / rumore
-                           + (1 - Alfa) * Math.Max(postoria - 1, 0);
+                var priori = Alfa * _guadagno[k] * _guadagno[k] * _potenzaPrima[k] / rumore
+                           + (1 - Alfa) * Math.Max(posteriori - 1, 0);
                 // Wiener gain ξ/(1+ξ); for example ξ = 1 gives 0.5. The result never goes below
                 // _minimo.
-                var guadany = previs / (1 + previs);
-                _liscio[k] = Math.Max(_minimo, guadany);
+                var guadagno = priori / (1 + priori);
+                _liscio[k] = Math.Max(_minimo, guadagno);
                 // Stores the raw power; the next frame applies its smoothed gain to it.
                 _potenzaPrima[k] = potencia;
             }

@@ -49,16 +49,16 @@ public sealed class SpettroOttave
     /// Annullabile : è il lavoro di fondo più pesante della sessione.</summary>
     public static SpettroOttave DaFile(string wav, System.Threading.CancellationToken annulla = default)
     {
-        using var player = new Audio.LettoreWav(wav);
-        var spettro = new SpettroOttave(player.Frequenza);
+        using var lettore = new Audio.LettoreWav(wav);
+        var spettro = new SpettroOttave(lettore.Frequenza);
         // Read buffer of 8192 frames across all channels.
-        var rig = new float[8192 * player.Canali];
+        var buffer = new float[8192 * lettore.Canali];
         int letti;
-        while ((letti = player.Leggi(rig)) > 0)
+        while ((letti = lettore.Leggi(buffer)) > 0)
         {
             // Cancellation is checked between blocks, so it stops after at most one block.
             annulla.ThrowIfCancellationRequested();
-            spettro.Aggiungi(rig.AsSpan(0, letti * player.Canali), player.Canali);
+            spettro.Aggiungi(buffer.AsSpan(0, letti * lettore.Canali), lettore.Canali);
         }
         return spettro;
     }
