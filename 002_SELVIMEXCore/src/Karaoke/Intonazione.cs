@@ -205,7 +205,7 @@ public sealed class CurvaIntonazione
             w.Sort();
             float mediana = w[w.Count / 2];
             if (Math.Abs(orig[i] - mediana) > 9)
-                s[i] = (float)(orig[i] + 12 * MathF.Round((mediana - orig[i]) / 12));
+                s[i] = orig[i] + 12 * MathF.Round((mediana - orig[i]) / 12);
         }
     }
 

@@ -248,7 +248,7 @@ public sealed class VoceDaValutare
         Spostamento = spostamento;
         var livelli = analisi.Livelli();
         // With no levels the threshold is float.MaxValue, the value passed to Attacchi.
-        Soglia = livelli.HasValue ? livelli.Value.Item3 : float.MaxValue;
+        Soglia = livelli.HasValue ? livelli.Value.Soglia : float.MaxValue;
         // Onsets are shifted by the measured delay, so they are on the same time axis as the base.
         Attacchi = Pagella.Attacchi(analisi, curva, Soglia).Select(a => a + spostamento).ToList();
         Accordatura = curva is null ? 0 : Pagella.Accordatura(curva);

@@ -141,7 +141,7 @@ public static class Prove
                 int canaliPosto = sorgente.Canali;
                 while (pos < a0)
                 {
-                    int voci = (int)Math.Min((long)(copia.Length / canaliPosto), a0 - pos);
+                    int voci = (int)Math.Min(copia.Length / canaliPosto, a0 - pos);
                     int got = sorgente.Leggi(copia.AsSpan(0, voci * canaliPosto));
                     // A take that ends early leaves the rest of its stretch with only the fading
                     // edge of the neighbours.

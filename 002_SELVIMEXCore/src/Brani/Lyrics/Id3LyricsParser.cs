@@ -855,7 +855,7 @@ namespace SELVIMEX.Core.Brani.Lyrics
             if (body.Length < 4) return body.Length;
 
             int size = majorVersion < 4
-                ? (int)(4 + DecodeInt32(body, 0))             // v2.3: 4 + size (no synchsafe)
+                ? 4 + DecodeInt32(body, 0)                    // v2.3: 4 + size (no synchsafe)
                 : DecodeSynchSafe(body, 0);                   // v2.4: size includes itself
             return Math.Clamp(size, 0, body.Length);
         }
