@@ -97,7 +97,7 @@ public sealed class BranoKaraoke
     public static BranoKaraoke Carica(string percorso, long durataMs = 0)
     {
         // Without a known length the lyrics are loaded against 180 seconds.
-        long durata = durataMs > 0 ? durataMs : 180000;
+        long durata = durataMs > 0 ? durataMs : Id3LyricsParser.FallbackDurationMs;
         if (MidiFile.IsMidiPath(percorso))
         {
             var midi = MidiFile.Load(percorso);

@@ -16,7 +16,7 @@ public static class Pagella
     /// <param name="brano">Senza note si misura la distanza dalla nota temperata più vicina.</param>
     public static VotoRiga Valuta(RigaNelTempo riga, BranoNelTempo brano, VoceDaValutare voce)
     {
-        const double passo = 0.01;
+        const double passo = AnalisiVoce.Passo;
         var analisi = voce.Analisi;
         var curva = voce.Curva;
         var spost = voce.Spostamento;
@@ -152,7 +152,7 @@ public static class Pagella
     /// Con la curva contano solo i passi in cui l'intonazione è misurata.</summary>
     public static IEnumerable<double> Attacchi(AnalisiVoce analisi, CurvaIntonazione? curva, float soglia)
     {
-        const double passo = 0.01;
+        const double passo = AnalisiVoce.Passo;
         int n = analisi.Passi;
         bool Libero(int i) => i >= 0 && i < n && analisi.Livello[i] >= soglia
             && (curva == null || (i < curva.Passi && !float.IsNaN(curva.Semitoni[i])));

@@ -176,7 +176,7 @@ public static class Montaggio
     /// <summary>
     /// Tracks of type "completo" are left out of timeline bounds.
     /// </summary>
-    static IEnumerable<TracciaProgetto> DelMix(Progetto p) => p.Tracce.Where(t => t.Tipo != "completo");
+    static IEnumerable<TracciaProgetto> DelMix(Progetto p) => p.Tracce.Where(t => t.Tipo != TracciaProgetto.TipoCompleto);
 
     public static double Fine(Progetto p) => DelMix(p).SelectMany(t => t.Clip ?? []).Select(c => c.Fine).DefaultIfEmpty(0).Max();
     public static (double Inizio, double Fine) Estensione(Progetto p)

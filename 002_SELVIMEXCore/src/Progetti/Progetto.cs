@@ -159,7 +159,7 @@ public sealed class Progetto
         TonalitaBrano = Math.Clamp(TonalitaBrano, -24, 24);
         if (string.IsNullOrWhiteSpace(Brano)) Brano = null;
         // -1 means no melody channel; valid channels are 0 to 15.
-        if (CanaleMelodia is < -1 or > 15) CanaleMelodia = null;
+        if (CanaleMelodia is < SenzaMelodia or > 15) CanaleMelodia = null;
         foreach (var t in Tracce)
         {
             t.Spostamento = Limita(t.Spostamento, -10, +10, 0);

@@ -108,5 +108,5 @@ public static class RegistrazioniDelPlayer
     /// </summary>
     private static bool ERegistrazione(string cartella) =>
         File.Exists(Path.Combine(cartella, CartellaRegistrazione.NomeBase + ".wav")) ||
-        File.Exists(Path.Combine(cartella, "Registrazione.json"));
+        File.Exists(Path.Combine(cartella, CartellaRegistrazione.NomeDescrizione));
 }
