@@ -78,31 +78,31 @@ public sealed class CurvaIntonazione
 
         // Analysis window of 25 ms: at r 16000 that is 400 samples.
         int n = (int)(r * 0.025);
-        // Named the other way round from YIN: minLag is the largest lag (lowest pitch, 65 Hz),
-        // maxLag the smallest (highest pitch, 1000 Hz); at r 16000 they are 247 and 16.
-        int minLag = (int)Math.Ceiling(r / MinHz);
-        int maxLag = Math.Max(2, (int)Math.Floor(r / MaxHz));
+        // maxLag is the largest lag (lowest pitch, 65 Hz), minLag the smallest (highest pitch,
+        // 1000 Hz); at r 16000 they are 247 and 16.
+        int maxLag = (int)Math.Ceiling(r / MinHz);
+        int minLag = Math.Max(2, (int)Math.Floor(r / MaxHz));
         // One step every 10 ms over the whole file, rounded up so the tail gets a slot.
         int passi = (int)Math.Ceiling((double)wav.Frame / rate / Passo);
         var c = new float[passi];
-        var d = new double[minLag + 2];
+        var d = new double[maxLag + 2];
 
         for (int p = 0; p < passi; p++)
         {
             if ((p & 0xff) == 0) annulla.ThrowIfCancellationRequested();
             c[p] = Buco;
             // Centres the window plus the extra lag span on the middle of the 10 ms step.
-            int start = (int)((p + 0.5) * Passo * r) - (n + minLag) / 2;
+            int start = (int)((p + 0.5) * Passo * r) - (n + maxLag) / 2;
             // Steps whose window would run past either end of the signal stay NaN.
-            if (start < 0 || start + n + minLag + 1 >= cmono) continue;
+            if (start < 0 || start + n + maxLag + 1 >= cmono) continue;
 
             // Segnale, un blocco più lungo per il lag più grande: YIN
             // confronta ogni lag su una finestra piena.
-            var seg = mono.AsSpan(start, n + minLag + 1);
+            var seg = mono.AsSpan(start, n + maxLag + 1);
             double e = 0;
-            for (int i = 0; i < n + minLag; i++) e += (double)seg[i] * seg[i];
+            for (int i = 0; i < n + maxLag; i++) e += (double)seg[i] * seg[i];
             // RMS below 0.003 counts as silence and leaves the step NaN.
-            if (Math.Sqrt(e / (n + minLag)) < SilenzioRms) continue;   // silenzio, niente da dire
+            if (Math.Sqrt(e / (n + maxLag)) < SilenzioRms) continue;   // silenzio, niente da dire
 
             // Differenza cumulativa normalizzata di YIN. Da sola prende i
             // sottomultipli della fondamentale per buoni.
@@ -111,7 +111,7 @@ public sealed class CurvaIntonazione
             d[0] = 1;
             double corrente = 0;
             var a = seg[..n];
-            for (int tau = 1; tau <= minLag; tau++)
+            for (int tau = 1; tau <= maxLag; tau++)
             {
                 double q = Differenza(a, seg.Slice(tau, n));
                 corrente += q;
@@ -123,10 +123,10 @@ public sealed class CurvaIntonazione
             int lag = -1;
             // Scans from the shortest allowed period upward, so the first dip under 0.15 wins over
             // its multiples; then it slides down to the bottom of that dip.
-            for (int tau = maxLag; tau <= minLag; tau++)
+            for (int tau = minLag; tau <= maxLag; tau++)
             {
                 if (d[tau] >= Soglia) continue;
-                while (tau + 1 <= minLag && d[tau + 1] < d[tau]) tau++;
+                while (tau + 1 <= maxLag && d[tau + 1] < d[tau]) tau++;
                 lag = tau;
                 break;
             }
@@ -134,7 +134,7 @@ public sealed class CurvaIntonazione
 
             // Interpolazione parabolica del minimo.
             double esatto = 0;
-            if (lag > 1 && lag < minLag)
+            if (lag > 1 && lag < maxLag)
             {
                 double y0 = d[lag - 1], y1 = d[lag], y2 = d[lag + 1];
                 double den = y0 - 2 * y1 + y2;
