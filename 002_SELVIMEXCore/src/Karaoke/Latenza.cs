@@ -145,14 +145,14 @@ public static class Latenza
 
         // Affidabilità: il picco contro il valore efficace della risposta
         // oltre 4 campioni da lui.
-        double plead = 0;
-        int nplead = 0;
+        double potenza = 0;
+        int contati = 0;
         for (int lag = -maxLag; lag <= maxLag; lag++)
             if (Math.Abs(lag - campionePicco) > 4)
-            { double a = R(lag); plead += a * a; nplead++; }
-        double lead = nplead > 0 ? Math.Sqrt(plead / nplead) : 0;
+            { double a = R(lag); potenza += a * a; contati++; }
+        double efficace = contati > 0 ? Math.Sqrt(potenza / contati) : 0;
         // Ratio of peak to RMS; 8 or more counts as Sicura.
-        double andamento = lead > 0 ? picco / lead : 0;
+        double affidabilita = efficace > 0 ? picco / efficace : 0;
 
         // Spostamento subcampione: parabola sul picco.
         double esatto = 0;
@@ -166,7 +166,7 @@ public static class Latenza
         }
 
         // Positive lag means the voice comes after the base.
-        return new MisuraLatenza((campionePicco + esatto) / rate, andamento);
+        return new MisuraLatenza((campionePicco + esatto) / rate, affidabilita);
     }
 
     /// <summary>
@@ -184,11 +184,11 @@ public static class Latenza
         var blocco = new float[8192 * canali];
         int cont = 0;
         f.Vai(0);
-        int i2;
-        while ((i2 = f.Leggi(blocco)) > 0)
+        int letti;
+        while ((letti = f.Leggi(blocco)) > 0)
         {
             annulla.ThrowIfCancellationRequested();
-            for (int i = 0; i < i2; i++)
+            for (int i = 0; i < letti; i++)
             {
                 float somma = 0;
                 for (int c = 0; c < canali; c++) somma += blocco[i * canali + c];
