@@ -77,21 +77,21 @@ public static class Prove
             if (got < a.Frame) System.Array.Resize(ref bufferA, got * ch);
         }
         f = bufferA.Length / ch;
-        double sono = (double)f / sampleRate;
-        var busta = new List<PezzoProva>();
+        double durata = (double)f / sampleRate;
+        var sequenza = new List<PezzoProva>();
         double posto = 0;
         foreach (var p in pezzi.OrderBy(p => p.Da))
         {
             // Sorted by start and clipped to what is already placed and to the main track's
             // length, so overlapping pieces never cover the same span twice.
-            double da = Math.Max(p.Da, posto), a = Math.Min(p.A, sono);
+            double da = Math.Max(p.Da, posto), a = Math.Min(p.A, durata);
             if (a <= da) continue;
             // Gaps between pieces are filled with the main track (take -1, no offset).
-            if (da > posto) busta.Add(new PezzoProva(posto, da, -1, 0));
-            busta.Add(p with { Da = da, A = a });
+            if (da > posto) sequenza.Add(new PezzoProva(posto, da, -1, 0));
+            sequenza.Add(p with { Da = da, A = a });
             posto = a;
         }
-        if (posto < sono) busta.Add(new PezzoProva(posto, sono, -1, 0));
+        if (posto < durata) sequenza.Add(new PezzoProva(posto, durata, -1, 0));
         var aggiunto = new float[bufferA.Length];
         // Incrocio a potenza costante fra pezzi adiacenti.
         int incrocio = Math.Max(1, (int)Math.Round(Incrocio * sampleRate));
@@ -99,7 +99,7 @@ public static class Prove
         try
         {
             var copia = new float[buffer];
-            foreach (var pezzo in busta)
+            foreach (var pezzo in sequenza)
             {
                 annulla.ThrowIfCancellationRequested();
                 long da = (long)Math.Round(pezzo.Da * sampleRate);
@@ -123,8 +123,8 @@ public static class Prove
                 {
                     for (long r = da0; r < a0; r++)
                     {
-                        float pristina = (float)Guadagno(r);
-                        for (int i = 0; i < ch; i++) aggiunto[r * ch + i] += bufferA[r * ch + i] * pristina;
+                        float peso = (float)Guadagno(r);
+                        for (int i = 0; i < ch; i++) aggiunto[r * ch + i] += bufferA[r * ch + i] * peso;
                     }
                     continue;
                 }
@@ -133,30 +133,30 @@ public static class Prove
                 // The offset in frames moves the read position in the take; if it would start
                 // before the take's beginning, the start is moved forward and the stretch before
                 // it stays as it is.
-                long difetto = (long)Math.Round(pezzo.Scarto * sampleRate);
+                long scarto = (long)Math.Round(pezzo.Scarto * sampleRate);
                 long pos = da0;
-                if (pos + difetto < 0) pos = -difetto;
+                if (pos + scarto < 0) pos = -scarto;
                 if (pos >= a0) continue;
-                sorgente.Vai(pos + difetto);
-                int canaliPosto = sorgente.Canali;
+                sorgente.Vai(pos + scarto);
+                int canaliProva = sorgente.Canali;
                 while (pos < a0)
                 {
-                    int voci = (int)Math.Min(copia.Length / canaliPosto, a0 - pos);
-                    int got = sorgente.Leggi(copia.AsSpan(0, voci * canaliPosto));
+                    int chiesti = (int)Math.Min(copia.Length / canaliProva, a0 - pos);
+                    int got = sorgente.Leggi(copia.AsSpan(0, chiesti * canaliProva));
                     // A take that ends early leaves the rest of its stretch with only the fading
                     // edge of the neighbours.
                     if (got == 0) break;
                     for (int i = 0; i < got; i++)
                     {
                         long re = pos + i;
-                        float pristina = (float)Guadagno(re);
+                        float peso = (float)Guadagno(re);
                         for (int k = 0; k < ch; k++)
                         {
                             // Same channel count is copied directly, mono is duplicated on every
                             // channel, and otherwise the first two channels are averaged.
-                            float third = canaliPosto == ch ? copia[i * canaliPosto + k]
-                                : canaliPosto == 1 ? copia[i] : 0.5f * (copia[i * canaliPosto] + copia[i * canaliPosto + 1]);
-                            aggiunto[re * ch + k] += third * pristina;
+                            float campione = canaliProva == ch ? copia[i * canaliProva + k]
+                                : canaliProva == 1 ? copia[i] : 0.5f * (copia[i * canaliProva] + copia[i * canaliProva + 1]);
+                            aggiunto[re * ch + k] += campione * peso;
                         }
                     }
                     pos += got;
