@@ -30,7 +30,7 @@ public static class Pagella
             return i >= 0 && i < analisi.Passi && analisi.Livello[i] >= soglia;
         }
 
-        // Percorso: quota del tempo delle sillabe in cui la voce supera la soglia.
+        // Cantato: quota del tempo delle sillabe in cui la voce supera la soglia.
         int tot = 0, pieni = 0;
         foreach (var s in riga.Sillabe)
             for (double t = s.Inizio + passo / 2; t < s.Fine; t += passo)
@@ -39,7 +39,7 @@ public static class Pagella
                 if (Canta(t)) pieni++;
             }
         // An empty line or syllables of zero length give coverage 0, not a division by zero.
-        double percorso = tot == 0 ? 0 : (double)pieni / tot;
+        double cantato = tot == 0 ? 0 : (double)pieni / tot;
 
         // Intonato: scarto dalla nota dell'originale, ottava esclusa; la mediana degli
         // scarti entro un semitono, in centesimi, dice quanto si è accordati.
@@ -104,14 +104,14 @@ public static class Pagella
             // within the tolerance are left out of the mean.
             if (!double.IsNaN(meglio)) err.Add(meglio * 1000);
         }
-        double? ritardo = null, media = null;
+        double? tempo = null, mediana = null;
         if (err.Count > 0)
         {
             // Punto pieno a 60 ms, zero a 300.
-            ritardo = err.Average(d => Punteggio(System.Math.Abs(d), 60, 300)) * 100;
-            media = Mediana(err);
+            tempo = err.Average(d => Punteggio(System.Math.Abs(d), 60, 300)) * 100;
+            mediana = Mediana(err);
         }
-        return new VotoRiga(intonato, accordatura, ritardo, media, percorso, conOrig);
+        return new VotoRiga(intonato, accordatura, tempo, mediana, cantato, conOrig);
     }
 
     /// <summary>Distanza media dal temperamento, in frazioni di semitono.</summary>
