@@ -40,7 +40,7 @@ public static class Correzione
         int fetteSenzaVoce = (int)Math.Round(SenzaVoce / passo);
 
         double corrente = 0, filtrata = 0;
-        double guadagnatoDalGradino = double.NaN;   // in scala, senza accordare
+        double notaInScala = double.NaN;   // in scala, senza accordare
         int senzaVoce = 0;
         int indiceNota = 0;
         NotaNelTempo? nota = null;
@@ -66,12 +66,12 @@ public static class Correzione
                 {
                     // Scala intera, con isteresi: il gradino attraversa .5 spesso e
                     // oscillerebbe fra due note adiacenti ad ogni fetta.
-                    double guadagnato = gradino - accordatura;
+                    double senzaAccordatura = gradino - accordatura;
                     // The note changes only when the pitch moves 0.6 semitones from the current
                     // one, more than half a semitone.
-                    if (double.IsNaN(guadagnatoDalGradino) || Math.Abs(guadagnato - guadagnatoDalGradino) >= 0.6)
-                        guadagnatoDalGradino = Math.Round(guadagnato);
-                    meta = guadagnatoDalGradino + accordatura;
+                    if (double.IsNaN(notaInScala) || Math.Abs(senzaAccordatura - notaInScala) >= 0.6)
+                        notaInScala = Math.Round(senzaAccordatura);
+                    meta = notaInScala + accordatura;
                 }
                 double obiettivo = meta is { } m ? (m - gradino) * forza : 0;
                 // No ramp here; the smoothing is done by the filter below.
@@ -80,7 +80,7 @@ public static class Correzione
             else if (++senzaVoce > fetteSenzaVoce)
             {
                 corrente = 0;
-                guadagnatoDalGradino = double.NaN;
+                notaInScala = double.NaN;
             }
             filtrata = coefficiente * filtrata + (1 - coefficiente) * corrente;
             risultato[fetta] = (float)filtrata;
@@ -125,7 +125,7 @@ public static class Correzione
         int finestra = 2 * (int)Math.Round(frequenza * VoiceTypes.Range("any").WindowMs / 2000.0);
         var misura = new PitchShifter(frequenza, finestra * 1000.0 / frequenza);
         // The output of the shifter lags the input by this much, so the sample written is da =
-        // fetta - latenza.
+        // campione - latenza.
         int latenza = (int)Math.Round(misura.LatencySamples);
         int incrocio = Math.Max(1, (int)Math.Round(Incrocio * frequenza));
 
@@ -141,10 +141,10 @@ public static class Correzione
                 var shifter = new PitchShifter(frequenza, finestra * 1000.0 / frequenza);
                 // Starting one window early fills the shifter before the segment, and feeding
                 // zeros past the end pushes out the last delayed samples.
-                for (long fetta = Math.Max(0, inizio - finestra); fetta < fine + latenza; fetta++)
+                for (long campione = Math.Max(0, inizio - finestra); campione < fine + latenza; campione++)
                 {
-                    long da = fetta - latenza;
-                    float corretto = shifter.Process(fetta < frame ? audio[fetta * canali + canale] : 0,
+                    long da = campione - latenza;
+                    float corretto = shifter.Process(campione < frame ? audio[campione * canali + canale] : 0,
                         da >= inizio ? Math.Pow(2, Semitoni(da) / 12.0) : 1);
                     if (da >= inizio && da < fine)
                     {
@@ -197,7 +197,7 @@ public static class Correzione
         double passo = Incrocio;
         // Example at 48000 Hz with incrocio 480: 960+480=1440 samples of margin per side.
         long confine = (long)Math.Round(0.02 * frequenza) + incrocio;
-        long gettato = (long)Math.Round(0.05 * frequenza);
+        long fusione = (long)Math.Round(0.05 * frequenza);
         var tratti = new List<(long, long)>();
         for (int fetta = 0; fetta < spostamenti.Length; fetta++)
         {
@@ -207,7 +207,7 @@ public static class Correzione
             if (da >= a) continue;
             // Slices are visited in order, so only the last segment can overlap; gaps shorter than
             // 2400 samples at 48000 Hz are merged.
-            if (tratti.Count > 0 && da - tratti[^1].Item2 < gettato)
+            if (tratti.Count > 0 && da - tratti[^1].Item2 < fusione)
                 tratti[^1] = (tratti[^1].Item1, Math.Max(tratti[^1].Item2, a));
             else tratti.Add((da, a));
         }
