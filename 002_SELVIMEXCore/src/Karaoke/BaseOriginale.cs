@@ -98,8 +98,8 @@ public static class BaseOriginale
                 brani.Vai(dal);
                 // A segment that starts at the very beginning of both output and track gets no
                 // fade-in, and one that runs to the end of the output gets no fade-out.
-                bool primoTratto = da > 0 || dal > 0;
-                bool ultimoTratto = a < frame;
+                bool dissolvenzaIn = da > 0 || dal > 0;
+                bool dissolvenzaOut = a < frame;
                 long scritti = da;
                 int canali = brani.Canali;
                 // Without tempo or pitch change the track is read directly; otherwise a new
@@ -122,13 +122,13 @@ public static class BaseOriginale
                     {
                         long indice = scritti + i;
                         float fattore = 1.0f;
-                        if (primoTratto && indice - da < dissolvenza)
+                        if (dissolvenzaIn && indice - da < dissolvenza)
                         {
                             // The half-sample offset keeps the ramp between 0 and 1 exclusive at
                             // both ends.
                             fattore = (indice - da + 0.5f) / dissolvenza;
                         }
-                        if (ultimoTratto && a - indice <= dissolvenza)
+                        if (dissolvenzaOut && a - indice <= dissolvenza)
                         {
                             // When fade-in and fade-out overlap in a short segment the smaller
                             // factor wins.
