@@ -2,7 +2,7 @@ namespace SELVIMEX.Core.I18n;
 
 /// <summary>
 /// Le traduzioni delle app che non hanno già un dizionario proprio: chiave =
-/// testo italiano, valore = una entry per lingua nell'ordine di <see cref="I18n.Lingua"/>.
+/// testo italiano, valore = una entry per lingua nell'ordine di <see cref="Lng"/>.
 /// Vivono qui, nella libreria, per essere le stesse in tutte le app della suite
 /// e per non duplicare le frasi comuni in ogni dizionario.
 /// </summary>
