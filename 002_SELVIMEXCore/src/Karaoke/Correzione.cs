@@ -122,7 +122,7 @@ public static class Correzione
             return spostamenti[a] + (spostamenti[a + 1] - spostamenti[a]) * (fetta - a);
         }
 
-        int finestra = 2 * (int)Math.Round(frequenza * VoiceTypes.Range("any").WindowMs / 2000.0);
+        int finestra = 2 * (int)Math.Round(frequenza * VoiceTypes.Range(VoiceTypes.Any).WindowMs / 2000.0);
         var misura = new PitchShifter(frequenza, finestra * 1000.0 / frequenza);
         // The output of the shifter lags the input by this much, so the sample written is da =
         // campione - latenza.
