@@ -11,7 +11,7 @@ namespace SELVIMEX.App.ViewModels;
 /// </summary>
 public sealed partial class TrasportoViewModel : ObservableObject
 {
-    private readonly SELVIMEX.Audio.Riproduttore? auz;
+    private readonly SELVIMEX.Audio.Riproduttore? _motore;
 
     // Quando è il timer a muovere la maniglia non si rimanda il salto al riproduttore.
     private bool _dalTimer;
@@ -19,14 +19,14 @@ public sealed partial class TrasportoViewModel : ObservableObject
 
     public TrasportoViewModel(SELVIMEX.Audio.Riproduttore? motore)
     {
-        auz = motore;
+        _motore = motore;
         // Durata starts at 1 so the slider's maximum is above zero even with no song loaded. Brano
         // and CambiaDurata keep it at 1 or more as well.
         _durata = 1;    // la maniglia ha max > 0 anche a vuoto
     }
 
     /// <summary>Abilita i comandi: un brano è caricato.</summary>
-    public bool Disponibile => auz is not null && _haBrano;
+    public bool Disponibile => _motore is not null && _haBrano;
 
     [ObservableProperty]
     private bool _suona;
@@ -57,7 +57,7 @@ public sealed partial class TrasportoViewModel : ObservableObject
             {
                 // Only a user drag reaches this line. Changes from Imposta have _dalTimer set and
                 // skip the seek.
-                auz?.Vai(value);
+                _motore?.Vai(value);
             }
 
             OnPropertyChanged(nameof(TestoTempo));
@@ -73,7 +73,7 @@ public sealed partial class TrasportoViewModel : ObservableObject
     /// <summary>Ferma il suono e riporta il bottone a riposo.</summary>
     public void Ferma()
     {
-        auz?.Pausa();
+        _motore?.Pausa();
         Suona = false;
     }
 
@@ -115,29 +115,29 @@ public sealed partial class TrasportoViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(Disponibile))]
     private void PlayPausa()
     {
-        if (auz is null)
+        if (_motore is null)
         {
             return;
         }
 
-        if (auz.Suona)
+        if (_motore.Suona)
         {
-            auz.Pausa();
+            _motore.Pausa();
         }
         else
         {
-            auz.Play();
+            _motore.Play();
         }
 
         // The state is read back from the player rather than flipped here, so the button matches
         // what the player actually does.
-        Suona = auz.Suona;
+        Suona = _motore.Suona;
     }
 
     [RelayCommand(CanExecute = nameof(Disponibile))]
     private void Inizio()
     {
-        auz?.Vai(0);
+        _motore?.Vai(0);
         Imposta(0);
     }
 
@@ -145,20 +145,20 @@ public sealed partial class TrasportoViewModel : ObservableObject
     /// torna all'inizio.</summary>
     public void Tick()
     {
-        if (auz is null || !_haBrano)
+        if (_motore is null || !_haBrano)
         {
             return;
         }
 
         // When the player reports the end, it is sent back to 0 before its position is read. The
         // bar then shows the start.
-        if (auz.ConsumaFine())
+        if (_motore.ConsumaFine())
         {
-            auz.Vai(0);
+            _motore.Vai(0);
         }
 
-        Suona = auz.Suona;
-        Imposta(auz.PosizioneSecondi);
+        Suona = _motore.Suona;
+        Imposta(_motore.PosizioneSecondi);
     }
 
     private void Imposta(double secondi)
