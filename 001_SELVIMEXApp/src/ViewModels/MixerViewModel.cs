@@ -18,10 +18,10 @@ public sealed partial class MixerViewModel : ObservableObject
     private readonly Func<TracciaProgetto, AnalisiVoce?> analisi;
     private Progetto? _progetto;
     private Mixer? _mixer;
-    [ObservableProperty] private double _livelloL = -60;
-    [ObservableProperty] private double _livelloR = -60;
-    [ObservableProperty] private double _tenutaL = -60;
-    [ObservableProperty] private double _tenutaR = -60;
+    [ObservableProperty] private double _livelloL = Misuratore.Minimo;
+    [ObservableProperty] private double _livelloR = Misuratore.Minimo;
+    [ObservableProperty] private double _tenutaL = Misuratore.Minimo;
+    [ObservableProperty] private double _tenutaR = Misuratore.Minimo;
     [ObservableProperty] private bool _saturato;
     private int _giriL, _giriR; // dopo quanti giri i picchi tenuti tornano giù
     private double _masterDb;
@@ -57,7 +57,7 @@ public sealed partial class MixerViewModel : ObservableObject
 
         // -60 dB is the meters' floor; a new project starts with empty meters and the clip light
         // off.
-        LivelloL = LivelloR = TenutaL = TenutaR = -60;
+        LivelloL = LivelloR = TenutaL = TenutaR = Misuratore.Minimo;
         Saturato = false;
         // An empty name tells bindings that every property changed, so Vuoto, MasterDb and
         // TestoMaster all refresh.
@@ -80,7 +80,7 @@ public sealed partial class MixerViewModel : ObservableObject
         {
             // Rounded to a tenth of a dB and held to -60…+12, so 12.34 becomes 12.0 and a repeat
             // of the same tenth changes nothing.
-            value = Math.Clamp(Math.Round(value, 1), -60, 12);
+            value = Math.Clamp(Math.Round(value, 1), Misuratore.Minimo, 12);
             if (!SetProperty(ref _masterDb, value))
             {
                 return;
