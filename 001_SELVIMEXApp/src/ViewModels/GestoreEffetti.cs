@@ -228,14 +228,14 @@ public sealed class GestoreEffetti
             {
                 // The backing analysis is used only when levelling is on; if the backing is
                 // missing or not yet analysed, null is passed.
-                var canto = effetti.Pulizia.LivellamentoDb > 0 ? Base is { } b ? Analisi(b) : null : null;
+                var analisiBase = effetti.Pulizia.LivellamentoDb > 0 ? Base is { } b ? Analisi(b) : null : null;
                 var testo = effetti.Pulizia.FuoriDalTestoDb > 0 ? Testo?.Invoke(t) : null;
-                inviluppo = Inviluppo.Calcola(analisi, effetti.Pulizia, canto, testo);
+                inviluppo = Inviluppo.Calcola(analisi, effetti.Pulizia, analisiBase, testo);
                 // The key holds every input of the curve: the four thresholds, which backing
                 // analysis was used (0 when none), and the lyrics version, or -1 when lyrics are
                 // not used. Example: "6|0|3|0|0|-1" for a track with no backing to level against
                 // and no lyrics.
-                chiave = $"{effetti.Pulizia.FuoriDalCantoDb}|{effetti.Pulizia.RespiriDb}|{effetti.Pulizia.LivellamentoDb}|{(canto is not null ? RuntimeHelpers.GetHashCode(canto) : 0)}|{effetti.Pulizia.FuoriDalTestoDb}|{(testo is not null ? VersioneTesto?.Invoke() ?? 0 : -1)}";
+                chiave = $"{effetti.Pulizia.FuoriDalCantoDb}|{effetti.Pulizia.RespiriDb}|{effetti.Pulizia.LivellamentoDb}|{(analisiBase is not null ? RuntimeHelpers.GetHashCode(analisiBase) : 0)}|{effetti.Pulizia.FuoriDalTestoDb}|{(testo is not null ? VersioneTesto?.Invoke() ?? 0 : -1)}";
             }
 
         // Chi regola dalla finestra ridisegna l'automazione a ogni ritocco: il
