@@ -216,9 +216,8 @@ public sealed class GestoreKaraoke
             _caricamento = null;
             if (!cc.IsCompletedSuccessfully)
             {
-                var msg = L.T("Impossibile leggere il brano.");
                 Brano = null;
-                Errore = msg;
+                Errore = L.T("Impossibile leggere il brano.");
             }
             else (Brano, Errore) = cc.Result;
             RifaiNelTempo();
@@ -447,7 +446,7 @@ public sealed class GestoreKaraoke
         // Returns an empty list, touching nothing, when there is no project, no backing track or
         // the backing track has no readable file. Voices without a readable file are left out, so
         // each entry in misure lines up by index with voci.
-        if (_progetto is not { } base_ || Base is not { } b || _leggibile(b) is not { } baseWav) return [];
+        if (_progetto is not { } progetto || Base is not { } b || _leggibile(b) is not { } baseWav) return [];
         var voci = Voci.Where(t => _leggibile(t) is not null).Select(t => (t, _leggibile(t)!)).ToList();
         var misure = await Task.Run(() => voci.Select(v =>
         {
@@ -457,7 +456,7 @@ public sealed class GestoreKaraoke
         }).ToList(), annulla);
         // The project may have been closed or swapped during the measure; in that case the offsets
         // are not applied.
-        if (_progetto != base_) return [];
+        if (_progetto != progetto) return [];
 
         var esiti = new List<EsitoAllineamento>();
         for (var i = 0; i < voci.Count; i++)
