@@ -158,11 +158,11 @@ public sealed class GestoreElaborati
             cambiato |= Concludi(t, s);
             if (s.Lavoro != null) { attesa = true; continue; }
 
-            bool fallito = false;
-            // fallito here means "still waiting": the plan can't be decided until the song and
+            bool inAttesa = false;
+            // inAttesa here means "still waiting": the plan can't be decided until the song and
             // every source it needs are loaded.
-            PianoProve? piano = PianoComposta(t, ref fallito);
-            if (fallito) { attesa = true; continue; }
+            PianoProve? piano = PianoComposta(t, ref inAttesa);
+            if (inAttesa) { attesa = true; continue; }
             // The pitch correction reads the composite's path, so a changed composite is dealt
             // with first. The loop moves on to the next track, and the correction is planned on a
             // later tick.
@@ -173,8 +173,8 @@ public sealed class GestoreElaborati
                 continue;
             }
 
-            (string chiave, float[]? sp) = PianoCorrezione(t, s, ref fallito);
-            attesa |= fallito;
+            (string chiave, float[]? sp) = PianoCorrezione(t, s, ref inAttesa);
+            attesa |= inAttesa;
             // While the song or the voice analysis is loading, PianoCorrezione returns the current
             // key, so the current final file is kept, not dropped.
             if (chiave == s.ChiaveFinale) continue;
@@ -364,14 +364,14 @@ public sealed class GestoreElaborati
             if (NelTempo(fonte) is not { } mia) continue;
             RigaNelTempo? sua = Prove.Corrispondente(brano, righe[i], mia);
             if (sua == null) continue;
-            (double a, double da) = Prove.Tratto(righe, i);
+            (double da, double a) = Prove.Tratto(righe, i);
             // Each take file appears once in wav. The pieces refer to it by index, so two lines
             // from the same take share one input.
             int fi = wav.IndexOf(fonte.Wav);
             if (fi < 0) { fi = wav.Count; wav.Add(fonte.Wav); }
             // Positions are moved into the file's own time by subtracting the track's offset.
             // Scarto combines both offsets with the matched line.
-            pezzi.Add(new PezzoProva(a - t.Spostamento, da - t.Spostamento, fi, Prove.Scarto(righe[i], t.Spostamento, sua, fonte.Spostamento)));
+            pezzi.Add(new PezzoProva(da - t.Spostamento, a - t.Spostamento, fi, Prove.Scarto(righe[i], t.Spostamento, sua, fonte.Spostamento)));
         }
         if (pezzi.Count == 0) return null;
         // Il nome viene dall'originale, dai file delle prove e da ogni pezzo scelto.
@@ -402,18 +402,18 @@ public sealed class GestoreElaborati
             {
                 // A deleted or unreadable take gives null instead of a fault. The catch covers
                 // only I/O and format errors, so other exceptions fault the task.
-                if (!File.Exists(wav)) return (FonteProva?)null;
+                if (!File.Exists(wav)) return null;
                 CartellaRegistrazione? reg = registrazione == null ? null : CartellaRegistrazione.Leggi(registrazione, false);
                 if (registrazione != null && reg == null) return null;
                 string wavEco = audio.Leggibile(wav, token);
                 // Lo scarto della prova dalla sua base, solo se la misura è sicura.
                 double spostamento = 0;
-                TracciaTrovata? basem = reg?.Base;
-                if (basem != null)
-                    spostamento = Latenza.Misura(wavEco, audio.Leggibile(basem.Percorso, token), token) is { Sicura: true } m
+                TracciaTrovata? baseProva = reg?.Base;
+                if (baseProva != null)
+                    spostamento = Latenza.Misura(wavEco, audio.Leggibile(baseProva.Percorso, token), token) is { Sicura: true } m
                         ? -m.Ritardo : 0;
                 return new FonteProva(wavEco, analisi.Ottieni(wavEco, token), intonazione.Ottieni(wavEco, token),
-                    spostamento, reg?.Descrizione) as FonteProva;
+                    spostamento, reg?.Descrizione);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException) { return null; }
         }, token);
@@ -493,9 +493,9 @@ public sealed class GestoreElaborati
         var voci = mia.Voci.ToList();
         if (voci.Count == 0) return L.T("In {0} non ci sono voci.", mia.Nome);
         // Lo stesso brano e la stessa tonalità: le righe di un altro brano non si scambiano.
-        string? miaLettera = r.Descrizione?.Brano?.Percorso, sua = mia.Descrizione?.Brano?.Percorso;
+        string? branoAperto = r.Descrizione?.Brano?.Percorso, sua = mia.Descrizione?.Brano?.Percorso;
         // If either song path is missing, the check passes. Only a known mismatch is refused.
-        if (miaLettera != null && sua != null && !StessoBrano(miaLettera, sua))
+        if (branoAperto != null && sua != null && !StessoBrano(branoAperto, sua))
             return L.T("{0} è la registrazione di un altro brano.", mia.Nome);
         if ((r.Descrizione?.Brano?.Trasposizione ?? 0) != (mia.Descrizione?.Brano?.Trasposizione ?? 0))
             return L.T("{0} è in un'altra tonalità: le righe non si possono scambiare.", mia.Nome);
