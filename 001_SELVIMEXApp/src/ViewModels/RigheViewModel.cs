@@ -133,13 +133,13 @@ public sealed partial class RigheViewModel : ObservableObject
 					if (_k.Totale(t) is { } tot)
 						Totali.Add(new VotoViewModel(t.Nome, Pennello(t), tot, L.T("Il voto di {0} su tutto il brano", t.Nome)));
 			}
-			if (_k.Brano is { EMidi: true } its)
+			if (_k.Brano is { EMidi: true } brano)
 			{
 				var scelte = new List<SceltaValore>
 				{
-					new(null, its.CanaleMelodiaAuto is { } auto ? L.T("Automatica (canale {0})", auto + 1) : L.T("Automatica (non trovata)")),
+					new(null, brano.CanaleMelodiaAuto is { } auto ? L.T("Automatica (canale {0})", auto + 1) : L.T("Automatica (non trovata)")),
 				};
-				scelte.AddRange(its.CanaliConNote.Select(c => new SceltaValore(c, L.T("Canale {0} ({1} note)", c + 1, its.NoteDelCanale(c)))));
+				scelte.AddRange(brano.CanaliConNote.Select(c => new SceltaValore(c, L.T("Canale {0} ({1} note)", c + 1, brano.NoteDelCanale(c)))));
 				scelte.Add(new(-1, L.T("Nessuna melodia")));
 				// Clearing the selection before swapping the list keeps the control from holding a
 				// choice that isn't in the new list.
