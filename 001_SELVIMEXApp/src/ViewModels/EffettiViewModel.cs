@@ -497,11 +497,11 @@ public sealed partial class EffettiViewModel : ObservableObject
         compressore.Parametri.Add(P(I.T("Guadagno"), 0, 24, 0.5, ParametroViewModel.Db,
             s => s.Compressor.MakeupDb, (s, v) => s.Compressor.MakeupDb = v));
 
-        var desserer = Modulo(I.T("De-esser"), I.T("Ammorbidisce le \"s\" e le \"z\" troppo taglienti."),
+        var deEsser = Modulo(I.T("De-esser"), I.T("Ammorbidisce le \"s\" e le \"z\" troppo taglienti."),
             s => s.DeEsser.On, (s, v) => s.DeEsser.On = v);
-        desserer.Parametri.Add(P(I.T("Frequenza"), 3000, 10000, 100, ParametroViewModel.Hz,
+        deEsser.Parametri.Add(P(I.T("Frequenza"), 3000, 10000, 100, ParametroViewModel.Hz,
             s => s.DeEsser.FrequencyHz, (s, v) => s.DeEsser.FrequencyHz = v));
-        desserer.Parametri.Add(P(I.T("Quantità"), 0, 100, 1, ParametroViewModel.Percento,
+        deEsser.Parametri.Add(P(I.T("Quantità"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.DeEsser.Amount, (s, v) => s.DeEsser.Amount = v));
 
         // --- Auto-Tune ---
