@@ -16,7 +16,7 @@ public sealed partial class TracceViewModel : ObservableObject
 
     private readonly Action<double> vaiA;
     private CancellationTokenSource? annulla;
-    private Progetto? progetto_;
+    private Progetto? progetto;
     [ObservableProperty] private bool segui;
     [ObservableProperty] private double pixelPerSecondo;
     [ObservableProperty] private double scorrimentoX;
@@ -131,7 +131,7 @@ public sealed partial class TracceViewModel : ObservableObject
         Func<TracciaProgetto, string?> leggibile, Func<TracciaProgetto, double> durataFile)
     {
         Scarica();
-        progetto_ = progetto;
+        this.progetto = progetto;
         this.archivio = archivio;
         // One token covers all the peak loads of this project. Scarica cancels it, so loads still
         // running for an old project are stopped.
@@ -160,7 +160,7 @@ public sealed partial class TracceViewModel : ObservableObject
     {
         annulla?.Cancel();
         annulla = null;
-        progetto_ = null;
+        progetto = null;
         Corsie.Clear();
         Scelte.Clear();
         presa = Presa.Nessuna;
@@ -280,7 +280,7 @@ public sealed partial class TracceViewModel : ObservableObject
     // --- marker ---
 
     /// <summary>Marker del progetto aperto, da mostrare sul righello.</summary>
-    public IReadOnlyList<Marker> Marker => progetto_?.Marker ?? [];
+    public IReadOnlyList<Marker> Marker => progetto?.Marker ?? [];
 
     /// <summary>Sceglie una sola clip, togliendo le altre.</summary>
     public void Scegli(Clip clip)
@@ -335,7 +335,7 @@ public sealed partial class TracceViewModel : ObservableObject
 
     private void AggiornaDurata()
     {
-        Durata = progetto_ == null ? 0 : Montaggio.Fine(progetto_);
+        Durata = progetto == null ? 0 : Montaggio.Fine(progetto);
         OnPropertyChanged(nameof(Durata));
         AggiornaLimiti();
     }
@@ -356,7 +356,7 @@ public sealed partial class TracceViewModel : ObservableObject
     [RelayCommand(CanExecute = nameof(HaClip))]
     private void Dividi()
     {
-        if (progetto_ == null) return;
+        if (progetto == null) return;
         var n = 0;
         if (Scelte.Count > 0)
         {
@@ -366,7 +366,7 @@ public sealed partial class TracceViewModel : ObservableObject
         }
         else
         {
-            n = Montaggio.DividiTutte(progetto_, Posizione);
+            n = Montaggio.DividiTutte(progetto, Posizione);
         }
         // Nothing was split, so no change is reported and the selection stays.
         if (n == 0) return;
@@ -427,14 +427,14 @@ public sealed partial class TracceViewModel : ObservableObject
     /// <summary>Aggiunge un marker nel punto indicato.</summary>
     public void AggiungiMarkerA(double secondi)
     {
-        if (progetto_ is null || Montaggio.AggiungiMarker(progetto_, secondi) is null) return;
+        if (progetto is null || Montaggio.AggiungiMarker(progetto, secondi) is null) return;
         Fatto();
     }
 
     /// <summary>Toglie quel marker.</summary>
     public void EliminaMarker(Marker m)
     {
-        if (progetto_?.Marker.Remove(m) != true) return;
+        if (progetto?.Marker.Remove(m) != true) return;
         Fatto();
     }
 
@@ -448,7 +448,7 @@ public sealed partial class TracceViewModel : ObservableObject
         testo = testo.Trim();
         // The marker may have been removed while the dialog was open, and an unchanged name is not
         // reported as a change.
-        if (testo == m.Nome || progetto_?.Marker.Contains(m) != true) return;
+        if (testo == m.Nome || progetto?.Marker.Contains(m) != true) return;
         m.Nome = testo;
         Fatto();
     }
@@ -655,7 +655,7 @@ public sealed partial class TracceViewModel : ObservableObject
                 foreach (var c in Corsie) Montaggio.Ordina(c.Traccia);
                 break;
             case Presa.Marker:
-                if (progetto_ is not null) Montaggio.OrdinaMarker(progetto_);
+                if (progetto is not null) Montaggio.OrdinaMarker(progetto);
                 break;
         }
         Fatto();
