@@ -168,11 +168,11 @@ public sealed class GestoreEffetti
         var p = _progetto;
         if (p is null) return;
         var cambiamenti = false;
-        List<string> inLavoro;
+        List<string> arrivate;
         lock (_lock)
             // ContinueWith non serve: il timer guarda di continuo.
-            inLavoro = _analisi.Where(a => a.Value.IsCompleted && _applicate.Add(a.Key)).Select(a => a.Key).ToList();
-        foreach (var file in inLavoro)
+            arrivate = _analisi.Where(a => a.Value.IsCompleted && _applicate.Add(a.Key)).Select(a => a.Key).ToList();
+        foreach (var file in arrivate)
         {
             cambiamenti = true;
             // Un brano puo' comparire due volte nel progetto: ogni copia ha un
