@@ -429,9 +429,9 @@ public sealed class GestoreKaraoke
         {
             if (_effetti.Analisi(t) is not { } a) continue;
             var cantante = new VoceDaValutare(a, Curva(t), t.Spostamento);
-            var numero = VociDi(t);
+            var voci = VociDi(t);
             foreach (var riga in NelTempo.Righe)
-                if (riga.CantataDa(numero))
+                if (riga.CantataDa(voci))
                     _voti[(riga.Numero, t)] = Pagella.Valuta(riga, NelTempo, cantante);
         }
     }
