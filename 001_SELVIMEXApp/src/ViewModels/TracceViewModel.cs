@@ -597,10 +597,10 @@ public sealed partial class TracceViewModel : ObservableObject
                 Vai(secondi);
                 return;
             case Presa.Intervallo:
-                var aggangiato = Aggancia(secondi);
+                var agganciato = Aggancia(secondi);
                 // Order the two ends so that Da is never greater than A, whichever way the drag
                 // goes.
-                Intervallo = aggangiato > da ? (da, aggangiato) : (aggangiato, da);
+                Intervallo = agganciato > da ? (da, agganciato) : (agganciato, da);
                 return;
             case Presa.Sposta:
                 Sposta(secondi - da);
