@@ -335,7 +335,7 @@ public sealed class GestoreKaraoke
     {
         // 255 sets all eight voice bits. A track excluded by hand (VociTesto 0) sings nothing; any
         // other value means it sings every line.
-        if (!Duetto) return t.VociTesto is 0 ? 0 : 255;
+        if (!Duetto) return t.VociTesto is 0 ? 0 : SELVIMEX.Core.Karaoke.Duetto.Tutte;
         // An index of -1, meaning the track is not among the voices, is clamped to 0.
         var numero = Voci.ToList().IndexOf(t);
         return SELVIMEX.Core.Karaoke.Duetto.Voci(t, Math.Max(0, numero), Cantante(t), Brano);
