@@ -191,8 +191,8 @@ public sealed class GestoreKaraoke
         var durata = _registrazione?.Descrizione?.Brano?.DurataMs ?? 0;
         _caricamento = Task.Run<(BranoKaraoke?, string?)>(() =>
         {
-            if (!File.Exists(percorso)) return ((BranoKaraoke?)null, L.T("Il file del brano non si trova: {0}", percorso));
-            try { return (BranoKaraoke.Carica(percorso, durata), (string?)null); }
+            if (!File.Exists(percorso)) return (null, L.T("Il file del brano non si trova: {0}", percorso));
+            try { return (BranoKaraoke.Carica(percorso, durata), null); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException
                 or NotSupportedException or ArgumentException or IndexOutOfRangeException or OverflowException)
             { return (null, L.T("Impossibile leggere il brano {0}: {1}", Path.GetFileName(percorso), ex.Message)); }
