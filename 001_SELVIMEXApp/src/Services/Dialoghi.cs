@@ -9,14 +9,13 @@ namespace SELVIMEX.App.Services;
 /// <summary>Finestre e selettori, sopra la finestra principale.</summary>
 public sealed class Dialoghi : IDialoghi
 {
-    private readonly Window awg;
+    private readonly Window _finestra;
 
-    public Dialoghi(Window owner) => awg = owner;
+    public Dialoghi(Window owner) => _finestra = owner;
 
     public async Task<string?> ScegliCartella()
     {
-        var where = awg.StorageProvider;
-        var cartelle = await where.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        var cartelle = await _finestra.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
         {
             Title = L.T("Apri una registrazione"),
             AllowMultiple = false,
@@ -28,8 +27,7 @@ public sealed class Dialoghi : IDialoghi
 
     public async Task<string?> ScegliBrano()
     {
-        var where = awg.StorageProvider;
-        var file = await where.OpenFilePickerAsync(new FilePickerOpenOptions
+        var file = await _finestra.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = L.T("Il file del brano cantato"),
             AllowMultiple = false,
@@ -47,8 +45,7 @@ public sealed class Dialoghi : IDialoghi
 
     public async Task<string?> ScegliRiferimento()
     {
-        var where = awg.StorageProvider;
-        var file = await where.OpenFilePickerAsync(new FilePickerOpenOptions
+        var file = await _finestra.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = L.T("Il brano di riferimento"),
             AllowMultiple = false,
@@ -68,8 +65,7 @@ public sealed class Dialoghi : IDialoghi
 
     public async Task<IReadOnlyList<string>> ScegliAudio()
     {
-        var where = awg.StorageProvider;
-        var file = await where.OpenFilePickerAsync(new FilePickerOpenOptions
+        var file = await _finestra.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title = L.T("Aggiungi file audio…"),
             AllowMultiple = true,
@@ -90,7 +86,7 @@ public sealed class Dialoghi : IDialoghi
     {
         // A missing folder is ignored silently instead of asking the launcher to open it.
         if (!Directory.Exists(cartella)) return;
-        await awg.Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(cartella));
+        await _finestra.Launcher.LaunchDirectoryInfoAsync(new DirectoryInfo(cartella));
     }
 
     public async Task ApriCon(ProgrammaSuite programma, string file)
@@ -120,7 +116,7 @@ public sealed class Dialoghi : IDialoghi
         // nothing.
         var scarica = await Chiedi(L.T("{0} non è installato su questo PC. Vuoi aprire la pagina da cui scaricarlo?", programma.Nome),
             L.T("Apri la pagina"));
-        if (scarica == Risposta.Si) await awg.Launcher.LaunchUriAsync(new Uri(programma.Indirizzo));
+        if (scarica == Risposta.Si) await _finestra.Launcher.LaunchUriAsync(new Uri(programma.Indirizzo));
     }
 
     public Task Cestina(string percorso)
@@ -152,17 +148,17 @@ public sealed class Dialoghi : IDialoghi
         var bottoni = new List<(string Testo, Risposta R)> { (si, Risposta.Si) };
         if (no is not null) bottoni.Add((no, Risposta.No));
         bottoni.Add((L.T("Annulla"), Risposta.Annulla));
-        return new DomandaWindow(testo, bottoni).ShowDialog<Risposta>(awg);
+        return new DomandaWindow(testo, bottoni).ShowDialog<Risposta>(_finestra);
     }
 
     public Task Avvisa(string testo)
     {
         // Every notice is also written to the log, including the errors from starting programs.
         Registro.Scrivi("Avviso: " + testo);           // così le finestre di servizio restano anche nel registro
-        return new DomandaWindow(testo, [(L.T("OK"), Risposta.Si)]).ShowDialog<Risposta>(awg);
+        return new DomandaWindow(testo, [(L.T("OK"), Risposta.Si)]).ShowDialog<Risposta>(_finestra);
     }
 
-    public Task ApriIndirizzo(Uri indirizzo) => awg.Launcher.LaunchUriAsync(indirizzo);
+    public Task ApriIndirizzo(Uri indirizzo) => _finestra.Launcher.LaunchUriAsync(indirizzo);
 
-    public Task<string?> ChiediTesto(string domanda, string valore) => new TestoWindow(domanda, valore).ShowDialog<string?>(awg);
+    public Task<string?> ChiediTesto(string domanda, string valore) => new TestoWindow(domanda, valore).ShowDialog<string?>(_finestra);
 }
