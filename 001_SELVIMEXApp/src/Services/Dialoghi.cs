@@ -55,7 +55,7 @@ public sealed class Dialoghi : IDialoghi
                 {
                     // Builds glob patterns like "*.wav" from the extension list, which is expected
                     // to carry the leading dot.
-                    Patterns = (IReadOnlyList<string>)[.. FormatiAudio.Estensioni.Select(e => "*" + e)]
+                    Patterns = [.. FormatiAudio.Estensioni.Select(e => "*" + e)]
                 },
                 FilePickerFileTypes.All
             ]
@@ -73,7 +73,7 @@ public sealed class Dialoghi : IDialoghi
             [
                 new FilePickerFileType(L.T("File audio"))
                 {
-                    Patterns = (IReadOnlyList<string>)[.. FormatiAudio.Estensioni.Select(e => "*" + e)]
+                    Patterns = [.. FormatiAudio.Estensioni.Select(e => "*" + e)]
                 }
             ]
         });
