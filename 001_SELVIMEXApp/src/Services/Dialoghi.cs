@@ -145,7 +145,7 @@ public sealed class Dialoghi : IDialoghi
     public Task<Risposta> Chiedi(string testo, string si, string? no = null)
     {
         // Buttons keep this order: confirm, optional refusal, then Annulla always last.
-        var bottoni = new List<(string Testo, Risposta R)> { (si, Risposta.Si) };
+        var bottoni = new List<(string Etichetta, Risposta Valore)> { (si, Risposta.Si) };
         if (no is not null) bottoni.Add((no, Risposta.No));
         bottoni.Add((L.T("Annulla"), Risposta.Annulla));
         return new DomandaWindow(testo, bottoni).ShowDialog<Risposta>(_finestra);
