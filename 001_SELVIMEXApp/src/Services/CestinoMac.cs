@@ -50,20 +50,20 @@ public static class CestinoMac
         {
             nint testo = Invia(objc_getClass("NSString"), sel_registerName("stringWithUTF8String:"), percorso);
             nint url = Invia(objc_getClass("NSURL"), sel_registerName("fileURLWithPath:"), testo);
-            nint file = Invia(objc_getClass("NSFileManager"), sel_registerName("defaultManager"));
+            nint gestore = Invia(objc_getClass("NSFileManager"), sel_registerName("defaultManager"));
             // A zero pointer is passed for resultingItemURL because the new location is not
             // needed.
-            if (Invia(file, sel_registerName("trashItemAtURL:resultingItemURL:error:"), url, nint.Zero, out var errore) != 0)
+            if (Invia(gestore, sel_registerName("trashItemAtURL:resultingItemURL:error:"), url, nint.Zero, out var errore) != 0)
             {
                 return;
             }
 
             // errore is read only when the call fails. Without a description, the fallback message
             // with the path is used.
-            var dove = Invia(errore, sel_registerName("localizedDescription"));
+            var descrizione = Invia(errore, sel_registerName("localizedDescription"));
             // The UTF-8 text is copied into a managed string before the pool is drained, since the
             // pool owns the pointer.
-            var messaggio = dove == nint.Zero ? null : Marshal.PtrToStringUTF8(Invia(dove, sel_registerName("UTF8String")));
+            var messaggio = descrizione == nint.Zero ? null : Marshal.PtrToStringUTF8(Invia(descrizione, sel_registerName("UTF8String")));
             throw new IOException(messaggio ?? "Cestino: " + percorso);
         }
         finally
