@@ -87,11 +87,11 @@ public static class CestinoLinux
         var info = Directory.CreateDirectory(Path.Combine(cestino, "info")).FullName;
         var nome = Path.GetFileName(percorso);
         var chiave = nome;
-        FileStream info_trashinfo = null!;
-        int progress;
+        FileStream trashinfo = null!;
+        int numero;
         // A free name is looked for with a numbered suffix. If "song.mp3" is taken, the next tries
         // are "song.2.mp3", "song.3.mp3" and so on, up to a cap of 10000.
-        for (progress = 2; info_trashinfo == null; progress++)
+        for (numero = 2; trashinfo == null; numero++)
         {
             // Il .trashinfo creato in esclusiva riserva il nome.
             var destinazione = Path.Combine(files, chiave);
@@ -101,7 +101,7 @@ public static class CestinoLinux
                 {
                     // CreateNew fails if the file already exists, so creating the .trashinfo also
                     // reserves the name against other processes.
-                    info_trashinfo = new FileStream(Path.Combine(info, chiave + ".trashinfo"), FileMode.CreateNew, FileAccess.Write);
+                    trashinfo = new FileStream(Path.Combine(info, chiave + ".trashinfo"), FileMode.CreateNew, FileAccess.Write);
                 }
                 catch (IOException) when (File.Exists(Path.Combine(info, chiave + ".trashinfo")))
                 {
@@ -109,23 +109,23 @@ public static class CestinoLinux
                 }
             }
 
-            if (info_trashinfo == null)
+            if (trashinfo == null)
             {
-                chiave = $"{Path.GetFileNameWithoutExtension(nome)}.{progress}{Path.GetExtension(nome)}";
+                chiave = $"{Path.GetFileNameWithoutExtension(nome)}.{numero}{Path.GetExtension(nome)}";
             }
-            if (progress > 10000) throw new IOException("Cestino: nessun nome libero per " + nome);
+            if (numero > 10000) throw new IOException("Cestino: nessun nome libero per " + nome);
         }
 
-        var baseTxt = Path.Combine(info, chiave + ".trashinfo");
+        var percorsoTrashinfo = Path.Combine(info, chiave + ".trashinfo");
         // The .trashinfo is written and closed before the item is moved.
-        using (info_trashinfo)
+        using (trashinfo)
         {
             var dati = new StringBuilder()
                 .Append("[Trash Info]\n")
                 .Append("Path=").Append(Codifica(percorso)).Append('\n')
                 .Append("DeletionDate=").Append(DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture)).Append('\n');
             var contenuto = Encoding.UTF8.GetBytes(dati.ToString());
-            info_trashinfo.Write(contenuto);
+            trashinfo.Write(contenuto);
         }
 
         try
@@ -144,7 +144,7 @@ public static class CestinoLinux
         {
             // A failed move would leave an entry with no file behind it, so that entry is removed
             // before the error is rethrown.
-            File.Delete(baseTxt); // Si toglie anche il .trashinfo orfano se lo spostamento non riesce.
+            File.Delete(percorsoTrashinfo); // Si toglie anche il .trashinfo orfano se lo spostamento non riesce.
             throw;
         }
     }
