@@ -105,17 +105,17 @@ public sealed class Aggiornamenti
                 return;
             }
 
-            // aUrl set to true means "stop here". The user declined the update, or declined to
+            // rinuncia set to true means "stop here". The user declined the update, or declined to
             // abandon the current work. The abandon question is asked only after a yes to the
             // update.
-            var aUrl = !(await dialoghi.Chiedi(
+            var rinuncia = !(await dialoghi.Chiedi(
                 L.T("È disponibile LanviLix {0}. Scaricarlo e installarlo adesso? Il programma si chiuderà durante l’aggiornamento.", testoAnnuncio),
                 L.T("Scarica e installa")) == Risposta.Si);
-            if (!aUrl)
+            if (!rinuncia)
             {
-                aUrl = !await confermaAbbandono();
+                rinuncia = !await confermaAbbandono();
             }
-            if (aUrl) return;
+            if (rinuncia) return;
             await ScaricaEInstalla(a);
         }
         finally
