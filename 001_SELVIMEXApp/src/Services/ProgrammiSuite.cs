@@ -10,7 +10,7 @@ public sealed record ProgrammaSuite(string Nome, string AppId, string[] Exe, str
     public bool Apre(string file) => Estensioni.Length == 0 || Estensioni.Contains(Path.GetExtension(file), StringComparer.OrdinalIgnoreCase);
 
     /// <summary>La pagina per installarlo.</summary>
-    public string Indirizzo => "https://karaoke-suite.example/" + Pagina;
+    public string Indirizzo => "https://" + ProgrammiSuite.Sito + "/" + Pagina;
 }
 
 /// <summary>I programmi della suite: li apriamo noi, quando serve lui.</summary>
