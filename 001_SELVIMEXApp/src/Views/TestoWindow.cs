@@ -2,7 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using IT = SELVIMEX.Core.I18n.L;
+using SELVIMEX.Core.I18n;
 
 namespace SELVIMEX.App.Views;
 
@@ -22,11 +22,11 @@ public sealed class TestoWindow : Window
         _casella = new TextBox { Text = valore };
 
         // IsDefault makes Enter confirm, and IsCancel on the other button makes Escape cancel.
-        var ok = new Button { Content = IT.T("OK"), IsDefault = true, MinWidth = 90 }; ok.Classes.Add("Primario");
+        var ok = new Button { Content = L.T("OK"), IsDefault = true, MinWidth = 90 }; ok.Classes.Add("Primario");
         // Confirming never returns null, even if the box was cleared, so callers can tell
         // confirming apart from cancelling (null).
         ok.Click += (_, _) => Close(_casella.Text ?? "");
-        var annulla = new Button { Content = IT.T("Annulla"), IsCancel = true, MinWidth = 90 };
+        var annulla = new Button { Content = L.T("Annulla"), IsCancel = true, MinWidth = 90 };
         annulla.Click += (_, _) => Close(null);
 
         Content = new StackPanel
