@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Media;
+using SELVIMEX.App.ViewModels;
 
 namespace SELVIMEX.App.Views;
 
@@ -14,10 +15,10 @@ namespace SELVIMEX.App.Views;
 public sealed class MisuratoreControl : Control
 {
     public static readonly StyledProperty<double> LivelloProperty =
-        AvaloniaProperty.Register<MisuratoreControl, double>(nameof(Livello), -60.0);
+        AvaloniaProperty.Register<MisuratoreControl, double>(nameof(Livello), Misuratore.Minimo);
 
     public static readonly StyledProperty<double> TenutaProperty =
-        AvaloniaProperty.Register<MisuratoreControl, double>(nameof(Tenuta), -60.0);
+        AvaloniaProperty.Register<MisuratoreControl, double>(nameof(Tenuta), Misuratore.Minimo);
 
     public static readonly StyledProperty<bool> SaturatoProperty =
         AvaloniaProperty.Register<MisuratoreControl, bool>(nameof(Saturato), defaultBindingMode: BindingMode.TwoWay);
@@ -54,7 +55,7 @@ public sealed class MisuratoreControl : Control
     /// This maps -60..+6 dB linearly from the bottom up to just below the clip strip. With a height
     /// of 70, 0 dB lands at 4 + 66 × 6/66 = 10. Values outside the range are clamped.
     /// </summary>
-    private double Y(double db) => Spia + (Bounds.Height - Spia) * (1.0 - (Math.Clamp(db, -60, 6) + 60) / 66);
+    private double Y(double db) => Spia + (Bounds.Height - Spia) * (1.0 - (Math.Clamp(db, Misuratore.Minimo, Misuratore.Massimo) - Misuratore.Minimo) / (Misuratore.Massimo - Misuratore.Minimo));
 
     private IBrush Pennello(string chiave, IBrush riserva) =>
         this.TryFindResource(chiave, ActualThemeVariant, out var v) && v is IBrush b ? b : riserva;
@@ -75,7 +76,7 @@ public sealed class MisuratoreControl : Control
         var b = new Rect(Bounds.Size);
         ctx.FillRectangle(Pennello("Bg", Brushes.Black), b, 0);
         var livello = Y(Livello);
-        if (Livello > -60)
+        if (Livello > Misuratore.Minimo)
         {
             var yGiallo = Y(-12);
             var yRosso = Y(0);
@@ -91,7 +92,7 @@ public sealed class MisuratoreControl : Control
                 ctx.FillRectangle(Pennello("Err", Brushes.Red), new Rect(0, livello, b.Width, yRosso - livello), 0);
         }
         // The hold tick is 2 px tall, centred on its level, and coloured by the zone it falls in.
-        if (Tenuta > -60)
+        if (Tenuta > Misuratore.Minimo)
             ctx.FillRectangle(Colore(Tenuta), new Rect(0, Y(Tenuta) - 1, b.Width, 2), 0);
         // tacca di 0 dBFS
         ctx.DrawLine(new Pen(Pennello("InkFaint", Brushes.Gray)), new Point(0, Y(0) + 0.5), new Point(b.Width, Y(0) + 0.5));
