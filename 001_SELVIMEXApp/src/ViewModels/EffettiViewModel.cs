@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using SELVIMEX.App.Services;
 using SELVIMEX.Core.Effetti;
 using SELVIMEX.Core.Progetti;
-using I = SELVIMEX.Core.I18n.L;
+using SELVIMEX.Core.I18n;
 
 namespace SELVIMEX.App.ViewModels;
 
@@ -83,7 +83,7 @@ public sealed partial class EffettiViewModel : ObservableObject
         // The shared reverb row is added only if there is a project and at least one voice, so an
         // empty project leaves the panel empty (Vuoto).
         if (_g.Progetto is not null && _g.Voci.Count > 0)
-            Bersagli.Add(new BersaglioEffetti(I.T("Riverbero comune"), null, Pennello("#9A9184")));
+            Bersagli.Add(new BersaglioEffetti(L.T("Riverbero comune"), null, Pennello("#9A9184")));
         // Setting Bersaglio already runs Rileggi through OnBersaglioChanged. The explicit call
         // below also covers the case where the selection has not changed.
         Bersaglio = Bersagli.FirstOrDefault();
@@ -209,7 +209,7 @@ public sealed partial class EffettiViewModel : ObservableObject
     /// <summary>La riga piccola sotto l'elenco: segnala quando le regolazioni non sono più quelle del preset.</summary>
     public string NotaPreset =>
         Traccia is { Effetti: not null } t && _g.RegolataAMano(t)
-            ? I.T("Regolato a mano")
+            ? L.T("Regolato a mano")
             : "";
 
     /// <summary>
@@ -239,20 +239,20 @@ public sealed partial class EffettiViewModel : ObservableObject
         // ("user:" prefix). A stock preset starts from an empty name.
         var iniziale = id.StartsWith("user:", StringComparison.Ordinal)
             ? id["user:".Length..] : "";
-        var nome = (await _dialoghi.ChiediTesto(I.T("Nome del preset"), iniziale))?.Trim();
+        var nome = (await _dialoghi.ChiediTesto(L.T("Nome del preset"), iniziale))?.Trim();
         // An empty or blank name, or a cancelled dialog, saves nothing.
         if (string.IsNullOrEmpty(nome)) return;
         if (GestoreEffetti.NomeDiSerie(nome))
         {
-            await _dialoghi.Avvisa(I.T("C'è già un preset di serie con questo nome: scegline un altro."));
+            await _dialoghi.Avvisa(L.T("C'è già un preset di serie con questo nome: scegline un altro."));
             return;
         }
         // Saving under the preset's own name overwrites without asking; only another existing name
         // needs confirmation.
         if (_g.EsistePreset(nome) && nome != iniziale
             && await _dialoghi.Chiedi(
-                I.T("Il preset \"{0}\" c'è già. Lo sostituisco?", nome),
-                I.T("Sostituisci")) != Risposta.Si)
+                L.T("Il preset \"{0}\" c'è già. Lo sostituisco?", nome),
+                L.T("Sostituisci")) != Risposta.Si)
             return;
         _g.SalvaPreset(t, nome);
     }
@@ -271,8 +271,8 @@ public sealed partial class EffettiViewModel : ObservableObject
         // The name shown in the dialog is the id without the "user:" prefix.
         var nome = id["user:".Length..];
         if (await _dialoghi.Chiedi(
-                I.T("Elimino il preset \"{0}\"? Le regolazioni attuali restano.", nome),
-                I.T("Elimina")) != Risposta.Si) return;
+                L.T("Elimino il preset \"{0}\"? Le regolazioni attuali restano.", nome),
+                L.T("Elimina")) != Risposta.Si) return;
         _g.EliminaPreset(id);
     }
 
@@ -334,10 +334,10 @@ public sealed partial class EffettiViewModel : ObservableObject
         Traccia is { } t && !_g.InAnalisi(t) && _g.Analisi(t) is { } a
         ? (a.Rumore is not null || !(Pulizia.RiduzioneRumore > 0)
             ? ""
-            : I.T("Nessun tratto silenzioso: il rumore di fondo non si può misurare."))
+            : L.T("Nessun tratto silenzioso: il rumore di fondo non si può misurare."))
         : (Traccia is { } t2 && _g.InAnalisi(t2)
-            ? I.T("Analisi della voce in corso…")
-            : (Traccia is null ? "" : I.T("La voce non si può analizzare: la pulizia non c'è.")));
+            ? L.T("Analisi della voce in corso…")
+            : (Traccia is null ? "" : L.T("La voce non si può analizzare: la pulizia non c'è.")));
 
     // ------------------------------------------------------------------ riverbero comune
 
@@ -417,42 +417,42 @@ public sealed partial class EffettiViewModel : ObservableObject
         var c = System.Globalization.CultureInfo.CurrentCulture;
         ParametriIntonazione =
         [
-            new(I.T("Correzione"), 0, 100, 1, v => v == 0 ? I.T("Spenta") : ParametroViewModel.Percento(v),
+            new(L.T("Correzione"), 0, 100, 1, v => v == 0 ? L.T("Spenta") : ParametroViewModel.Percento(v),
                 () => Intonazione.Forza,
                 v => CambiaIntonazione(i => i.Forza = v, "forza"),
-                I.T("Porta la voce sulle note della melodia del brano: quanta parte della stonatura si toglie."),
+                L.T("Porta la voce sulle note della melodia del brano: quanta parte della stonatura si toglie."),
                 new CorrezioneIntonazione().Forza),
-            new(I.T("Velocità"), 0, 500, 5, v => v == 0 ? I.T("Di colpo") : ParametroViewModel.Ms(v),
+            new(L.T("Velocità"), 0, 500, 5, v => v == 0 ? L.T("Di colpo") : ParametroViewModel.Ms(v),
                 () => Intonazione.VelocitaMs,
                 v => CambiaIntonazione(i => i.VelocitaMs = v, "velocita"),
-                I.T("Quanto ci mette la correzione a raggiungere la nota: lenta lascia scivolate e vibrato, di colpo fa l'effetto robotico."),
+                L.T("Quanto ci mette la correzione a raggiungere la nota: lenta lascia scivolate e vibrato, di colpo fa l'effetto robotico."),
                 new CorrezioneIntonazione().VelocitaMs)
         ];
         ParametriPulizia =
         [
-            new(I.T("Riduzione del rumore"), 0, 100, 1, v => v == 0 ? I.T("Spenta") : ParametroViewModel.Percento(v),
+            new(L.T("Riduzione del rumore"), 0, 100, 1, v => v == 0 ? L.T("Spenta") : ParametroViewModel.Percento(v),
                 () => Pulizia.RiduzioneRumore, v => CambiaPulizia(p => p.RiduzioneRumore = v, "rumore"),
-                I.T("Abbassa il fruscio e il rumore di fondo, misurati nei tratti silenziosi della traccia."),
+                L.T("Abbassa il fruscio e il rumore di fondo, misurati nei tratti silenziosi della traccia."),
                 PuliziaVoce.DiSerie().RiduzioneRumore),
-            new(I.T("Silenzio fuori dal canto"), 0, 60, 1, v => v == 0 ? I.T("Spento") : ParametroViewModel.Db(-v),
+            new(L.T("Silenzio fuori dal canto"), 0, 60, 1, v => v == 0 ? L.T("Spento") : ParametroViewModel.Db(-v),
                 () => Pulizia.FuoriDalCantoDb, v => CambiaPulizia(p => p.FuoriDalCantoDb = v, "fuori"),
-                I.T("Abbassa la traccia dove non si canta: chiacchiere, rumori e la base che rientra nel microfono."),
+                L.T("Abbassa la traccia dove non si canta: chiacchiere, rumori e la base che rientra nel microfono."),
                 PuliziaVoce.DiSerie().FuoriDalCantoDb),
-            new(I.T("Silenzio fuori dal testo"), 0, 60, 1, v => v == 0 ? I.T("Spento") : ParametroViewModel.Db(-v),
+            new(L.T("Silenzio fuori dal testo"), 0, 60, 1, v => v == 0 ? L.T("Spento") : ParametroViewModel.Db(-v),
                 () => Pulizia.FuoriDalTestoDb, v => CambiaPulizia(p => p.FuoriDalTestoDb = v, "testo"),
-                I.T("Abbassa la traccia fuori dalle righe del testo che canta questa voce: negli stacchi e, nei duetti, nelle righe degli altri."),
+                L.T("Abbassa la traccia fuori dalle righe del testo che canta questa voce: negli stacchi e, nei duetti, nelle righe degli altri."),
                 PuliziaVoce.DiSerie().FuoriDalTestoDb),
-            new(I.T("Respiri"), 0, 30, 1, v => v == 0 ? I.T("Come sono") : ParametroViewModel.Db(-v),
+            new(L.T("Respiri"), 0, 30, 1, v => v == 0 ? L.T("Come sono") : ParametroViewModel.Db(-v),
                 () => Pulizia.RespiriDb, v => CambiaPulizia(p => p.RespiriDb = v, "respiri"),
-                I.T("Abbassa i respiri fra una frase e l'altra."),
+                L.T("Abbassa i respiri fra una frase e l'altra."),
                 PuliziaVoce.DiSerie().RespiriDb),
-            new(I.T("Livellamento"), 0, 12, 1, v => v == 0 ? I.T("Spento") : "± " + v.ToString("0", c) + " dB",
+            new(L.T("Livellamento"), 0, 12, 1, v => v == 0 ? L.T("Spento") : "± " + v.ToString("0", c) + " dB",
                 () => Pulizia.LivellamentoDb, v => CambiaPulizia(p => p.LivellamentoDb = v, "livella"),
-                I.T("Porta le frasi piano e quelle forti allo stesso livello, seguendo la base, senza schiacciare la voce."),
+                L.T("Porta le frasi piano e quelle forti allo stesso livello, seguendo la base, senza schiacciare la voce."),
                 PuliziaVoce.DiSerie().LivellamentoDb)
         ];
         // Quanto della voce va al riverbero comune; al minimo non ne va niente.
-        Mandata = new(I.T("Mandata al riverbero comune"), -60, 6, 0.5, v => v <= -60 ? I.T("Niente") : ParametroViewModel.Db(v),
+        Mandata = new(L.T("Mandata al riverbero comune"), -60, 6, 0.5, v => v <= -60 ? L.T("Niente") : ParametroViewModel.Db(v),
             () => Traccia?.MandataDb ?? 0,
             v => {
                 var t = Traccia;
@@ -464,152 +464,152 @@ public sealed partial class EffettiViewModel : ObservableObject
             }, default, 0);
 
         // --- Ripulitura vocale ---
-        var gate = Modulo(I.T("Gate"), I.T("Chiude il microfono quando non si canta: niente rumore della sala fra una strofa e l'altra."),
+        var gate = Modulo(L.T("Gate"), L.T("Chiude il microfono quando non si canta: niente rumore della sala fra una strofa e l'altra."),
             s => s.Gate.On, (s, v) => s.Gate.On = v);
-        gate.Parametri.Add(P(I.T("Soglia"), -80, -20, 1, ParametroViewModel.Db,
+        gate.Parametri.Add(P(L.T("Soglia"), -80, -20, 1, ParametroViewModel.Db,
             s => s.Gate.ThresholdDb, (s, v) => s.Gate.ThresholdDb = v));
-        gate.Parametri.Add(P(I.T("Rilascio"), 20, 1000, 10, ParametroViewModel.Ms,
+        gate.Parametri.Add(P(L.T("Rilascio"), 20, 1000, 10, ParametroViewModel.Ms,
             s => s.Gate.ReleaseMs, (s, v) => s.Gate.ReleaseMs = v));
 
-        var eq = Modulo(I.T("Equalizzatore"), I.T("Taglio dei bassi (colpi e rimbombo del microfono), bassi, medi e presenza."),
+        var eq = Modulo(L.T("Equalizzatore"), L.T("Taglio dei bassi (colpi e rimbombo del microfono), bassi, medi e presenza."),
             s => s.Eq.On, (s, v) => s.Eq.On = v);
-        eq.Parametri.Add(P(I.T("Taglio dei bassi"), 20, 300, 5, ParametroViewModel.Hz,
+        eq.Parametri.Add(P(L.T("Taglio dei bassi"), 20, 300, 5, ParametroViewModel.Hz,
             s => s.Eq.LowCutHz, (s, v) => s.Eq.LowCutHz = v));
-        eq.Parametri.Add(P(I.T("Bassi"), -12, 12, 0.5, ParametroViewModel.Db,
+        eq.Parametri.Add(P(L.T("Bassi"), -12, 12, 0.5, ParametroViewModel.Db,
             s => s.Eq.LowDb, (s, v) => s.Eq.LowDb = v));
-        eq.Parametri.Add(P(I.T("Medi"), -12, 12, 0.5, ParametroViewModel.Db,
+        eq.Parametri.Add(P(L.T("Medi"), -12, 12, 0.5, ParametroViewModel.Db,
             s => s.Eq.MidDb, (s, v) => s.Eq.MidDb = v));
-        eq.Parametri.Add(P(I.T("Frequenza dei medi"), 200, 5000, 50, ParametroViewModel.Hz,
+        eq.Parametri.Add(P(L.T("Frequenza dei medi"), 200, 5000, 50, ParametroViewModel.Hz,
             s => s.Eq.MidHz, (s, v) => s.Eq.MidHz = v));
-        eq.Parametri.Add(P(I.T("Presenza e acuti"), -12, 12, 0.5, ParametroViewModel.Db,
+        eq.Parametri.Add(P(L.T("Presenza e acuti"), -12, 12, 0.5, ParametroViewModel.Db,
             s => s.Eq.HighDb, (s, v) => s.Eq.HighDb = v));
 
-        var compressore = Modulo(I.T("Compressore"), I.T("Tiene la voce a un livello costante: le note forti non coprono la base, quelle piano si sentono."),
+        var compressore = Modulo(L.T("Compressore"), L.T("Tiene la voce a un livello costante: le note forti non coprono la base, quelle piano si sentono."),
             s => s.Compressor.On, (s, v) => s.Compressor.On = v);
-        compressore.Parametri.Add(P(I.T("Soglia"), -50, 0, 1, ParametroViewModel.Db,
+        compressore.Parametri.Add(P(L.T("Soglia"), -50, 0, 1, ParametroViewModel.Db,
             s => s.Compressor.ThresholdDb, (s, v) => s.Compressor.ThresholdDb = v));
-        compressore.Parametri.Add(P(I.T("Rapporto"), 1, 20, 0.5, v => v.ToString("0.#", c) + ":1",
+        compressore.Parametri.Add(P(L.T("Rapporto"), 1, 20, 0.5, v => v.ToString("0.#", c) + ":1",
             s => s.Compressor.Ratio, (s, v) => s.Compressor.Ratio = v));
-        compressore.Parametri.Add(P(I.T("Attacco"), 1, 100, 1, ParametroViewModel.Ms,
+        compressore.Parametri.Add(P(L.T("Attacco"), 1, 100, 1, ParametroViewModel.Ms,
             s => s.Compressor.AttackMs, (s, v) => s.Compressor.AttackMs = v));
-        compressore.Parametri.Add(P(I.T("Rilascio"), 20, 1000, 10, ParametroViewModel.Ms,
+        compressore.Parametri.Add(P(L.T("Rilascio"), 20, 1000, 10, ParametroViewModel.Ms,
             s => s.Compressor.ReleaseMs, (s, v) => s.Compressor.ReleaseMs = v));
-        compressore.Parametri.Add(P(I.T("Guadagno"), 0, 24, 0.5, ParametroViewModel.Db,
+        compressore.Parametri.Add(P(L.T("Guadagno"), 0, 24, 0.5, ParametroViewModel.Db,
             s => s.Compressor.MakeupDb, (s, v) => s.Compressor.MakeupDb = v));
 
-        var deEsser = Modulo(I.T("De-esser"), I.T("Ammorbidisce le \"s\" e le \"z\" troppo taglienti."),
+        var deEsser = Modulo(L.T("De-esser"), L.T("Ammorbidisce le \"s\" e le \"z\" troppo taglienti."),
             s => s.DeEsser.On, (s, v) => s.DeEsser.On = v);
-        deEsser.Parametri.Add(P(I.T("Frequenza"), 3000, 10000, 100, ParametroViewModel.Hz,
+        deEsser.Parametri.Add(P(L.T("Frequenza"), 3000, 10000, 100, ParametroViewModel.Hz,
             s => s.DeEsser.FrequencyHz, (s, v) => s.DeEsser.FrequencyHz = v));
-        deEsser.Parametri.Add(P(I.T("Quantità"), 0, 100, 1, ParametroViewModel.Percento,
+        deEsser.Parametri.Add(P(L.T("Quantità"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.DeEsser.Amount, (s, v) => s.DeEsser.Amount = v));
 
         // --- Auto-Tune ---
-        var tune = Modulo("Auto-Tune", I.T("Porta la voce sulla nota giusta della scala. Velocità 0 = effetto robotico."),
+        var tune = Modulo("Auto-Tune", L.T("Porta la voce sulla nota giusta della scala. Velocità 0 = effetto robotico."),
             s => s.AutoTune.On, (s, v) => s.AutoTune.On = v);
         // The tonic options use invariant-culture strings "0".."11", and the read and the
         // int.Parse use the same culture, so the selected value always matches an option whatever
         // language is in use.
-        tune.Scelte.Add(new SceltaViewModel(I.T("Tonica"),
+        tune.Scelte.Add(new SceltaViewModel(L.T("Tonica"),
             [.. Enumerable.Range(0, 12).Select(n =>
                 new Opzione(n.ToString(System.Globalization.CultureInfo.InvariantCulture), NomeNota(n)))],
             () => Voce.AutoTune.Key.ToString(System.Globalization.CultureInfo.InvariantCulture),
             v => Cambia(s => s.AutoTune.Key = int.Parse(v, System.Globalization.CultureInfo.InvariantCulture), "tonica")));
-        tune.Scelte.Add(new SceltaViewModel(I.T("Scala"), [.. Scales.All.Select(id => new Opzione(id, NomeScala(id)))],
+        tune.Scelte.Add(new SceltaViewModel(L.T("Scala"), [.. Scales.All.Select(id => new Opzione(id, NomeScala(id)))],
             () => Voce.AutoTune.Scale, v => Cambia(s => s.AutoTune.Scale = v, "scala")));
-        tune.Scelte.Add(new SceltaViewModel(I.T("Voce"), [.. VoiceTypes.All.Select(id => new Opzione(id, NomeVoce(id)))],
+        tune.Scelte.Add(new SceltaViewModel(L.T("Voce"), [.. VoiceTypes.All.Select(id => new Opzione(id, NomeVoce(id)))],
             () => Voce.AutoTune.Voice, v => Cambia(s => s.AutoTune.Voice = v, "tipo di voce")));
-        tune.Parametri.Add(P(I.T("Velocità di correzione"), 0, 400, 5, ParametroViewModel.Ms,
+        tune.Parametri.Add(P(L.T("Velocità di correzione"), 0, 400, 5, ParametroViewModel.Ms,
             s => s.AutoTune.SpeedMs, (s, v) => s.AutoTune.SpeedMs = v));
-        tune.Parametri.Add(P(I.T("Umanizzazione"), 0, 100, 1, ParametroViewModel.Percento,
+        tune.Parametri.Add(P(L.T("Umanizzazione"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.AutoTune.Humanize, (s, v) => s.AutoTune.Humanize = v));
-        tune.Parametri.Add(P(I.T("Quantità"), 0, 100, 1, ParametroViewModel.Percento,
+        tune.Parametri.Add(P(L.T("Quantità"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.AutoTune.Amount, (s, v) => s.AutoTune.Amount = v));
-        tune.Parametri.Add(P(I.T("Trasposizione"), -12, 12, 1, v => v.ToString("+0;-0;0", c),
+        tune.Parametri.Add(P(L.T("Trasposizione"), -12, 12, 1, v => v.ToString("+0;-0;0", c),
             s => s.AutoTune.Transpose, (s, v) => s.AutoTune.Transpose = (int)Math.Round(v)));
-        tune.Parametri.Add(P(I.T("Intonazione del La"), 430, 450, 1, v => v.ToString("0", c) + " Hz",
+        tune.Parametri.Add(P(L.T("Intonazione del La"), 430, 450, 1, v => v.ToString("0", c) + " Hz",
             s => s.AutoTune.ReferenceHz, (s, v) => s.AutoTune.ReferenceHz = v));
-        tune.Parametri.Add(P(I.T("Vibrato"), 0, 100, 5, v => v.ToString("0", c) + " cent",
+        tune.Parametri.Add(P(L.T("Vibrato"), 0, 100, 5, v => v.ToString("0", c) + " cent",
             s => s.AutoTune.VibratoCents, (s, v) => s.AutoTune.VibratoCents = v));
-        tune.Parametri.Add(P(I.T("Velocità del vibrato"), 2, 8, 0.5, v => v.ToString("0.0", c) + " Hz",
+        tune.Parametri.Add(P(L.T("Velocità del vibrato"), 2, 8, 0.5, v => v.ToString("0.0", c) + " Hz",
             s => s.AutoTune.VibratoHz, (s, v) => s.AutoTune.VibratoHz = v));
-        tune.Interruttori.Add(new InterruttoreViewModel(I.T("La scala segue la tonalità del brano in sala"),
+        tune.Interruttori.Add(new InterruttoreViewModel(L.T("La scala segue la tonalità del brano in sala"),
             () => Voce.AutoTune.FollowSong, v => Cambia(s => s.AutoTune.FollowSong = v, "segui")));
 
         // --- Cambio voce ---
-        var cambio = Modulo(I.T("Cambio voce"), I.T("Voce più acuta o più grave e un carattere: robot, alieno, radio, telefono, megafono, distorsione."),
+        var cambio = Modulo(L.T("Cambio voce"), L.T("Voce più acuta o più grave e un carattere: robot, alieno, radio, telefono, megafono, distorsione."),
             s => s.Changer.On, (s, v) => s.Changer.On = v);
-        cambio.Scelte.Add(new SceltaViewModel(I.T("Carattere"), [.. VoiceCharacters.All.Select(id => new Opzione(id, NomeCarattere(id)))],
+        cambio.Scelte.Add(new SceltaViewModel(L.T("Carattere"), [.. VoiceCharacters.All.Select(id => new Opzione(id, NomeCarattere(id)))],
             () => Voce.Changer.Character, v => Cambia(s => s.Changer.Character = v, "carattere")));
-        cambio.Parametri.Add(P(I.T("Semitoni"), -12, 12, 1, v => v.ToString("+0;-0;0", c),
+        cambio.Parametri.Add(P(L.T("Semitoni"), -12, 12, 1, v => v.ToString("+0;-0;0", c),
             s => s.Changer.Semitones, (s, v) => s.Changer.Semitones = (int)Math.Round(v)));
-        cambio.Parametri.Add(P(I.T("Fine"), -50, 50, 1, v => v.ToString("+0;-0;0", c) + " cent",
+        cambio.Parametri.Add(P(L.T("Fine"), -50, 50, 1, v => v.ToString("+0;-0;0", c) + " cent",
             s => s.Changer.Cents, (s, v) => s.Changer.Cents = v));
-        cambio.Parametri.Add(P(I.T("Frequenza del robot"), 30, 300, 1, ParametroViewModel.Hz,
+        cambio.Parametri.Add(P(L.T("Frequenza del robot"), 30, 300, 1, ParametroViewModel.Hz,
             s => s.Changer.RobotHz, (s, v) => s.Changer.RobotHz = v));
-        cambio.Parametri.Add(P(I.T("Intensità"), 0, 100, 1, ParametroViewModel.Percento,
+        cambio.Parametri.Add(P(L.T("Intensità"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.Changer.Intensity, (s, v) => s.Changer.Intensity = v));
 
         // --- Armonizzatore ---
-        var arm = Modulo(I.T("Armonizzatore"), I.T("Fino a due voci in più che cantano con te, a una terza, una quinta o un'ottava."),
+        var arm = Modulo(L.T("Armonizzatore"), L.T("Fino a due voci in più che cantano con te, a una terza, una quinta o un'ottava."),
             s => s.Harmonizer.On, (s, v) => s.Harmonizer.On = v);
-        arm.Parametri.Add(P(I.T("Voce 1: intervallo"), -12, 12, 1, Intervallo,
+        arm.Parametri.Add(P(L.T("Voce 1: intervallo"), -12, 12, 1, Intervallo,
             s => s.Harmonizer.Interval1, (s, v) => s.Harmonizer.Interval1 = (int)Math.Round(v)));
-        arm.Parametri.Add(P(I.T("Voce 1: volume"), 0, 100, 1, ParametroViewModel.Percento,
+        arm.Parametri.Add(P(L.T("Voce 1: volume"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.Harmonizer.Level1, (s, v) => s.Harmonizer.Level1 = v));
-        arm.Parametri.Add(P(I.T("Voce 1: panorama"), -100, 100, 5, ParametroViewModel.Pan,
+        arm.Parametri.Add(P(L.T("Voce 1: panorama"), -100, 100, 5, ParametroViewModel.Pan,
             s => s.Harmonizer.Pan1, (s, v) => s.Harmonizer.Pan1 = v));
-        arm.Parametri.Add(P(I.T("Voce 2: intervallo"), -12, 12, 1, Intervallo,
+        arm.Parametri.Add(P(L.T("Voce 2: intervallo"), -12, 12, 1, Intervallo,
             s => s.Harmonizer.Interval2, (s, v) => s.Harmonizer.Interval2 = (int)Math.Round(v)));
-        arm.Parametri.Add(P(I.T("Voce 2: volume"), 0, 100, 1, ParametroViewModel.Percento,
+        arm.Parametri.Add(P(L.T("Voce 2: volume"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.Harmonizer.Level2, (s, v) => s.Harmonizer.Level2 = v));
-        arm.Parametri.Add(P(I.T("Voce 2: panorama"), -100, 100, 5, ParametroViewModel.Pan,
+        arm.Parametri.Add(P(L.T("Voce 2: panorama"), -100, 100, 5, ParametroViewModel.Pan,
             s => s.Harmonizer.Pan2, (s, v) => s.Harmonizer.Pan2 = v));
-        arm.Interruttori.Add(new InterruttoreViewModel(I.T("Sulle note della scala dell'Auto-Tune"),
+        arm.Interruttori.Add(new InterruttoreViewModel(L.T("Sulle note della scala dell'Auto-Tune"),
             () => Voce.Harmonizer.FollowScale, v => Cambia(s => s.Harmonizer.FollowScale = v, "scala armonie")));
 
         // --- Doubler ---
-        var doppio = Modulo(I.T("Raddoppio"), I.T("Come se la stessa parte fosse cantata due volte: voce più piena e larga."),
+        var doppio = Modulo(L.T("Raddoppio"), L.T("Come se la stessa parte fosse cantata due volte: voce più piena e larga."),
             s => s.Doubler.On, (s, v) => s.Doubler.On = v);
-        doppio.Parametri.Add(P(I.T("Stonatura"), 0, 30, 1, v => v.ToString("+0;-0;0", c) + " cent",
+        doppio.Parametri.Add(P(L.T("Stonatura"), 0, 30, 1, v => v.ToString("+0;-0;0", c) + " cent",
             s => s.Doubler.DetuneCents, (s, v) => s.Doubler.DetuneCents = v));
-        doppio.Parametri.Add(P(I.T("Ritardo"), 5, 40, 1, ParametroViewModel.Ms,
+        doppio.Parametri.Add(P(L.T("Ritardo"), 5, 40, 1, ParametroViewModel.Ms,
             s => s.Doubler.DelayMs, (s, v) => s.Doubler.DelayMs = v));
-        doppio.Parametri.Add(P(I.T("Apertura stereo"), 0, 100, 1, ParametroViewModel.Percento,
+        doppio.Parametri.Add(P(L.T("Apertura stereo"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.Doubler.Width, (s, v) => s.Doubler.Width = v));
-        doppio.Parametri.Add(P(I.T("Livello"), 0, 100, 1, ParametroViewModel.Percento,
+        doppio.Parametri.Add(P(L.T("Livello"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.Doubler.Level, (s, v) => s.Doubler.Level = v));
 
         // --- Chorus / Flanger ---
-        var coro = Modulo(I.T("Chorus e flanger"), I.T("Chorus: la voce si allarga. Flanger: l'effetto \"jet\" che sale e scende."),
+        var coro = Modulo(L.T("Chorus e flanger"), L.T("Chorus: la voce si allarga. Flanger: l'effetto \"jet\" che sale e scende."),
             s => s.Chorus.On, (s, v) => s.Chorus.On = v);
-        coro.Scelte.Add(new SceltaViewModel(I.T("Modo"), [new Opzione("chorus", "Chorus"), new Opzione("flanger", "Flanger")],
+        coro.Scelte.Add(new SceltaViewModel(L.T("Modo"), [new Opzione("chorus", "Chorus"), new Opzione("flanger", "Flanger")],
             () => Voce.Chorus.Mode, v => Cambia(s => s.Chorus.Mode = v, "modo")));
-        coro.Parametri.Add(P(I.T("Velocità"), 0.1, 5, 0.1, v => v.ToString("0.0", c) + " Hz",
+        coro.Parametri.Add(P(L.T("Velocità"), 0.1, 5, 0.1, v => v.ToString("0.0", c) + " Hz",
             s => s.Chorus.RateHz, (s, v) => s.Chorus.RateHz = v));
-        coro.Parametri.Add(P(I.T("Profondità"), 0, 100, 1, ParametroViewModel.Percento,
+        coro.Parametri.Add(P(L.T("Profondità"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.Chorus.Depth, (s, v) => s.Chorus.Depth = v));
-        coro.Parametri.Add(P(I.T("Ritorno (flanger)"), 0, 90, 1, ParametroViewModel.Percento,
+        coro.Parametri.Add(P(L.T("Ritorno (flanger)"), 0, 90, 1, ParametroViewModel.Percento,
             s => s.Chorus.Feedback, (s, v) => s.Chorus.Feedback = v));
-        coro.Parametri.Add(P(I.T("Livello"), 0, 100, 1, ParametroViewModel.Percento,
+        coro.Parametri.Add(P(L.T("Livello"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.Chorus.Level, (s, v) => s.Chorus.Level = v));
 
         // --- Eco ---
-        var eco = Modulo(I.T("Eco"), I.T("Ripetizioni della voce, che si spengono piano."),
+        var eco = Modulo(L.T("Eco"), L.T("Ripetizioni della voce, che si spengono piano."),
             s => s.Echo.On, (s, v) => s.Echo.On = v);
-        eco.Parametri.Add(P(I.T("Tempo"), 40, 1500, 5, ParametroViewModel.Ms,
+        eco.Parametri.Add(P(L.T("Tempo"), 40, 1500, 5, ParametroViewModel.Ms,
             s => s.Echo.TimeMs, (s, v) => s.Echo.TimeMs = v));
-        eco.Parametri.Add(P(I.T("Ripetizioni"), 0, 90, 1, ParametroViewModel.Percento,
+        eco.Parametri.Add(P(L.T("Ripetizioni"), 0, 90, 1, ParametroViewModel.Percento,
             s => s.Echo.Feedback, (s, v) => s.Echo.Feedback = v));
-        eco.Parametri.Add(P(I.T("Taglio degli acuti"), 1000, 12000, 100, ParametroViewModel.Hz,
+        eco.Parametri.Add(P(L.T("Taglio degli acuti"), 1000, 12000, 100, ParametroViewModel.Hz,
             s => s.Echo.HighCutHz, (s, v) => s.Echo.HighCutHz = v));
-        eco.Parametri.Add(P(I.T("Livello"), 0, 100, 1, ParametroViewModel.Percento,
+        eco.Parametri.Add(P(L.T("Livello"), 0, 100, 1, ParametroViewModel.Percento,
             s => s.Echo.Level, (s, v) => s.Echo.Level = v));
-        eco.Interruttori.Add(new InterruttoreViewModel(I.T("Ping-pong (sinistra e destra)"),
+        eco.Interruttori.Add(new InterruttoreViewModel(L.T("Ping-pong (sinistra e destra)"),
             () => Voce.Echo.PingPong, v => Cambia(s => s.Echo.PingPong = v, "ping-pong")));
 
         // --- Riverbero ---
-        var rv = Modulo(I.T("Riverbero"), I.T("L'ambiente intorno alla voce, da una stanza a uno stadio."),
+        var rv = Modulo(L.T("Riverbero"), L.T("L'ambiente intorno alla voce, da una stanza a uno stadio."),
             s => s.Reverb.On, (s, v) => s.Reverb.On = v);
         // The same knobs serve the voice's reverb module. Here the reset value comes from a new
         // VoiceFxSettings.
@@ -630,17 +630,17 @@ public sealed partial class EffettiViewModel : ObservableObject
     /// </summary>
     private static ManopolaRiverbero[] ManopoleRiverbero() =>
         [
-            new(I.T("Dimensione"), 0, 100, 1, ParametroViewModel.Percento,
+            new(L.T("Dimensione"), 0, 100, 1, ParametroViewModel.Percento,
                 r => r.Size, (r, v) => r.Size = v),
-            new(I.T("Smorzamento"), 0, 100, 1, ParametroViewModel.Percento,
+            new(L.T("Smorzamento"), 0, 100, 1, ParametroViewModel.Percento,
                 r => r.Damping, (r, v) => r.Damping = v),
-            new(I.T("Pre-delay"), 0, 200, 1, ParametroViewModel.Ms,
+            new(L.T("Pre-delay"), 0, 200, 1, ParametroViewModel.Ms,
                 r => r.PreDelayMs, (r, v) => r.PreDelayMs = v),
-            new(I.T("Apertura stereo"), 0, 100, 1, ParametroViewModel.Percento,
+            new(L.T("Apertura stereo"), 0, 100, 1, ParametroViewModel.Percento,
                 r => r.Width, (r, v) => r.Width = v),
-            new(I.T("Taglio dei bassi"), 20, 1000, 10, ParametroViewModel.Hz,
+            new(L.T("Taglio dei bassi"), 20, 1000, 10, ParametroViewModel.Hz,
                 r => r.LowCutHz, (r, v) => r.LowCutHz = v),
-            new(I.T("Livello"), 0, 100, 1, ParametroViewModel.Percento,
+            new(L.T("Livello"), 0, 100, 1, ParametroViewModel.Percento,
                 r => r.Level, (r, v) => r.Level = v)
         ];
 
@@ -653,19 +653,19 @@ public sealed partial class EffettiViewModel : ObservableObject
         int n = (int)Math.Round(v);
         var nome = Math.Abs(n) switch
         {
-            0 => I.T("unisono"),
-            1 => I.T("semitono"),
-            2 => I.T("seconda"),
-            3 => I.T("terza min."),
-            4 => I.T("terza"),
-            5 => I.T("quarta"),
-            6 => I.T("tritono"),
-            7 => I.T("quinta"),
-            8 => I.T("sesta min."),
-            9 => I.T("sesta"),
-            10 => I.T("settima"),
-            11 => I.T("settima magg."),
-            _ => I.T("ottava")
+            0 => L.T("unisono"),
+            1 => L.T("semitono"),
+            2 => L.T("seconda"),
+            3 => L.T("terza min."),
+            4 => L.T("terza"),
+            5 => L.T("quarta"),
+            6 => L.T("tritono"),
+            7 => L.T("quinta"),
+            8 => L.T("sesta min."),
+            9 => L.T("sesta"),
+            10 => L.T("settima"),
+            11 => L.T("settima magg."),
+            _ => L.T("ottava")
         };
         // The sign goes in front of the name only for non-zero intervals. For example, -7 gives
         // "-7 quinta" and +4 gives "+4 terza"; any size of 12 or more is called "ottava".
@@ -674,13 +674,13 @@ public sealed partial class EffettiViewModel : ObservableObject
 
     private static string NomeCarattere(string id) => id switch
     {
-        "robot" => I.T("Robot"),
-        "alien" => I.T("Alieno"),
-        "radio" => I.T("Radio"),
-        "telephone" => I.T("Telefono"),
-        "megaphone" => I.T("Megafono"),
-        "distortion" => I.T("Distorsione"),
-        _ => I.T("Nessuno")
+        "robot" => L.T("Robot"),
+        "alien" => L.T("Alieno"),
+        "radio" => L.T("Radio"),
+        "telephone" => L.T("Telefono"),
+        "megaphone" => L.T("Megafono"),
+        "distortion" => L.T("Distorsione"),
+        _ => L.T("Nessuno")
     };
 
     /// <summary>
@@ -688,9 +688,9 @@ public sealed partial class EffettiViewModel : ObservableObject
     /// </summary>
     public static string NomeNota(int n) => n switch
     {
-        0 => I.T("Do"), 1 => I.T("Do♯"), 2 => I.T("Re"), 3 => I.T("Mi♭"), 4 => I.T("Mi"),
-        5 => I.T("Fa"), 6 => I.T("Fa♯"), 7 => I.T("Sol"), 8 => I.T("La♭"), 9 => I.T("La"),
-        10 => I.T("Si♭"), _ => I.T("Si")
+        0 => L.T("Do"), 1 => L.T("Do♯"), 2 => L.T("Re"), 3 => L.T("Mi♭"), 4 => L.T("Mi"),
+        5 => L.T("Fa"), 6 => L.T("Fa♯"), 7 => L.T("Sol"), 8 => L.T("La♭"), 9 => L.T("La"),
+        10 => L.T("Si♭"), _ => L.T("Si")
     };
 
     /// <summary>
@@ -698,27 +698,27 @@ public sealed partial class EffettiViewModel : ObservableObject
     /// </summary>
     private static string NomeScala(string id) => id switch
     {
-        "chromatic" => I.T("Cromatica (tutte le note)"),
-        "major" => I.T("Maggiore"),
-        "minor" => I.T("Minore naturale"),
-        "harmonic-minor" => I.T("Minore armonica"),
-        "pentatonic-major" => I.T("Pentatonica maggiore"),
-        "pentatonic-minor" => I.T("Pentatonica minore"),
-        "blues" => I.T("Blues"),
-        "dorian" => I.T("Dorica"),
-        "mixolydian" => I.T("Misolidia"),
-        "custom" => I.T("Note scelte a mano"),
-        _ => I.T("Cromatica (tutte le note)")
+        "chromatic" => L.T("Cromatica (tutte le note)"),
+        "major" => L.T("Maggiore"),
+        "minor" => L.T("Minore naturale"),
+        "harmonic-minor" => L.T("Minore armonica"),
+        "pentatonic-major" => L.T("Pentatonica maggiore"),
+        "pentatonic-minor" => L.T("Pentatonica minore"),
+        "blues" => L.T("Blues"),
+        "dorian" => L.T("Dorica"),
+        "mixolydian" => L.T("Misolidia"),
+        "custom" => L.T("Note scelte a mano"),
+        _ => L.T("Cromatica (tutte le note)")
     };
 
     private static string NomeVoce(string id) => id switch
     {
-        "soprano" => I.T("Soprano"),
-        "alto" => I.T("Contralto"),
-        "tenor" => I.T("Tenore"),
-        "baritone" => I.T("Baritono"),
-        "bass" => I.T("Basso"),
-        _ => I.T("Qualsiasi voce")
+        "soprano" => L.T("Soprano"),
+        "alto" => L.T("Contralto"),
+        "tenor" => L.T("Tenore"),
+        "baritone" => L.T("Baritono"),
+        "bass" => L.T("Basso"),
+        _ => L.T("Qualsiasi voce")
     };
 
     // ------------------------------------------------------------------ da modello a vista
