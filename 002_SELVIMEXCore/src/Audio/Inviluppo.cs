@@ -56,7 +56,7 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
         // Il respiro: sopra il fondo, ben sotto il canto, e piatto.
         bool Respiro(int it)=>livello[it]>rumore+6&&livello[it]<canto-15&&voce.Piattezza[it]>PiattezzaRespiro;
         var canta=new bool[n];// passi cantati (non piatti)
-        var nel=new bool[n];//   passi vicini al canto, con anticipo e tenuta
+        var nelCanto=new bool[n];//   passi vicini al canto, con anticipo e tenuta
         // Step counts assume the fixed 0.01 s analysis step: 6 steps ahead, 25 behind.
         var anticipo=(int)Math.Round(AnticipoSecondi/PassoAnalisi);
         var tenuta=(int)Math.Round(TenutaSecondi/PassoAnalisi);
@@ -66,7 +66,7 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
             // steps widen the window without counting as sung.
             if(livello[it]<tipico)continue;
             canta[it]=voce.Piattezza[it]<=PiattezzaRespiro;
-            for(var j=Math.Max(0,it-anticipo);j<=Math.Min(n-1,it+tenuta);j++)nel[j]=true;
+            for(var j=Math.Max(0,it-anticipo);j<=Math.Min(n-1,it+tenuta);j++)nelCanto[j]=true;
         }
         var db=new double[n];
         if(p.FuoriDalCantoDb>0)
@@ -74,7 +74,7 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
             // A further 6 steps of margin beyond the window before attenuation starts.
             var vicino=(int)Math.Round(0.06/PassoAnalisi);
             var risalita=new bool[n];
-            for(var it=0;it<n;it++)if(nel[it])
+            for(var it=0;it<n;it++)if(nelCanto[it])
                 for(var j=Math.Max(0,it-vicino);j<=Math.Min(n-1,it+vicino);j++)risalita[j]=true;
             for(var it=0;it<n;it++)if(!risalita[it])db[it]-=p.FuoriDalCantoDb;
         }
