@@ -82,7 +82,7 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
         TracceVista = new TracceViewModel(s => Trasporto.Posizione = s)
         {
             Modificato = unione => Modificato(unione, montaggio: true),
-            RipetizioneCambiata = intervallo => _motore?.Ripeti(intervallo?.Item1, intervallo?.Item2),
+            RipetizioneCambiata = intervallo => _motore?.Ripeti(intervallo?.Da, intervallo?.A),
             ChiediTesto = (domanda, valore) => _dialoghi.ChiediTesto(domanda, valore)
         };
         Mixer = new MixerViewModel(unione => Modificato(unione), t => Effetti?.Analisi(t));
