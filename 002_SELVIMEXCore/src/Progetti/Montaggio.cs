@@ -154,7 +154,7 @@ public static class Montaggio
 
     /// <summary>Il guadagno arrotondato a un decimale, tra -60 e +24 dB, qualunque cosa ci venga scritto dentro.</summary>
     public static void ImpostaGuadagno(Clip c, double db)
-      => c.GuadagnoDb = Math.Clamp(Math.Round(double.IsFinite(db) ? db : 0, 1), -60, 24);
+      => c.GuadagnoDb = Math.Clamp(Math.Round(double.IsFinite(db) ? db : 0, 1), -60, Clip.MassimoDb);
 
     /// <summary>Un indicatore sulla linea del tempo: senza nome si numera, e non doppia un indicatore già lì
     /// (allora restituisce null).</summary>
@@ -165,10 +165,10 @@ public static class Montaggio
       if (p.Marker.Any(m => Math.Abs(m.Posizione - posizione) < 0.001)) return null;
       int n = 1;
       while (p.Marker.Any(m => m.Nome == n.ToString(CultureInfo.InvariantCulture))) n++;
-      var j = new Marker { Posizione = posizione, Nome = n.ToString(CultureInfo.InvariantCulture) };
-      p.Marker.Add(j);
+      var marker = new Marker { Posizione = posizione, Nome = n.ToString(CultureInfo.InvariantCulture) };
+      p.Marker.Add(marker);
       OrdinaMarker(p);
-      return j;
+      return marker;
     }
 
     public static void OrdinaMarker(Progetto p) => p.Marker.Sort((a, b) => a.Posizione.CompareTo(b.Posizione));

@@ -125,7 +125,7 @@ public sealed class Progetto
         {
             t.Nome = string.IsNullOrWhiteSpace(t.Nome) ? Path.GetFileNameWithoutExtension(t.File) : t.Nome;
             t.Tipo = t.Tipo is TracciaProgetto.TipoBase or TracciaProgetto.TipoCompleto ? t.Tipo : TracciaProgetto.TipoVoce;
-            t.VolumeDb = Limita(t.VolumeDb, -60, +12, 0);
+            t.VolumeDb = Limita(t.VolumeDb, Mixer.SilenzioDb, Mixer.MassimoDb, 0);
             t.Pan = Limita(t.Pan, -1, +1, 0);
             // Anything other than "#" plus six hex digits falls back to a default colour by type.
             if (t.Colore is not { Length: 7 } || t.Colore[0] != '#' || !t.Colore.Skip(1).All(char.IsAsciiHexDigit))
@@ -137,7 +137,7 @@ public sealed class Progetto
                 "#5A6580" => ColoreCompleto,
                 _ => t.Colore,
             };
-            t.MandataDb = Limita(t.MandataDb, -60, +12, 0);
+            t.MandataDb = Limita(t.MandataDb, Mixer.SilenzioDb, Mixer.MassimoDb, 0);
             // Only voice tracks carry effects; base and full tracks always lose them.
             t.Effetti = t.Tipo == TracciaProgetto.TipoVoce ? t.Effetti?.Normalize() : null;
             if (t.Clip is not null)
@@ -151,7 +151,7 @@ public sealed class Progetto
                 foreach (var c in t.Clip) c.Normalize();
             }
         }
-        MasterDb = Limita(MasterDb, -60, +12, 0);
+        MasterDb = Limita(MasterDb, Mixer.SilenzioDb, Mixer.MassimoDb, 0);
         Riverbero = (Riverbero ?? new()).Normalize();
         Mastering = (Mastering ?? new()).Normalize();
         // Any format other than mp3, including null or different casing, becomes wav.
@@ -163,7 +163,7 @@ public sealed class Progetto
         foreach (var t in Tracce)
         {
             t.Spostamento = Limita(t.Spostamento, -10, +10, 0);
-            if (t.VociTesto is < 0 or > 255) t.VociTesto = null;
+            if (t.VociTesto is < 0 or > Karaoke.Duetto.Tutte) t.VociTesto = null;
             // Le prove valgono solo per le voci.
             if (t.Tipo != TracciaProgetto.TipoVoce) t.Prove = null;
             t.Prove = t.Prove?.Where(p => p is not null && !string.IsNullOrWhiteSpace(p.Cartella)
@@ -248,7 +248,7 @@ public sealed class Progetto
             c.Muto = t.Muto;
             c.Solo = t.Solo;
             // Non-voice tracks always get a -60 dB send to the shared reverb, whatever they store.
-            c.MandataDb = t.Tipo == TracciaProgetto.TipoVoce ? t.MandataDb : -60;
+            c.MandataDb = t.Tipo == TracciaProgetto.TipoVoce ? t.MandataDb : Mixer.SilenzioDb;
         }
         mixer.MasterDb = MasterDb;
         mixer.TonalitaBrano = TonalitaBrano;
@@ -320,7 +320,7 @@ public sealed class TracciaProgetto
     public double MandataDb { get; set; }
     public EffettiTraccia? Effetti { get; set; }
 
-    /// <summary>Lo spostamento di tono della traccia, semitoni (−10...+10).</summary>
+    /// <summary>Lo spostamento della traccia nel tempo, in secondi (−10...+10).</summary>
     public double Spostamento { get; set; }
 
     public int? VociTesto { get; set; }
