@@ -28,7 +28,7 @@ public static class AutoMix
         // Only the first base track sets the reference; with no base or too little signal, the
         // loudest voice becomes the target.
         var sfondo = p.Tracce.FirstOrDefault(t => t.Tipo == TracciaProgetto.TipoBase);
-        var livelloBase = sfondo is not null ? analisi(sfondo) is { } bal ? LivelloBase(bal) : null : null;
+        var livelloBase = sfondo is not null ? analisi(sfondo) is { } analisiBase ? LivelloBase(analisiBase) : null : null;
         var voci = new List<(TracciaProgetto t, double canto)>();
         // Muted voices are skipped, so they keep their level and pan and are left out of the pan
         // spread.

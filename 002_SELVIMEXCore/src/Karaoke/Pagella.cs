@@ -154,14 +154,14 @@ public static class Pagella
     {
         const double passo = AnalisiVoce.Passo;
         int n = analisi.Passi;
-        bool Libero(int i) => i >= 0 && i < n && analisi.Livello[i] >= soglia
+        bool Canta(int i) => i >= 0 && i < n && analisi.Livello[i] >= soglia
             && (curva == null || (i < curva.Passi && !float.IsNaN(curva.Semitoni[i])));
         // Starts at 8 so that singing from the very first step counts as an onset.
         int quiete = 8;
         int ultimo = -100;
         for (int i = 0; i < n; i++)
         {
-            if (!Libero(i)) { quiete++; continue; }
+            if (!Canta(i)) { quiete++; continue; }
             // With 10 ms steps, 8 quiet steps are 80 ms, a rise over 4 steps is 40 ms and 10 steps
             // from the last onset is the ten-per-second limit; the limit applies only to rises,
             // not to re-entries after a pause.

@@ -88,9 +88,9 @@ public sealed class CartellaRegistrazione
             var nome = Path.GetFileNameWithoutExtension(file);
 
             // La descrizione sa qual è la base da sempre. Il nome, per le registrazioni vecchie.
-            var base_ = descrizione?.EBase(Path.GetFileName(file)) == true
+            var eBase = descrizione?.EBase(Path.GetFileName(file)) == true
                 || nome.Equals(NomeBase, StringComparison.OrdinalIgnoreCase);
-            tracce.Add(new TracciaTrovata(file, nome, base_ ? TipoTraccia.Base : TipoTraccia.Voce));
+            tracce.Add(new TracciaTrovata(file, nome, eBase ? TipoTraccia.Base : TipoTraccia.Voce));
         }
 
         // The check comes before the full mix is added, so a folder holding only a sibling mix

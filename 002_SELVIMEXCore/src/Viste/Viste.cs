@@ -9,7 +9,7 @@ public sealed record Vista(string Id, string Titolo, string Descrizione, int Fas
 public static class ElencoViste
 {
     /// <summary>
-    /// Fase is the fifth record field; views of phase 1 come first, and Tutte keeps the order
+    /// Fase is the fourth record field; views of phase 1 come first, and Tutte keeps the order
     /// listed here.
     /// </summary>
     public static readonly Vista Tracce = new("tracce", "Tracce",

@@ -49,9 +49,9 @@ public sealed class KfnFile
             // Tags are four ASCII bytes followed by a type byte: type 1 carries a 32-bit value
             // that is skipped, type 2 a length-prefixed byte block that is kept.
             tag = Encoding.ASCII.GetString(r.ReadBytes(4));
-            var id = r.ReadByte();
-            if (id == 1) r.ReadUInt32();
-            else if (id == 2)
+            var type = r.ReadByte();
+            if (type == 1) r.ReadUInt32();
+            else if (type == 2)
             {
                 var len = r.ReadInt32();
                 // The length is checked against the remaining file before ReadBytes, so a corrupt
