@@ -37,7 +37,7 @@ public sealed partial class CanaleViewModel : ObservableObject
             // Rounding comes before the equality check, so tiny drags that round to the same tenth
             // of a dB raise no notification and no change. The range runs from Misuratore.Minimo
             // (−60) up to +12 dB.
-            value = Math.Clamp(Math.Round(value, 1), Misuratore.Minimo, 12.0);
+            value = Math.Clamp(Math.Round(value, 1), Misuratore.Minimo, Mixer.MassimoDb);
             if (value == Traccia.VolumeDb) return;
 
             Traccia.VolumeDb = value;

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SELVIMEX.App.Services;
+using SELVIMEX.Core.Audio;
 using SELVIMEX.Core.Effetti;
 using SELVIMEX.Core.Progetti;
 using SELVIMEX.Core.I18n;
@@ -452,7 +453,7 @@ public sealed partial class EffettiViewModel : ObservableObject
                 PuliziaVoce.DiSerie().LivellamentoDb)
         ];
         // Quanto della voce va al riverbero comune; al minimo non ne va niente.
-        Mandata = new(L.T("Mandata al riverbero comune"), -60, 6, 0.5, v => v <= -60 ? L.T("Niente") : ParametroViewModel.Db(v),
+        Mandata = new(L.T("Mandata al riverbero comune"), Mixer.SilenzioDb, 6, 0.5, v => v <= Mixer.SilenzioDb ? L.T("Niente") : ParametroViewModel.Db(v),
             () => Traccia?.MandataDb ?? 0,
             v => {
                 var t = Traccia;

@@ -754,9 +754,9 @@ public sealed partial class MainWindowViewModel : ObservableObject, IDisposable
             var s = await PreparaMix(token);
             Messaggio(L.T("Esportazione in corso…"));
             Directory.CreateDirectory(r.CartellaUscita);
-            var parte = new Progress<double>(p => AvanzamentoEsportazione = Math.Round(p * pesoMix * 100.0));
+            var avanzamento = new Progress<double>(p => AvanzamentoEsportazione = Math.Round(p * pesoMix * 100.0));
             // Il tetto del limitatore: più basso se poi si codifica in MP3.
-            var esito = await Task.Run(() => Esportazione.Esporta(s.Copia, wav, default, parte, token, s.Leggibile, s.Analisi, s.Testo, mp3 ? -1 : -0.3), token);
+            var esito = await Task.Run(() => Esportazione.Esporta(s.Copia, wav, default, avanzamento, token, s.Leggibile, s.Analisi, s.Testo, mp3 ? Esportazione.TettoMp3 : Esportazione.TettoWav), token);
             if (mp3)
             {
                 var righe = Karaoke.NelTempo?.Righe ?? [];

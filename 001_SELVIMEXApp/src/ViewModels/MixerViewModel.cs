@@ -80,7 +80,7 @@ public sealed partial class MixerViewModel : ObservableObject
         {
             // Rounded to a tenth of a dB and held to -60…+12, so 12.34 becomes 12.0 and a repeat
             // of the same tenth changes nothing.
-            value = Math.Clamp(Math.Round(value, 1), Misuratore.Minimo, 12);
+            value = Math.Clamp(Math.Round(value, 1), Misuratore.Minimo, Mixer.MassimoDb);
             if (!SetProperty(ref _masterDb, value))
             {
                 return;
