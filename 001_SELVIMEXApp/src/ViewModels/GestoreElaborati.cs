@@ -222,14 +222,14 @@ public sealed class GestoreElaborati
         TracciaProgetto? t = Base;
         if (t == null) return false;
         Stato s = StatoDi(t);
-        bool uscito = Concludi(t, s);
-        if (s.Lavoro != null) { attesa = true; return uscito; }
+        bool cambiato = Concludi(t, s);
+        if (s.Lavoro != null) { attesa = true; return cambiato; }
 
         string chiave = "";
         Action<string, CancellationToken>? rendi = null;
         // While the song is still loading, the base track is neither dropped nor rebuilt. This
         // avoids discarding a valid file for a moment.
-        if (_progetto!.BaseDallOriginale && karaoke.InCaricamento) { attesa = true; return uscito; }
+        if (_progetto!.BaseDallOriginale && karaoke.InCaricamento) { attesa = true; return cambiato; }
         if (_progetto.BaseDallOriginale && ImpedimentoBase == null
             && karaoke.PercorsoBrano is string brano && File.Exists(brano)
             && _originale(t) is string registrata)
@@ -242,7 +242,7 @@ public sealed class GestoreElaborati
                 + string.Join(";", mappa.Tratti.Select(x => $"{x.Da:R},{x.A:R},{x.BranoMs:R},{x.Tempo:R}")));
             rendi = (p, k) => BaseOriginale.Rendi(audio.Leggibile(brano, k), mappa, registrata, p, tonalita, k);
         }
-        if (chiave == s.ChiaveFinale) return uscito;
+        if (chiave == s.ChiaveFinale) return cambiato;
         if (rendi == null)
         {
             s.Finale = null; s.ChiaveFinale = "";
@@ -250,7 +250,7 @@ public sealed class GestoreElaborati
             return true;
         }
         if (Avvia(t, s, false, chiave, rendi)) attesa = true;
-        return uscito;
+        return cambiato;
     }
 
     // L'esito di un lavoro finito va nella composta o nel file finale, secondo quale era.
@@ -405,14 +405,14 @@ public sealed class GestoreElaborati
                 if (!File.Exists(wav)) return null;
                 CartellaRegistrazione? reg = registrazione == null ? null : CartellaRegistrazione.Leggi(registrazione, false);
                 if (registrazione != null && reg == null) return null;
-                string wavEco = audio.Leggibile(wav, token);
+                string wavLeggibile = audio.Leggibile(wav, token);
                 // Lo scarto della prova dalla sua base, solo se la misura è sicura.
                 double spostamento = 0;
                 TracciaTrovata? baseProva = reg?.Base;
                 if (baseProva != null)
-                    spostamento = Latenza.Misura(wavEco, audio.Leggibile(baseProva.Percorso, token), token) is { Sicura: true } m
+                    spostamento = Latenza.Misura(wavLeggibile, audio.Leggibile(baseProva.Percorso, token), token) is { Sicura: true } m
                         ? -m.Ritardo : 0;
-                return new FonteProva(wavEco, analisi.Ottieni(wavEco, token), intonazione.Ottieni(wavEco, token),
+                return new FonteProva(wavLeggibile, analisi.Ottieni(wavLeggibile, token), intonazione.Ottieni(wavLeggibile, token),
                     spostamento, reg?.Descrizione);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException) { return null; }

@@ -447,10 +447,10 @@ public sealed class GestoreKaraoke
         // the backing track has no readable file. Voices without a readable file are left out, so
         // each entry in misure lines up by index with voci.
         if (_progetto is not { } progetto || Base is not { } b || _leggibile(b) is not { } baseWav) return [];
-        var voci = Voci.Where(t => _leggibile(t) is not null).Select(t => (t, _leggibile(t)!)).ToList();
+        var voci = Voci.Where(t => _leggibile(t) is not null).Select(t => (Traccia: t, Wav: _leggibile(t)!)).ToList();
         var misure = await Task.Run(() => voci.Select(v =>
         {
-            try { return Latenza.Misura(v.Item2, baseWav, annulla); }
+            try { return Latenza.Misura(v.Wav, baseWav, annulla); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or NotSupportedException)
             { return null; }
         }).ToList(), annulla);
@@ -461,7 +461,7 @@ public sealed class GestoreKaraoke
         var esiti = new List<EsitoAllineamento>();
         for (var i = 0; i < voci.Count; i++)
         {
-            var (t, m) = (voci[i].Item1, misure[i]);
+            var (t, m) = (voci[i].Traccia, misure[i]);
             double mossa = 0;
             // La misura comprende lo spostamento già salvato: si corregge solo la differenza.
             if (m is { Sicura: true })

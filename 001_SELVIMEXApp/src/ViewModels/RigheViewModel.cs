@@ -58,8 +58,8 @@ public sealed partial class RigheViewModel : ObservableObject
 	[RelayCommand]
 	private async Task ScegliBrano()
 	{
-		if (_k.Progetto is not null && await _dialoghi.ScegliBrano() is { } cartella)
-			_k.ScegliBrano(cartella);
+		if (_k.Progetto is not null && await _dialoghi.ScegliBrano() is { } percorso)
+			_k.ScegliBrano(percorso);
 	}
 
 	[RelayCommand]

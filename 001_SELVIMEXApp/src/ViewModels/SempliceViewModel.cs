@@ -165,14 +165,14 @@ public sealed partial class RigaSemplice : ObservableObject
 			var serie = PuliziaVoce.DiSerie();
 			// The off-lyrics cut is set only when cleanup is switched on and the lyrics are marked
 			// reliable. Otherwise it is set to 0.
-			var testo = value && _k.TestoAffidabile; // il taglio fuori dal testo solo se il testo è affidabile
+			var fuoriDalTesto = value && _k.TestoAffidabile; // il taglio fuori dal testo solo se il testo è affidabile
 			_g.CambiaPulizia(Traccia, p =>
 			{
 				p.RiduzioneRumore = value ? serie.RiduzioneRumore : 0;
 				p.FuoriDalCantoDb = value ? serie.FuoriDalCantoDb : 0;
 				p.RespiriDb = value ? serie.RespiriDb : 0;
 				// The 40 here is a fixed amount and does not come from the default settings.
-				p.FuoriDalTestoDb = testo ? 40 : 0;
+				p.FuoriDalTestoDb = fuoriDalTesto ? 40 : 0;
 				p.TogliContinua = value && serie.TogliContinua;
 			});
 			if (value)

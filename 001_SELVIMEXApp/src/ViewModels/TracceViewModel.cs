@@ -666,7 +666,7 @@ public sealed partial class TracceViewModel : ObservableObject
         if (spostate.Count == 0) return;
         var soglia = PixelAggancio / PixelPerSecondo;
         // I punti di aggancio, senza le clip scelte, si calcolano una volta sola.
-        var prima = PuntiAggancio(c => Scelte.Contains(c), null).ToList();
+        var punti = PuntiAggancio(c => Scelte.Contains(c), null).ToList();
         // Aggancia il bordo del gruppo più vicino a un punto.
         var migliore = double.MaxValue;
 
@@ -676,7 +676,7 @@ public sealed partial class TracceViewModel : ObservableObject
         foreach (var (c, inizio) in spostate)
         {
             foreach (var bordo in new[] { inizio + delta, inizio + c.Durata + delta })
-                foreach (var punto in prima)
+                foreach (var punto in punti)
                     if (Math.Abs(punto - bordo) < Math.Abs(migliore)) migliore = punto - bordo;
         }
 

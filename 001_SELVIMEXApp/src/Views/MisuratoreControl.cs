@@ -75,21 +75,21 @@ public sealed class MisuratoreControl : Control
     {
         var b = new Rect(Bounds.Size);
         ctx.FillRectangle(Pennello("Bg", Brushes.Black), b, 0);
-        var livello = Y(Livello);
+        var yLivello = Y(Livello);
         if (Livello > Misuratore.Minimo)
         {
             var yGiallo = Y(-12);
             var yRosso = Y(0);
             // Smaller Y is higher, so Max keeps the green fill below the -12 dB line.
             ctx.FillRectangle(Pennello("Ok", Brushes.Green),
-                new Rect(0, Math.Max(livello, yGiallo), b.Width, b.Height - Math.Max(livello, yGiallo)), 0);
+                new Rect(0, Math.Max(yLivello, yGiallo), b.Width, b.Height - Math.Max(yLivello, yGiallo)), 0);
             // Orange is drawn only when the level rises above -12 dB, and it is capped at the 0 dB
             // line.
-            if (livello < yGiallo)
+            if (yLivello < yGiallo)
                 ctx.FillRectangle(Pennello("Signal", Brushes.Orange),
-                    new Rect(0, Math.Max(livello, yRosso), b.Width, yGiallo - Math.Max(livello, yRosso)), 0);
-            if (livello < yRosso)
-                ctx.FillRectangle(Pennello("Err", Brushes.Red), new Rect(0, livello, b.Width, yRosso - livello), 0);
+                    new Rect(0, Math.Max(yLivello, yRosso), b.Width, yGiallo - Math.Max(yLivello, yRosso)), 0);
+            if (yLivello < yRosso)
+                ctx.FillRectangle(Pennello("Err", Brushes.Red), new Rect(0, yLivello, b.Width, yRosso - yLivello), 0);
         }
         // The hold tick is 2 px tall, centred on its level, and coloured by the zone it falls in.
         if (Tenuta > Misuratore.Minimo)
