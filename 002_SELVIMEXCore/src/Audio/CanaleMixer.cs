@@ -20,7 +20,7 @@ public sealed class CanaleMixer
     public CanaleMixer(int canali)
     {
         Canali = canali;
-        MandataDb = -60;
+        MandataDb = Mixer.SilenzioDb;
     }
 
     public int Canali { get; }

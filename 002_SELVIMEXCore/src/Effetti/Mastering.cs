@@ -105,7 +105,7 @@ public static class PresetMastering
     /// <summary>Bande nello stesso ordine di <see cref="MasterEqSettings.Frequencies"/>.</summary>
     public static readonly IReadOnlyList<PresetMaster> Tutti =
     [
-        new(Nessuno, "Nessuno", new double[MasterEqSettings.BandCount], 20, null),
+        new(Nessuno, "Nessuno", new double[MasterEqSettings.BandCount], MasterEqSettings.LowCutOff, null),
         new("pop",    "Pop",    [1, 2, 1, 0, -1, 0, 1, 2, 3, 2], 30, Comp(-20, 2.5, 20, 200, 3)),
         new("ballad", "Ballata", [1, 1, 1, 0, 0, -1, 0, 1, 2, 1], 30, Comp(-22, 1.8, 30, 400, 2)),
         new("rock",   "Rock",   [2, 2, 1, -1, -1, 0, 1, 2, 2, 1], 30, Comp(-18, 3.5, 10, 150, 4)),
