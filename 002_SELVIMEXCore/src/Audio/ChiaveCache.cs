@@ -21,12 +21,12 @@ public static class ChiaveCache
     {
         var info = new FileInfo(file);
         if (!info.Exists) throw new FileNotFoundException(null, file);
-        var chi = (info.FullName, info.Length, info.LastWriteTimeUtc);
-        if (!Calcolate.TryGetValue(chi, out var chiave))
+        var versione = (info.FullName, info.Length, info.LastWriteTimeUtc);
+        if (!Calcolate.TryGetValue(versione, out var chiave))
         {
             using (var f = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 64 * 1024))
                 chiave = Convert.ToHexString(SHA256.HashData(f));
-            Calcolate[chi] = chiave;
+            Calcolate[versione] = chiave;
         }
         return chiave[..Math.Min(lunghezza, chiave.Length)];
     }

@@ -60,7 +60,7 @@ public static class Esportazione{
             // unlimited level.
             var misura=new Loudness(frequenza,2);
             Passa(montato,tracce,pulizia,frequenza,inizio,totale,limitatore:false,guadagno,
-                (scritti,_)=>misura.Add(scritti),p=>avanzamento?.Report(p/2),annulla);
+                (blocco,_)=>misura.Add(blocco),p=>avanzamento?.Report(p/2),annulla);
             // The measured integrated level is reported as is; the applied gain is returned in dB
             // alongside it.
             lufs=misura.Lufs();
@@ -83,7 +83,7 @@ public static class Esportazione{
             // handle released.
             using(var scrittoreWav=new ScrittoreWav(temp,frequenza,2,formato)){
                 scritti=Passa(montato,tracce,pulizia,frequenza,inizio,totale,limitatore:true,guadagno,
-                    (scritti,_)=>{scrittoreWav.Scrivi(scritti);picchi.Aggiungi(scritti);finale.Add(scritti);},
+                    (blocco,_)=>{scrittoreWav.Scrivi(blocco);picchi.Aggiungi(blocco);finale.Add(blocco);},
                     p=>avanzamento?.Report(progetto.NormalizzaEsportazione ? 0.5+p/2 : p),annulla,
                     tettoDb);
             }
@@ -123,7 +123,7 @@ public static class Esportazione{
         var spettro=new SELVIMEX.Core.Effetti.SpettroOttave(frequenza);
         // Unity gain and no limiter: the spectrum reflects the raw mix level.
         Passa(montato,tracce,pulizia,frequenza,inizio,totale,limitatore:false,1,
-            (scritti,_)=>spettro.Aggiungi(scritti,2),_=>{},annulla);
+            (blocco,_)=>spettro.Aggiungi(blocco,2),_=>{},annulla);
         return spettro;
     }
 
@@ -136,7 +136,7 @@ public static class Esportazione{
         Func<TracciaProgetto,IReadOnlyList<(double Inizio,double Fine)>>? testo,CancellationToken annulla){
         // Il percorso reale di ogni traccia lo dà il chiamante; senza risolutore
         // vale quello del progetto.
-        var tracce=progetto.Tracce.Where(t=>t.Tipo!="completo").Select(t=>(Traccia:t,Percorso:leggibile!=null?leggibile(t):progetto.PercorsoTraccia(t)))
+        var tracce=progetto.Tracce.Where(t=>t.Tipo!=TracciaProgetto.TipoCompleto).Select(t=>(Traccia:t,Percorso:leggibile!=null?leggibile(t):progetto.PercorsoTraccia(t)))
             .Where(x=>x.Percorso!=null&&File.Exists(x.Percorso)).Select(x=>(x.Traccia,Percorso:x.Percorso!)).ToList();
         // Tracks of type "completo" and files missing on disk are skipped; if none remain, nothing
         // can be exported.
@@ -161,8 +161,8 @@ public static class Esportazione{
         // La pulizia adattiva: guadagno per campione dal profilo del rumore e
         // dall'analisi di ogni traccia voce. Spenta o senza analisi, la traccia
         // passa invariata.
-        TracciaProgetto? baseDelProgetto=analisi==null?null:progetto.Tracce.FirstOrDefault(t=>t.Tipo=="base");
-        AnalisiVoce? base_=null;var baseLetta=false;
+        TracciaProgetto? baseDelProgetto=analisi==null?null:progetto.Tracce.FirstOrDefault(t=>t.Tipo==TracciaProgetto.TipoBase);
+        AnalisiVoce? analisiBase=null;var baseLetta=false;
         var nominale=montato.Tracce.ToDictionary(t=>t.File,StringComparer.OrdinalIgnoreCase);
         var completa=progetto.Tracce.ToDictionary(t=>t.File,StringComparer.OrdinalIgnoreCase);
         // Tracks are swapped for their copies from the prepared project so clips reflect the
@@ -181,10 +181,10 @@ public static class Esportazione{
             // L'analisi della traccia base si legge una volta sola, alla prima traccia che la chiede.
             if(effetti.Pulizia.LivellamentoDb>0&&!baseLetta&&baseDelProgetto!=null)
             {
-                base_=analisi(baseDelProgetto);
+                analisiBase=analisi(baseDelProgetto);
                 baseLetta=true;
             }
-            pulizia[i]=new Pulizia(a.Rumore,Inviluppo.Calcola(a,effetti.Pulizia,base_,testo?.Invoke(completa[t.File])));
+            pulizia[i]=new Pulizia(a.Rumore,Inviluppo.Calcola(a,effetti.Pulizia,analisiBase,testo?.Invoke(completa[t.File])));
         }
         return (montato,tracce,pulizia,frequenza,inizioCampione,totale,inizio);
     }
@@ -220,7 +220,7 @@ public static class Esportazione{
                 mixer.ImpostaProfilo(i,pulizia[i]?.Rumore);
                 // Voice effects go only to tracks of type "voce"; every other track is mixed
                 // without them.
-                mixer.ImpostaEffetti(i,traccia.Tipo=="voce"?traccia.Effetti:null);
+                mixer.ImpostaEffetti(i,traccia.Tipo==TracciaProgetto.TipoVoce?traccia.Effetti:null);
                 var latenza=mixer.Canali[i].Latenza;
                 // Each track is positioned at the extent start before the primer read, so the
                 // primer consumes the first latency samples.

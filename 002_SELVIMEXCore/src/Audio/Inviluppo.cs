@@ -6,7 +6,7 @@ namespace SELVIMEX.Core.Audio;
 /// La rampa della pulizia adattiva: un guadagno per passo d'analisi della
 /// voce, interpolato linearmente fra i punti.
 /// </summary>
-public sealed class Inviluppo(float[] guadagni,double passo=0.01){
+public sealed class Inviluppo(float[] guadagni,double passo=AnalisiVoce.Passo){
     /// <summary>Anticipo della rampa sul canto (secondi).</summary>
     public const double AnticipoSecondi=0.06;
     /// <summary>Tenuta della rampa dopo il canto (secondi).</summary>
@@ -18,7 +18,7 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
 
     private const double Lisciatura=0.02;
     private const float PiattezzaRespiro=0.3f;
-    private const double PassoAnalisi=0.01;
+    private const double PassoAnalisi=AnalisiVoce.Passo;
 
     public float[] Guadagni{get;}=guadagni;
     public double PassoSecondi{get;}=passo;
@@ -130,15 +130,15 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
         double[]? mediaBase=null;var medianaBase=0.0;
         if(@base!=null&&@base.Passi>0)
         {
-            var letto=new float[n];
+            var livelloBase=new float[n];
             // Base steps past its length are padded at -120 dB, which the -90 filter below
             // excludes.
-            for(var i=0;i<n;i++)letto[i]=i<@base.Passi?@base.Livello[i]:-120f;
-            double[]? d=MediaEnergia(letto,50,null);
-            var cp=d.Where(v=>!double.IsNaN(v)&&v>-90).Order().ToArray();
+            for(var i=0;i<n;i++)livelloBase[i]=i<@base.Passi?@base.Livello[i]:-120f;
+            double[]? d=MediaEnergia(livelloBase,50,null);
+            var ordinatiBase=d.Where(v=>!double.IsNaN(v)&&v>-90).Order().ToArray();
             // With ten or fewer usable base values the base is ignored and only the voice median
             // is the target.
-            if(cp.Length>10)medianaBase=cp[cp.Length/2];else d=null;
+            if(ordinatiBase.Length>10)medianaBase=ordinatiBase[ordinatiBase.Length/2];else d=null;
             mediaBase=d;
         }
         var fuori=0.0;
@@ -189,7 +189,7 @@ public sealed class Inviluppo(float[] guadagni,double passo=0.01){
     private static void Liscia(double[] x,double costanteSecondi){
         // The coefficient assumes 100 points per second; forward then backward passes cancel the
         // phase lag.
-        var a=Math.Exp(-(1/100.0)/costanteSecondi);
+        var a=Math.Exp(-PassoAnalisi/costanteSecondi);
         for(var i=1;i<x.Length;i++)x[i]=a*x[i-1]+(1-a)*x[i];
         for(var i=x.Length-2;i>=0;i--)x[i]=a*x[i+1]+(1-a)*x[i];
     }

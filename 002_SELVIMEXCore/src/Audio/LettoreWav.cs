@@ -42,16 +42,16 @@ public sealed class LettoreWav : IDisposable
             bool formatoLetto = false;
             ushort formato = 0, bit = 0;
 
-            Span<byte> intestazioneBrano = stackalloc byte[8];
+            Span<byte> intestazioneChunk = stackalloc byte[8];
             while (true)
             {
                 // A short read means the stream ended before any "data" chunk, so the file has no
                 // audio to play.
-                if (_stream.Read(intestazioneBrano) < 8)
+                if (_stream.Read(intestazioneChunk) < 8)
                     throw new InvalidDataException($"{nome}: mancano i dati audio.");
-                uint lunghezza = BinaryPrimitives.ReadUInt32LittleEndian(intestazioneBrano[4..]);
+                uint lunghezza = BinaryPrimitives.ReadUInt32LittleEndian(intestazioneChunk[4..]);
 
-                if (intestazioneBrano[..4].SequenceEqual("fmt "u8))
+                if (intestazioneChunk[..4].SequenceEqual("fmt "u8))
                 {
                     if (lunghezza < 16)
                         throw new InvalidDataException($"{nome}: formato rovinato.");
@@ -71,7 +71,7 @@ public sealed class LettoreWav : IDisposable
                     if ((lunghezza & 1) == 1)
                         _stream.Seek(1, SeekOrigin.Current);
                 }
-                else if (intestazioneBrano[..4].SequenceEqual("data"u8))
+                else if (intestazioneChunk[..4].SequenceEqual("data"u8))
                 {
                     if (!formatoLetto)
                         throw new InvalidDataException($"{nome}: i dati audio arrivano prima del formato.");
@@ -136,13 +136,13 @@ public sealed class LettoreWav : IDisposable
             return 0;
 
         int campioni = daLeggere * Canali;
-        int byte_ = campioni * _bytePerCampione;
-        if (_buffer.Length < byte_)
-            _buffer = new byte[byte_];
+        int dimensione = campioni * _bytePerCampione;
+        if (_buffer.Length < dimensione)
+            _buffer = new byte[dimensione];
 
-        var grezzo = _buffer.AsSpan(0, byte_);
+        var grezzo = _buffer.AsSpan(0, dimensione);
         int letti = 0;
-        while (letti < byte_)
+        while (letti < dimensione)
         {
             int n = _stream.Read(grezzo[letti..]);
             if (n == 0)
@@ -151,7 +151,7 @@ public sealed class LettoreWav : IDisposable
         }
         // If the stream ends early the missing bytes become silence instead of leftovers from an
         // earlier block.
-        if (letti < byte_)
+        if (letti < dimensione)
             grezzo[letti..].Clear();
 
         Converti(grezzo, destinazione[..campioni]);

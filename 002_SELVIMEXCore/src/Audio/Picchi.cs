@@ -52,10 +52,10 @@ public sealed class Picchi
         var rmin = new float[n]; var rmax = new float[n];
         for (int i = 0; i < n; i++)
         {
-            float a = float.MaxValue, c = float.MinValue;
+            float mn = float.MaxValue, mx = float.MinValue;
             for (int j = i * Fattore; j < Math.Min(min.Length, (i + 1) * Fattore); j++)
-            { a = Math.Min(a, min[j]); c = Math.Max(c, max[j]); }
-            rmin[i] = a; rmax[i] = c;
+            { mn = Math.Min(mn, min[j]); mx = Math.Max(mx, max[j]); }
+            rmin[i] = mn; rmax[i] = mx;
         }
         return (rmin, rmax);
     }

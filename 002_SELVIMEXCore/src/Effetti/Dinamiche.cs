@@ -38,7 +38,7 @@ public static class Dsp
 public sealed class NoiseGate
 {
     private int _rate;
-    private readonly float _envAttack, _envRelease, _open;
+    private readonly float _envAttack, _envRelease, _openCoef;
     private readonly int _holdFrames;
     private float _closeCoef, _openAt, _closeAt;
     private float _env, _gain;
@@ -49,7 +49,7 @@ public sealed class NoiseGate
         _rate = rate;
         _envAttack = Dsp.Coefficient(1, _rate);
         _envRelease = Dsp.Coefficient(30, _rate);
-        _open = Dsp.Coefficient(1, _rate);
+        _openCoef = Dsp.Coefficient(1, _rate);
         // Hold of 50 ms, counted per sample.
         _holdFrames = _rate / 20;
         _closeCoef = Dsp.Coefficient(200, _rate);
@@ -94,7 +94,7 @@ public sealed class NoiseGate
             }
 
             float target = IsOpen ? 1f : 0f;
-            float coef = target > _gain ? _open : _closeCoef;
+            float coef = target > _gain ? _openCoef : _closeCoef;
             _gain = (coef * _gain) + ((1 - coef) * target);
             // Tiny gains are snapped to zero so a closed gate outputs exact silence.
             if (_gain < 1e-5f)
