@@ -55,20 +55,20 @@ public sealed class DecodificatoreLibero : IDecodificatore
             throw new NotSupportedException(Path.GetFileName(sorgente) + ": non è un MP3.");
 
         // Un decimo di secondo per volta, senza tenere il brano in memoria.
-        var d = new float[rate / 10 * canali];
+        var buffer = new float[rate / 10 * canali];
         // Counts samples actually written; it stays zero if no whole frame was decoded.
         long tot = 0;
 
         using var w = new ScrittoreWav(destinazione, rate, canali, FormatoWav.Float32);
         int n;
-        while ((n = file.ReadSamples(d, 0, d.Length)) > 0)
+        while ((n = file.ReadSamples(buffer, 0, buffer.Length)) > 0)
         {
             annulla.ThrowIfCancellationRequested();
 
             // Il pavimento sui multipli del numero di canali, come su
             // Windows: il resto di una lettura parziale non si vede.
             int letti = n - (n % canali);
-            w.Scrivi(d.AsSpan(0, letti));
+            w.Scrivi(buffer.AsSpan(0, letti));
             tot += letti;
         }
 

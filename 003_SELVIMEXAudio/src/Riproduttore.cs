@@ -150,16 +150,16 @@ public sealed class Riproduttore : IDisposable
         lock (_lock) b = _brano;
         if (b is null || traccia < 0 || traccia >= b.Ritardi.Length) return;
         b.Mixer.ImpostaEffetti(traccia, effetti);
-        int d = b.Mixer.Canali[traccia].Latenza;
+        int ritardo = b.Mixer.Canali[traccia].Latenza;
         float[]? innesco = null;
         // The lead-in buffer only grows, and it is allocated outside the lock because Riempi holds
         // that lock in real time.
-        if (b.Innesco[traccia].Length < d * b.Canali[traccia])
-            innesco = new float[d * b.Canali[traccia]];
+        if (b.Innesco[traccia].Length < ritardo * b.Canali[traccia])
+            innesco = new float[ritardo * b.Canali[traccia]];
         lock (_lock)
-        { if (!ReferenceEquals(_brano, b) || b.Ritardi[traccia] == d) return;
+        { if (!ReferenceEquals(_brano, b) || b.Ritardi[traccia] == ritardo) return;
           if (innesco is not null) b.Innesco[traccia] = innesco;
-          b.Ritardi[traccia] = d;
+          b.Ritardi[traccia] = ritardo;
           VaiSottoLock(b, b.Posizione);
         }
         _sveglia.Set();
