@@ -4,8 +4,8 @@ using CommunityToolkit.Mvvm.Input;
 using SELVIMEX.App.Services;
 using SELVIMEX.Core.Audio;
 using SELVIMEX.Core.Effetti;
-using SELVIMEX.Core.Progetti;
 using SELVIMEX.Core.I18n;
+using SELVIMEX.Core.Progetti;
 
 namespace SELVIMEX.App.ViewModels;
 
